@@ -237,7 +237,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(MeterUseSnakeForVideo))]
-    private bool _realAudioLevelsEnabled;
+    private bool _realAudioLevelsEnabled = true;
 
     [ObservableProperty]
     private bool _isPresetLoading;
@@ -270,10 +270,10 @@ public partial class MainViewModel : ObservableObject
     private bool _taskbarChangedThisSession;
 
     [ObservableProperty]
-    private bool _isAutoPlayOnSwitch;
+    private bool _isAutoPlayOnSwitch = true;
 
     [ObservableProperty]
-    private bool _autoMutePreviewWhenDisplayActive;
+    private bool _autoMutePreviewWhenDisplayActive = true;
 
     [ObservableProperty]
     private bool _liveSlotCanGoBack;

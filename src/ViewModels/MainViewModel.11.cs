@@ -15,22 +15,22 @@ public partial class MainViewModel : ObservableObject
     private InputSlot? _expandedPopupSlot;
 
     [ObservableProperty]
-    private double _displayPanelActualWidth;
+    private double _displayPanelActualWidth = 640;
 
     [ObservableProperty]
-    private double _displayPanelActualHeight;
+    private double _displayPanelActualHeight = 360;
 
     [ObservableProperty]
-    private SolidColorBrush _toastBackgroundBrush;
+    private SolidColorBrush _toastBackgroundBrush = new(Color.FromRgb(0x25, 0x25, 0x25));
 
     [ObservableProperty]
-    private SolidColorBrush _toastBorderBrush;
+    private SolidColorBrush _toastBorderBrush = new(Color.FromRgb(0x27, 0xAE, 0x60));
 
     [ObservableProperty]
-    private SolidColorBrush _displayMuteToastBackgroundBrush;
+    private SolidColorBrush _displayMuteToastBackgroundBrush = new(Color.FromRgb(0x25, 0x25, 0x25));
 
     [ObservableProperty]
-    private SolidColorBrush _displayMuteToastBorderBrush;
+    private SolidColorBrush _displayMuteToastBorderBrush = new(Color.FromRgb(0xE6, 0x7E, 0x22));
 
     [ObservableProperty]
     private string? _currentPresetFilePath;
@@ -39,13 +39,13 @@ public partial class MainViewModel : ObservableObject
     private bool _isPresetDirty;
 
     [ObservableProperty]
-    private double _audienceAspectRatio;
+    private double _audienceAspectRatio = 16.0 / 9.0;
 
     [ObservableProperty]
-    private bool _timerFlashOn;
+    private bool _timerFlashOn = true;
 
     [ObservableProperty]
-    private DisplayTopology _currentTopology;
+    private DisplayTopology _currentTopology = DisplayTopology.Unknown;
 
     [ObservableProperty]
     private DisplayActivationRefusal _displayRefusalReason;

@@ -98,43 +98,6 @@ public partial class MainViewModel : ObservableObject
     private readonly HashSet<InputSlot> _slideReReads = new();
     private readonly PresetService _presetService = new();
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(MeterUseSnakeForVideo))]
-    private bool _realAudioLevelsEnabled = true;
-
-    [ObservableProperty]
-    private bool _isAutoPlayOnSwitch = true;
-
-    [ObservableProperty]
-    private bool _autoMutePreviewWhenDisplayActive = true;
-
-    [ObservableProperty]
-    private double _displayPanelActualWidth = 640;
-
-    [ObservableProperty]
-    private double _displayPanelActualHeight = 360;
-
-    [ObservableProperty]
-    private SolidColorBrush _toastBackgroundBrush = new(Color.FromRgb(0x25, 0x25, 0x25));
-
-    [ObservableProperty]
-    private SolidColorBrush _toastBorderBrush = new(Color.FromRgb(0x27, 0xAE, 0x60));
-
-    [ObservableProperty]
-    private SolidColorBrush _displayMuteToastBackgroundBrush = new(Color.FromRgb(0x25, 0x25, 0x25));
-
-    [ObservableProperty]
-    private SolidColorBrush _displayMuteToastBorderBrush = new(Color.FromRgb(0xE6, 0x7E, 0x22));
-
-    [ObservableProperty]
-    private double _audienceAspectRatio = 16.0 / 9.0;
-
-    [ObservableProperty]
-    private bool _timerFlashOn = true;
-
-    [ObservableProperty]
-    private DisplayTopology _currentTopology = DisplayTopology.Unknown;
-
     public ObservableCollection<string> DisplayDropdownItems { get; } = new();
 
     private readonly HashSet<InputSlot> _unavailableWarnSuppressed = new();   // "don't tell me about this one again", session only

@@ -158,7 +158,7 @@ public partial class MainViewModel : ObservableObject
             ".ppt" or ".pps" or ".pptx" or ".ppsx" or ".potx" or ".pptm" or ".ppsm" or ".potm"
                 => InputType.PowerPoint,
             ".pdf" => InputType.Pdf,
-            _ => InputType.None
+            _ => InputType.Unknown
         };
     }
 

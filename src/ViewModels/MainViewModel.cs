@@ -28,23 +28,11 @@ public partial class MainViewModel : ObservableObject
     private readonly VolumeWatchService _volumeWatchService;
     private readonly AppSettingsService _appSettings;
 
-    [ObservableProperty]
-    private AudioOutputDevice _selectedAudioOutputDevice;
-
     private bool _suppressAudioOutputSelection;
     private string _lastDefaultAudioOutputId;
     private DispatcherTimer _notificationSilencePoll;
     private DateTime? _notificationLoudSince;
     private bool _notificationToastFired;
-
-    [ObservableProperty]
-    private bool _hideEcoButton;
-
-    [ObservableProperty]
-    private bool _switchTransitionsEnabled;
-
-    [ObservableProperty]
-    private SwitchTransitionStyle _selectedSwitchTransitionStyle;
 
     private bool _appSettingsLoaded;
     private readonly StatusBarService _statusBarService;
@@ -64,85 +52,6 @@ public partial class MainViewModel : ObservableObject
     private static string _lastUsedFolder;
     private int _knownSecondaryCount;
     private bool _webBrowserMultiSlotWarningSuppressedThisSession;
-
-    [ObservableProperty]
-    private bool _isDisplayActive;
-
-    [ObservableProperty]
-    private bool _isUpdateAvailable;
-
-    [ObservableProperty]
-    private bool _isUpdateDownloading;
-
-    [ObservableProperty]
-    private int _updateDownloadPercent;
-
-    [ObservableProperty]
-    private bool _isFtbActive;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("MeterUseSnakeForVideo")]
-    private bool _isEcoMode;
-
-    [ObservableProperty]
-    private bool _isPresetLoading;
-
-    [ObservableProperty]
-    private UIElement _previewContent;
-
-    [ObservableProperty]
-    private UIElement _programContent;
-
-    [ObservableProperty]
-    private int _currentFps;
-
-    [ObservableProperty]
-    private int _renderTimeMs;
-
-    [ObservableProperty]
-    private int _gpuMemoryPercent;
-
-    [ObservableProperty]
-    private int _cpuPercent;
-
-    [ObservableProperty]
-    private int _totalPercent;
-
-    [ObservableProperty]
-    private bool _wallpaperChangedThisSession;
-
-    [ObservableProperty]
-    private bool _taskbarChangedThisSession;
-
-    [ObservableProperty]
-    private bool _liveSlotCanGoBack;
-
-    [ObservableProperty]
-    private bool _liveSlotCanGoForward;
-
-    [ObservableProperty]
-    private bool _previewSlotCanGoBack;
-
-    [ObservableProperty]
-    private bool _previewSlotCanGoForward;
-
-    [ObservableProperty]
-    private bool _isWebBrowserExpandPopupOpen;
-
-    [ObservableProperty]
-    private InputSlot _expandedPopupSlot;
-
-    [ObservableProperty]
-    private string _currentPresetFilePath;
-
-    [ObservableProperty]
-    private bool _isPresetDirty;
-
-    [ObservableProperty]
-    private DisplayActivationRefusal _displayRefusalReason;
-
-    [ObservableProperty]
-    private bool _hasSecondaryDisplay;
 
     private const int FolderProbeAhead = 5;
     private DispatcherTimer _fileSweepTimer;

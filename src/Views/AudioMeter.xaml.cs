@@ -379,3 +379,10 @@ public partial class AudioMeter : System.Windows.Controls.UserControl
         }
     }
 }
+
+/// <summary>How the meter maps a level to lit segments.</summary>
+public enum AudioMeterScale
+{
+    Linear,
+    Decibel,
+}

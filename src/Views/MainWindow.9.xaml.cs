@@ -9,7 +9,7 @@ using System.Windows.Media.Animation;
 
 namespace DralaFen.App.Views;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window, IStyleConnector
 {
     private static readonly TimeSpan OfflineLeaseClampTolerance = TimeSpan.FromDays(1);
     private static readonly TimeSpan LicenceActivatedHold = TimeSpan.FromSeconds(10);

@@ -30,7 +30,7 @@ namespace DralaFen.App.Views {
     /// <summary>
     /// MainWindow
     /// </summary>
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IStyleConnector {
 
         private DralaFen.App.Services.DisplayTopology _clipTopology = DralaFen.App.Services.DisplayTopology.Unknown;
         private List<ClipMonitor> _clipMonitors = new List<ClipMonitor>();
@@ -359,31 +359,6 @@ namespace DralaFen.App.Views {
                 vm.SelectedSwitchTransitionStyle = DralaFen.App.Models.SwitchTransitionStyle.None;
                 e.Handled = true;
             }
-        }
-
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.7.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/DralaFen;V1.2.7;component/views/mainwindow.xaml", System.UriKind.Relative);
-            
-            #line 1 "..\..\..\..\..\Views\MainWindow.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            #line default
-            #line hidden
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.7.0")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Design", "CA1021:AvoidOutParameters", MessageId="2#")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification="Generated code.")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode", Justification="Generated code.")]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
         }
     }
 }
