@@ -100,21 +100,16 @@ public partial class MainViewModel : ObservableObject
 
         var mainWindow = System.Windows.Application.Current.MainWindow;
 
-        // Replaces the per-slot repaint callback registered at creation for as long as the popup
-        // is open; the Closed handler sets it to null.
-        CefSharpService.SetOnBitmapReplaced(id, () =>
+        // Added beside the per-slot repaint callback registered at creation, which keeps the tile
+        // and panels fresh, for as long as the popup is open; the Closed handler removes it.
+        Action onBitmapReplaced = () =>
         {
-            // When an expand popup is open, the popup's Image is bound to the same
-            // IVideoFrameBuffer. CefSharp calls back only once per Paint event, so
-            // TryUpdateSource fails on one of the two. Manually refresh the Display
-            // and Preview Images post-Paint to catch that missed UpdateSource.
-            if (_expandPopupWindow is not null &&
-                slot.WebBrowserInstanceId.HasValue &&
-                CefSharpService.TryGetFrameBuffer(slot.WebBrowserInstanceId.Value) is { } buf)
-            {
-                buf.ManualFireUpdateRefresh();
-            }
-        });
+            // The popup's Image is bound to the browser's bitmap; a resized browser paints into
+            // a new one, so the popup is pointed at it.
+            if (_expandPopupWindow is WebBrowserExpandPopup open)
+                open.RebindFrame();
+        };
+        CefSharpService.AddBitmapReplacedCallback(id, onBitmapReplaced);
 
         // Swap Display to placeholder.
         bool isLive = LiveSlot == slot;
@@ -151,7 +146,7 @@ public partial class MainViewModel : ObservableObject
         // that order, so a second expand is allowed again only after this window is gone.
         popup.Closed += (_, _) =>
         {
-            CefSharpService.SetOnBitmapReplaced(id, null);
+            CefSharpService.RemoveBitmapReplacedCallback(id, onBitmapReplaced);
 
             if (mainWindow is not null)
                 mainWindow.IsEnabled = true;

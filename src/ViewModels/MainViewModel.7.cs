@@ -281,6 +281,7 @@ public partial class MainViewModel : ObservableObject
                 if (_appSettings.FtbOnMonitorDisconnect)
                 {
                     IsFtbActive = true;
+                    MonitorDisconnectedWithFtb?.Invoke();
                     Trace.WriteLine("[OUTPUT] Disconnect FTB latch is ON — FTB raised and held.");
                 }
                 else

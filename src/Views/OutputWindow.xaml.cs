@@ -48,6 +48,11 @@ public partial class OutputWindow : Window
         // for every switch.
         _switchTransition = new SwitchTransitionRunner(TransitionCoverHost, "Output window");
 
+        // Parked off every monitor before the first Show, so the window is live from launch
+        // without covering the operator's screen; Display Active moves it onto the audience
+        // monitor.
+        new DisplayService().MoveOffScreen(this);
+
         // Diagnostic: confirm xaml values after InitializeComponent.
         System.Diagnostics.Trace.WriteLine(
             $"[PAINT] OutputWindow constructed: " +
@@ -289,7 +294,7 @@ public partial class OutputWindow : Window
             $"ftb={isFtbActive}; timestamp={DateTime.Now:HH:mm:ss.fff}"
         );
         // Cover of the outgoing picture, handed to the transition runner.
-        var outgoingCover = _renderer.BuildSwitchCover(outgoingSlot, OutputContent, setBarsAlpha: true);
+        var outgoingCover = _renderer.BuildSwitchCover(outgoingSlot, OutputContent, forOutput: true);
 
         SetOutputContent(slot);
         FtbOverlay.BeginAnimation(OpacityProperty, null);
