@@ -134,7 +134,7 @@ public partial class InputSettingsDialog
                 var label = Services.CameraDeviceService.Describe(c);
                 // The recommended flag is a label match, so every row whose label equals recLabel
                 // is flagged, but only the first of them is pinned to the top.
-                return new FormatRow(c, label, recommended: label == recLabel);
+                return new FormatRow(c, label, Recommended: label == recLabel);
             })
             .ToList();
 

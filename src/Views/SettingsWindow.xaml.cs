@@ -32,6 +32,9 @@ public partial class SettingsWindow : Window
         GeneralPane.DataContext = _draft;
         SwitchingPane.DataContext = _draft;
         HotkeysPane.DataContext = _draft;
+        // The footer's build line binds BuildIdentity on this window; the rest of the footer
+        // follows the view model's update state.
+        BuildIdentityText.DataContext = this;
 
         // Both arrays must list the tabs in the same order, because SelectTab pairs them by index.
         _navButtons = [GeneralTabBtn, SwitchingTabBtn, HotkeysTabBtn, LicenseTabBtn, SupportTabBtn];
@@ -65,6 +68,9 @@ public partial class SettingsWindow : Window
         InitAudioTest();
         SelectTab(0);
     }
+
+    /// <summary>The running build's "version · date · commit" line, shown in the footer.</summary>
+    public string BuildIdentity => BuildInfo.IdentityLine;
 
     /// <summary>The uncommitted draft, so the main window can preview the Title card live.</summary>
     internal SettingsDraft Draft => _draft;
