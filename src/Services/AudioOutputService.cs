@@ -86,6 +86,13 @@ internal sealed partial class AudioOutputService : IDisposable
         [PreserveSig] int SetEndpointVisibility(string pszDeviceName, bool bVisible);
     }
 
+    /// <summary>The Windows audio-policy COM class behind <see cref="IPolicyConfig"/>
+    /// (CLSID_CPolicyConfigClient); created only to be cast to that interface.</summary>
+    [ComImport, Guid("870af99c-171d-4f9e-af0d-e63df40c2bc9")]
+    private class CPolicyConfigClient
+    {
+    }
+
     private readonly Dispatcher _dispatcher;
     private readonly MMDeviceEnumerator _enumerator;
     /// <summary>

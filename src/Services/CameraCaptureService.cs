@@ -719,9 +719,9 @@ internal static class CameraCaptureService
 				BitmapCacheOption.OnLoad);
 			BitmapFrame frame0 = decoder.Frames[0];
 			// The bitmap below is Bgra32; convert anything else.
-			BitmapSource src = frame0.Format == PixelFormats.Bgra32
+			BitmapSource src = frame0.Format == System.Windows.Media.PixelFormats.Bgra32
 				? frame0
-				: new FormatConvertedBitmap(frame0, PixelFormats.Bgra32, null, 0);
+				: new FormatConvertedBitmap(frame0, System.Windows.Media.PixelFormats.Bgra32, null, 0);
 			w = src.PixelWidth;
 			h = src.PixelHeight;
 			// Example: a 1920×1080 frame gives a stride of 7680 bytes and needs 7680 × 1080 =
@@ -772,7 +772,7 @@ internal static class CameraCaptureService
 					// New size → new bitmap instance; handles rebind through BitmapReplaced.
 					entry.BitmapW = w;
 					entry.BitmapH = h;
-					entry.Bitmap = new WriteableBitmap(w, h, 96, 96, PixelFormats.Bgra32, null);
+					entry.Bitmap = new WriteableBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null);
 					sizeChanged = true;
 				}
 

@@ -154,7 +154,7 @@ internal static partial class CefSharpService
     {
         var id = Guid.NewGuid();
         // Paint events are capped at 30 frames per second per browser.
-        var bs = new BrowserSettings(javascript: false) { WindowlessFrameRate = 30 };
+        var bs = new BrowserSettings { WindowlessFrameRate = 30 };
 
         // Always start on about:blank — the real URL is loaded after initialization.
         var cefBrowser = new ChromiumWebBrowser("about:blank", bs,
@@ -1139,12 +1139,12 @@ internal static partial class CefSharpService
                 if (flags.Count == 0) flags.Add(batch.Combined);
                 if (flags.All(f => existCache.ContainsKey((normOrigin, f))))
                 {
-                    var allowed = existCache[(normOrigin, flags[0])];
+                    var cachedAllowed = existCache[(normOrigin, flags[0])];
                     Trace.WriteLine($"[WEBVIEW] Permission batch flushed from cache (media): id={_id}, origin={normOrigin}, " +
-                        $"allowed={allowed}, count={batch.Cbs.Count}");
+                        $"allowed={cachedAllowed}, count={batch.Cbs.Count}");
                     foreach (var cb in batch.Cbs)
                     {
-                        if (allowed) cb.Continue(batch.Combined);
+                        if (cachedAllowed) cb.Continue(batch.Combined);
                         else cb.Cancel();
                     }
                     return;
@@ -1207,11 +1207,11 @@ internal static partial class CefSharpService
                 if (flags.Count == 0) flags.Add(batch.Combined);
                 if (flags.All(f => existCache.ContainsKey((normOrigin, f))))
                 {
-                    var allowed = existCache[(normOrigin, flags[0])];
+                    var cachedAllowed = existCache[(normOrigin, flags[0])];
                     Trace.WriteLine($"[WEBVIEW] Permission batch flushed from cache (prompt): id={_id}, origin={normOrigin}, " +
-                        $"allowed={allowed}, count={batch.Cbs.Count}");
+                        $"allowed={cachedAllowed}, count={batch.Cbs.Count}");
                     foreach (var cb in batch.Cbs)
-                        cb.Continue(allowed ? PermissionRequestResult.Accept : PermissionRequestResult.Deny);
+                        cb.Continue(cachedAllowed ? PermissionRequestResult.Accept : PermissionRequestResult.Deny);
                     return;
                 }
             }
@@ -1255,6 +1255,22 @@ internal static partial class CefSharpService
             foreach (var cb in batch.Cbs)
                 cb.Continue(allowed ? PermissionRequestResult.Accept : PermissionRequestResult.Deny);
         }
+
+        /// <summary>
+        /// Each single media flag set in <paramref name="flags"/>, lowest bit first. None is left
+        /// out, so an empty request yields nothing.
+        /// </summary>
+        private static IEnumerable<MediaAccessPermissionType> IndividualMediaFlags(MediaAccessPermissionType flags)
+            => Enum.GetValues<MediaAccessPermissionType>()
+                .Where(f => f != MediaAccessPermissionType.None && flags.HasFlag(f));
+
+        /// <summary>
+        /// Each single prompt flag set in <paramref name="flags"/>, lowest bit first. None is left
+        /// out, so an empty request yields nothing.
+        /// </summary>
+        private static IEnumerable<PermissionRequestType> IndividualPromptFlags(PermissionRequestType flags)
+            => Enum.GetValues<PermissionRequestType>()
+                .Where(f => f != PermissionRequestType.None && flags.HasFlag(f));
 
         /// <summary>
         /// Normalize a raw origin URL to scheme://host[:port] for reliable batching.

@@ -104,7 +104,7 @@ namespace DralaFen.App.Services
             // dispatcher and _disposed is checked again there.
             _dispatcher.BeginInvoke(new Action(() => { if (_disposed) return; _externalChanges++; _onChanged(lvl, muted, _device?.FriendlyName); }));
         }
-        private sealed class Sink : IMMNotificationClient
+        internal sealed class Sink : IMMNotificationClient
         {
             private readonly Action _reacquire;
             public Sink(Action reacquire) => _reacquire = reacquire;

@@ -179,7 +179,7 @@ internal static class TutorialTrigger
 
     private static void Show(Window owner)
     {
-        TutorialWindow.ShowOver(owner, auto: true, via: _via);
+        TutorialWindow.ShowOver(owner, showConfirmOnClose: true, via: _via);
     }
 
     /// <summary>

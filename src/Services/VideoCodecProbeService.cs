@@ -98,7 +98,7 @@ internal static class VideoCodecProbeService
     /// stops at EOF, on a short read or on a malformed size, so a malformed
     /// tail cannot spin. Only the target box is ever read into memory.
     /// </summary>
-    private static byte[]? ReadTopLevelBoxPayload(Stream stream, string targetType)
+    internal static byte[]? ReadTopLevelBoxPayload(Stream stream, string targetType)
     {
         var fileLength = stream.Length;
         Span<byte> header = stackalloc byte[8];
@@ -171,7 +171,7 @@ internal static class VideoCodecProbeService
         return null;
     }
 
-    private static IEnumerable<(string Type, byte[] Payload)> EnumerateBoxes(byte[] data)
+    internal static IEnumerable<(string Type, byte[] Payload)> EnumerateBoxes(byte[] data)
     {
         int pos = 0;
         while (pos + 8 <= data.Length)
@@ -212,7 +212,7 @@ internal static class VideoCodecProbeService
         }
     }
 
-    private static byte[]? FindBox(byte[] data, string type)
+    internal static byte[]? FindBox(byte[] data, string type)
     {
         // A missing box yields the default tuple, whose Payload is null, which the callers treat
         // as "not found".

@@ -644,7 +644,7 @@ namespace DralaFen.App.Services
             }
         }
 
-        public void CleanupOldWallpapers(IEnumerable<string> activePaths)
+        public void CleanupOldWallpapers(IEnumerable<string>? activePaths = null)
         {
             try
             {
@@ -783,5 +783,56 @@ namespace DralaFen.App.Services
             }
             catch { return 0; }
         }
+    }
+
+    // Shell desktop wallpaper COM interface (shobjidl_core.h). Members stand in the SDK's vtable
+    // order; the app calls only these first six, so the slideshow members after them are left out.
+    [ComImport]
+    [Guid("B92B56A9-8B55-4E14-9A89-0199BBB6F93B")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IDesktopWallpaper
+    {
+        void SetWallpaper([MarshalAs(UnmanagedType.LPWStr)] string monitorID, [MarshalAs(UnmanagedType.LPWStr)] string wallpaper);
+
+        [return: MarshalAs(UnmanagedType.LPWStr)]
+        string GetWallpaper([MarshalAs(UnmanagedType.LPWStr)] string monitorID);
+
+        [return: MarshalAs(UnmanagedType.LPWStr)]
+        string GetMonitorDevicePathAt(uint monitorIndex);
+
+        uint GetMonitorDevicePathCount();
+
+        void GetMonitorRECT([MarshalAs(UnmanagedType.LPWStr)] string monitorID, out RECT displayRect);
+
+        // COLORREF: 0x00BBGGRR.
+        void SetBackgroundColor(uint color);
+    }
+
+    // CLSID_DesktopWallpaper, the coclass that implements IDesktopWallpaper.
+    [ComImport]
+    [Guid("C2CF3110-460E-4FC1-B9D0-8A1C0C9CC4BD")]
+    internal class DesktopWallpaperFactory
+    {
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct RECT
+    {
+        public int left;
+        public int top;
+        public int right;
+        public int bottom;
+    }
+
+    // Same layout as TASKBARAPPBARDATA in MainWindow.10.xaml.cs.
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct APPBARDATA
+    {
+        public int cbSize;
+        public nint hWnd;
+        public int uCallbackMessage;
+        public int uEdge;
+        public RECT rc;
+        public nint lParam;
     }
 }
