@@ -1,3 +1,4 @@
+using System.IO;
 using System.IO.Pipes;
 using System.Windows;
 using DralaFen.App.Services;
@@ -180,6 +181,7 @@ public partial class App : Application
         // While gated, a preset from the command line is held back. ReleaseStartupPreset hands it
         // over after the gate passes.
         main.HoldStartupPresetForGate = gated;
+        main.QueueStartupPreset(PendingPresetPath);
         // A gated launch opens the window in its normal state. RunStartupGate maximises it only
         // after the gate is satisfied.
         if (gated)
@@ -231,6 +233,13 @@ public partial class App : Application
         main.StartupSequenceCompleted += () =>
         {
             sequenceDone = true;
+            // An ungated launch is live from here; a gated one waits for RunStartupGate.
+            if (!gated)
+            {
+                if (PendingPresetError is { } missingPreset)
+                    main.ReportMissingStartupPreset(missingPreset);
+                main.StartLicenceToastSchedule("startup");
+            }
             TryStartGate();
         };
 
@@ -354,6 +363,9 @@ public partial class App : Application
             return;
         main.WindowState = WindowState.Maximized;
         main.ReleaseStartupPreset();
+        if (PendingPresetError is { } missingPreset)
+            main.ReportMissingStartupPreset(missingPreset);
+        main.StartLicenceToastSchedule("startup gate satisfied");
         ShowStartupCrashPromptIfDue(main);
         TutorialTrigger.Arm(main, "startup gate satisfied");
     }
@@ -605,6 +617,10 @@ public partial class App : Application
             {
                 window.RefreshLicencePill();
                 window.RefreshTrialSurfaces("post-gate adoption");
+                // The gate passes only on a Valid online answer, so this is a licence activated
+                // just now.
+                if (LicenceService.IsVerdictValid(verdict))
+                    window.ShowLicenceCard(verdict, now: true);
             }
             // An invalid result from this second check is only logged. The launch is not gated
             // again.
@@ -773,7 +789,7 @@ public partial class App : Application
         var message = $"[FATAL] {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {source}: {ex}";
         System.Diagnostics.Trace.WriteLine(message);
         System.Diagnostics.Trace.Flush();
-        CrashLogService.AppendEntry("[FATAL]", source, context: null, ex: ex);
+        CrashLogService.AppendEntry("[FATAL]", source, detail: "", ex: ex);
     }
 
     private static bool TryGetSplashLogoScreenRect(Window splash, out Rect rect)

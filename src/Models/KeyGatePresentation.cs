@@ -208,7 +208,7 @@ public sealed record KeyGatePresentation
                 State = state, Id = "A1", DisplayName = "no key",
                 TopRegion = KeyGateTopRegion.AccentBar, Heading = AHead, Subtext = ASub,
                 SubtextGap = SubGapBeforeMessage, Field = KeyGateFieldMode.Placeholder,
-                LeftButton = new("Start", Primary: true, Enabled: false),
+                LeftButton = new("Start", IsPrimary: true, IsEnabled: false),
                 Link = new(ALink, ALinkUrl)
             },
             KeyGateState.A2KeyEntered => new KeyGatePresentation
@@ -216,7 +216,7 @@ public sealed record KeyGatePresentation
                 State = state, Id = "A2", DisplayName = "valid length typed",
                 TopRegion = KeyGateTopRegion.AccentBar, Heading = AHead, Subtext = ASub,
                 SubtextGap = SubGapBeforeMessage, Field = KeyGateFieldMode.Valid,
-                LeftButton = new("Start", Primary: true, Enabled: true),
+                LeftButton = new("Start", IsPrimary: true, IsEnabled: true),
                 Link = new(ALink, ALinkUrl)
             },
             KeyGateState.A3Checking => new KeyGatePresentation
@@ -224,8 +224,8 @@ public sealed record KeyGatePresentation
                 State = state, Id = "A3", DisplayName = "checking",
                 TopRegion = KeyGateTopRegion.AccentBar, Heading = AHead, Subtext = ASub,
                 SubtextGap = SubGapBeforeMessage, Field = KeyGateFieldMode.ReadOnly,
-                LeftButton = new(CheckingLabel, Primary: true, Enabled: false,
-                                 StaysAtWidth: true),
+                LeftButton = new(CheckingLabel, IsPrimary: true, IsEnabled: false,
+                                 ShowSpinner: true),
                 Link = new(ALink, ALinkUrl)
             },
             KeyGateState.A4KeyNotRecognised => new KeyGatePresentation
@@ -235,7 +235,7 @@ public sealed record KeyGatePresentation
                 SubtextGap = SubGapBeforeMessage, Field = KeyGateFieldMode.Invalid,
                 MessageIcon = "AlertCircle", MessageColour = "#ff6b6b",
                 MessageText = "That key doesn't look right. Check it and try again.",
-                LeftButton = new("Start", Primary: true, Enabled: true),
+                LeftButton = new("Start", IsPrimary: true, IsEnabled: true),
                 Link = new(ALink, ALinkUrl)
             },
             KeyGateState.A5NoInternet => new KeyGatePresentation
@@ -245,7 +245,7 @@ public sealed record KeyGatePresentation
                 SubtextGap = SubGapBeforeMessage, Field = KeyGateFieldMode.Neutral,
                 MessageIcon = "WifiOff", MessageColour = "#c0c0c5",
                 MessageText = "No internet. Turn on wi-fi and try again.",
-                LeftButton = new("Start", Primary: true, Enabled: true),
+                LeftButton = new("Start", IsPrimary: true, IsEnabled: true),
                 Link = new(ALink, ALinkUrl)
             },
             KeyGateState.A6ServiceUnavailable => new KeyGatePresentation
@@ -255,7 +255,7 @@ public sealed record KeyGatePresentation
                 SubtextGap = SubGapBeforeMessage, Field = KeyGateFieldMode.Neutral,
                 MessageIcon = "AlertTriangle", MessageColour = "#f5c542",
                 MessageText = "We're having trouble right now. Try again in a few minutes.",
-                LeftButton = new("Start", Primary: true, Enabled: true),
+                LeftButton = new("Start", IsPrimary: true, IsEnabled: true),
                 Link = new(ALink, ALinkUrl)
             },
             KeyGateState.B1TrialEnded => new KeyGatePresentation
@@ -266,7 +266,7 @@ public sealed record KeyGatePresentation
                 BannerIcon = "Clock", BannerText = "Your free trial has ended",
                 Heading = AHead, Subtext = ASub,
                 SubtextGap = SubGapBeforeMessage, Field = KeyGateFieldMode.Placeholder,
-                LeftButton = new("Start", Primary: true, Enabled: false),
+                LeftButton = new("Start", IsPrimary: true, IsEnabled: false),
                 ArmsPrimaryOnValidKey = true,
                 Link = new("See pricing and buy a licence", BuyUrl)
             },
@@ -280,8 +280,8 @@ public sealed record KeyGatePresentation
                 Subtext = "We've filled in your key below.",
                 SubtextGap = SubGapBeforeMessage, SubtextRequiresFilledKey = true,
                 Field = KeyGateFieldMode.Valid,
-                LeftButton = new("Renew", Primary: false, Enabled: true),
-                RightButton = new("Check again", Primary: true, Enabled: true)
+                LeftButton = new("Renew", IsPrimary: false, IsEnabled: true),
+                RightButton = new("Check again", IsPrimary: true, IsEnabled: true)
             },
             KeyGateState.B3LicenceCancelled => new KeyGatePresentation
             {
@@ -293,8 +293,8 @@ public sealed record KeyGatePresentation
                 Subtext = "Check your billing, then press Check again.",
                 SubtextGap = SubGapBeforeMessage,
                 Field = KeyGateFieldMode.Valid,
-                LeftButton = new("Manage billing", Primary: false, Enabled: true),
-                RightButton = new("Check again", Primary: true, Enabled: true)
+                LeftButton = new("Manage billing", IsPrimary: false, IsEnabled: true),
+                RightButton = new("Check again", IsPrimary: true, IsEnabled: true)
             },
             KeyGateState.B4SeatsInUse => new KeyGatePresentation
             {
@@ -308,7 +308,7 @@ public sealed record KeyGatePresentation
                          + "Sign one out to use this one instead.",
                 SubtextGap = 18, ShowDeviceRegion = true, GrowsWithContent = true,
                 LeftButton = new("Sign that computer out and use this one",
-                                 Primary: true, Enabled: true),
+                                 IsPrimary: true, IsEnabled: true),
                 Link = new("Buy another key", BuyUrl)
             },
             KeyGateState.C2OfflineTooLong => new KeyGatePresentation
@@ -321,7 +321,7 @@ public sealed record KeyGatePresentation
                 Subtext = "DralaFen hasn't been online for 30 days and needs to check your"
                        + " licence. Turn on wi-fi, then press Try again.",
                 SubtextGap = 22,
-                LeftButton = new("Try again", Primary: true, Enabled: true, Action: "Refresh")
+                LeftButton = new("Try again", IsPrimary: true, IsEnabled: true)
             },
             KeyGateState.C3ClockWrong => new KeyGatePresentation
             {
@@ -333,8 +333,8 @@ public sealed record KeyGatePresentation
                 Subtext = "Your computer's clock is wrong, so we can't check your licence."
                        + " Fix the date and time in Windows, then press Try again.",
                 SubtextGap = 22,
-                LeftButton = new("Open date settings", Primary: true, Enabled: true),
-                RightButton = new("Try again", Primary: false, Enabled: true)
+                LeftButton = new("Open date settings", IsPrimary: true, IsEnabled: true),
+                RightButton = new("Try again", IsPrimary: false, IsEnabled: true)
             },
             _ => Describe(KeyGateState.A1NoKey, seatCount)
         };

@@ -1278,7 +1278,7 @@ public partial class SettingsWindow : Window
         {
             var result = await licence.DeactivateMachineAsync(licenceKey, row.Id, _seatListCts.Token);
             // AlreadyGone counts as success because the seat is released either way.
-            ok = result is LicenceService.DeactivateResult.Deactivated or LicenceService.DeactivateResult.AlreadyGone;
+            ok = result is LicenceService.DeactivateResult.Removed or LicenceService.DeactivateResult.AlreadyGone;
         }
         catch (Exception ex)
         {
