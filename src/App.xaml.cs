@@ -50,7 +50,7 @@ public partial class App : Application
     /// there leaves it at the default.
     /// </summary>
     public static DralaFen.App.Services.LicenceVerdict StartupLicenceVerdict { get; private set; }
-    public static DralaFen.App.Services.OnlineLicenceResult LatestOnlineResult { get; private set; }
+    public static DralaFen.App.Services.OnlineLicenceResult? LatestOnlineResult { get; private set; }
 
     /// <summary>
     /// This can be called from any thread. The value is only stored and logged.

@@ -11,6 +11,7 @@ using Microsoft.Win32;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 
+#nullable disable
 namespace DralaFen.App.Services
 {
     /// <summary>

@@ -394,7 +394,7 @@ public partial class KeyGateWindow : Window
     /// <summary>
     /// Shows or hides the message line; a null text hides it.
     /// </summary>
-    internal void SetMessage(string iconKey, string? text, string? colour)
+    internal void SetMessage(string? iconKey, string? text, string? colour)
     {
         bool shown = text is not null;
         MessageContent.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
