@@ -251,7 +251,7 @@ internal static class CameraAudioService
                 s.Slot.LiveAudioLevel = 0;
                 // The slot is flagged but the session stays in the dictionary; its resources are
                 // released only by Close.
-                CameraCaptureService.ApplyFailureToSlot(s.Slot, CameraFailure.AudioDeviceLost);
+                CameraCaptureService.ApplyFailureToSlot(s.Slot, CameraFailure.AudioDeviceLost, null);
             });
         }
         catch { }

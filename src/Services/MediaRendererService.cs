@@ -37,7 +37,7 @@ namespace DralaFen.App.Services
             unchecked((int)0xC00D5212),
         };
 
-        public (int, int) AudienceCanvasSize { get; set; } = (1920, 1080);
+        public (int Width, int Height) AudienceCanvasSize { get; set; } = (1920, 1080);
 
         private static System.Windows.Controls.Border MakeBlank()
         {

@@ -103,7 +103,7 @@ public partial class MainViewModel : ObservableObject
                 // restart is false because the input is not being retried here; this only explains
                 // the black feed that is already held.
                 InputFailedToastRequested?.Invoke(
-                    InputFailedMessage(live.DisplayName, live.SlotIndex + 1, restart: false), false);
+                    InputFailedMessage(live.DisplayName, live.SlotIndex + 1, wasLive: false), false);
             }
         }
     }

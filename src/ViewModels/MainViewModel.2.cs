@@ -229,7 +229,7 @@ public partial class MainViewModel : ObservableObject
         // The threshold check and the warning dialog run before the slot is taken, so the dialog
         // can appear even when the add then fails at the input cap.
         var dims = ComputeWebBrowserDimensions();
-        var slot = _inputSlotService.AddWebViewInput(dims.W, dims.H);
+        var slot = _inputSlotService.AddWebViewInput(dims.width, dims.height);
         if (slot is null)
         {
             InputCapReached?.Invoke();
@@ -258,7 +258,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         System.Diagnostics.Trace.WriteLine(
-            $"[WEBVIEW] AddWebBrowserInput: slot={slot.SlotIndex}, dims={dims.W}×{dims.H}, audioEnabled={slot.AudioEnabled}");
+            $"[WEBVIEW] AddWebBrowserInput: slot={slot.SlotIndex}, dims={dims.width}×{dims.height}, audioEnabled={slot.AudioEnabled}");
     }
 
     [RelayCommand]

@@ -126,6 +126,9 @@ public partial class MainViewModel : ObservableObject
 
     public ObservableCollection<AudioOutputDevice> AudioOutputDevices => _audioOutputService.Devices;
 
+    /// <summary>The selected audio output's name, as the monitor toast names it.</summary>
+    public string? CurrentAudioDevice => SelectedAudioOutputDevice?.FriendlyName;
+
     private void OnAudioOutputDevicesRefreshed(object? sender, EventArgs e)
     {
         SyncSelectedAudioOutputDevice();
@@ -221,7 +224,7 @@ public partial class MainViewModel : ObservableObject
         if (pv != null)
         {
             bool reused = TryReuseWarmMe(pv, out MediaElement warmPv);
-            PreviewContent = reused ? (object)warmPv : (object)_mediaRenderer.RenderSlot(pv);
+            PreviewContent = reused ? (UIElement)warmPv : _mediaRenderer.RenderSlot(pv);
         }
     }
     internal void HarnessResizeWebBrowsers() => ResizeWebBrowsersToAudience("aspect harness");
@@ -475,7 +478,7 @@ public partial class MainViewModel : ObservableObject
         if (heicEligible.Count > 0)
         {
             // Fire async check.
-            _ = ShowHeicExtensionsModalAsync(heicEligible, forceDueToFailure: false);
+            _ = ShowHeicExtensionsModalAsync(heicEligible, isVideo: false);
         }
         if (hevcEligible.Count > 0)
         {
@@ -514,7 +517,7 @@ public partial class MainViewModel : ObservableObject
         }
         if (hadHevcFailure.Count > 0)
         {
-            _ = ShowHeicExtensionsModalAsync(hadHevcFailure, forceDueToFailure: true);
+            _ = ShowHeicExtensionsModalAsync(hadHevcFailure, isVideo: true);
         }
     }
 }

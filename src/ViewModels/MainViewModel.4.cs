@@ -463,7 +463,7 @@ public partial class MainViewModel : ObservableObject
         var updateProgramSlot = LiveSlot;
         // A failed live slot raises its toast every time program content changes.
         if (updateProgramSlot != null && updateProgramSlot.HasLoadFailed)
-            RaiseInputFailedToast(updateProgramSlot, isOnProgram: true);
+            RaiseInputFailedToast(updateProgramSlot, wasLive: true);
 
         // ★ [VTRACE] Trace the live slot and the program surface's MediaElement identity on
         // every program-content change.

@@ -112,7 +112,7 @@ public partial class MainViewModel : ObservableObject
         // A slot displaced from preview cannot be on AUTO — it was never actually transitioned to live.
         if (oldPreview != null && oldPreview.IsAutoAdvancing)
         {
-            StopPanelTimer(stopPreview: true);
+            StopPanelTimer(preview: true);
             oldPreview.IsAutoAdvancing = false;
             System.Diagnostics.Trace.WriteLine(
                 $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={oldPreview.SlotIndex + 1} | type={oldPreview.Type} | id=#{oldPreview.ActiveMediaElement?.GetHashCode():X} | surface=- | AutoAdvance-CLEARED(displaced-from-preview)" +
@@ -248,7 +248,7 @@ public partial class MainViewModel : ObservableObject
 
         // Stop live slot's auto-advance timer and callback before replacing it.
         // A slot replaced on live cannot be on AUTO.
-        StopPanelTimer(stopPreview: false);
+        StopPanelTimer(preview: false);
         if (oldLive != null)
         {
             oldLive.IsAutoAdvancing = false;
@@ -494,7 +494,7 @@ public partial class MainViewModel : ObservableObject
         // A known path is saved over in place. Otherwise Save falls through to the Save As dialog.
         if (!string.IsNullOrEmpty(CurrentPresetFilePath))
         {
-            DoSavePreset(CurrentPresetFilePath, blocking: true);
+            DoSavePreset(CurrentPresetFilePath, showToast: true);
             return;
         }
         SaveAsPreset();
@@ -521,6 +521,6 @@ public partial class MainViewModel : ObservableObject
         // The chosen folder is remembered so the next Save As dialog opens there.
         _lastUsedFolder = Path.GetDirectoryName(dlg.FileName);
         CurrentPresetFilePath = dlg.FileName;
-        DoSavePreset(dlg.FileName, blocking: true);
+        DoSavePreset(dlg.FileName, showToast: true);
     }
 }
