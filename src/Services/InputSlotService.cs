@@ -111,7 +111,7 @@ public class InputSlotService
         slot.CameraDevicePath = devicePath;
         slot.CameraBackend = backend;
         slot.CameraDeviceName = deviceName;
-        slot.CameraAudioEndpointId = string.IsNullOrEmpty(audioEndpointId) ? null : audioEndpointId;
+        slot.CameraAudioEndpointId = audioEndpointId;
         slot.CameraAudioDeviceName = audioDeviceName;
         return slot;
     }

@@ -43,6 +43,8 @@ public partial class MainViewModel : ObservableObject
         // The audio level gate is evaluated after the settings are loaded, so the initial Enabled
         // value reflects the stored RealAudioLevels choice.
         ApplyAudioLevelGate();
+        // Live tile thumbnails start here when the stored setting has them on.
+        SyncLiveThumbnails();
         _audioOutputService = new AudioOutputService();
         _audioOutputService.DevicesRefreshed += OnAudioOutputDevicesRefreshed;
         SyncSelectedAudioOutputDevice();

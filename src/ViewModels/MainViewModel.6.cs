@@ -62,6 +62,13 @@ public partial class MainViewModel : ObservableObject
             if (!_pptxLoadInProgress)
                 ProcessNextPptxInQueue();
         }
+        else if (slot.Type == InputType.Pdf)
+        {
+            // PDF pages are exported again from the new file, as LoadPdfFile does.
+            var pdfCts = new CancellationTokenSource();
+            slot.LoadCts = pdfCts;
+            _ = ThumbnailHelper.LoadPdfAsync(slot, () => RefreshSlot(slot), pdfCts.Token, AudienceScreenForSlides());
+        }
         else if (slot.Type == InputType.Image)
         {
             // Images get their thumbnail synchronously. Videos load theirs in the background, not

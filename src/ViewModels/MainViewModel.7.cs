@@ -341,6 +341,7 @@ public partial class MainViewModel : ObservableObject
         CefSharpService.NavigationStateChanged -= OnNavigationStateChanged;
         _fileWatchService.Dispose();
         _fileLockService.Dispose();
+        _statusBarService.Stop();
         _outputWindow?.Close();
         _outputWindow = null;
     }
