@@ -45,8 +45,9 @@ public static partial class ThumbnailHelper
         var converter = new PdfToImageConverter();
         using (var file = File.OpenRead(pdfPath))
             converter.Load(file);
-        Trace.WriteLine($"[PDF] Exporting {converter.PageCount} page(s) of '{Path.GetFileName(pdfPath)}' at {w}×{h} into '{outDir}'");
-        return WriteSlides(converter.PageCount, i => converter.Convert(i, w, h), outDir, "page", progress, ct);
+        int pages = converter.PageCount;
+        Trace.WriteLine($"[PDF] Exporting {pages} page(s) of '{Path.GetFileName(pdfPath)}' at {w}×{h} into '{outDir}'");
+        return WriteSlides(pages, i => converter.Convert(i, w, h), outDir, "page", progress, ct);
     }
 
     /// <summary>
