@@ -43,6 +43,8 @@ public partial class MainViewModel : ObservableObject
         // The audio level gate is evaluated after the settings are loaded, so the initial Enabled
         // value reflects the stored RealAudioLevels choice.
         ApplyAudioLevelGate();
+        // Live tile thumbnails start here when the stored setting has them on.
+        SyncLiveThumbnails();
         _audioOutputService = new AudioOutputService();
         _audioOutputService.DevicesRefreshed += OnAudioOutputDevicesRefreshed;
         SyncSelectedAudioOutputDevice();
@@ -125,6 +127,9 @@ public partial class MainViewModel : ObservableObject
     }
 
     public ObservableCollection<AudioOutputDevice> AudioOutputDevices => _audioOutputService.Devices;
+
+    /// <summary>The selected audio output's name, as the monitor toast names it.</summary>
+    public string? CurrentAudioDevice => SelectedAudioOutputDevice?.FriendlyName;
 
     private void OnAudioOutputDevicesRefreshed(object? sender, EventArgs e)
     {
@@ -221,7 +226,7 @@ public partial class MainViewModel : ObservableObject
         if (pv != null)
         {
             bool reused = TryReuseWarmMe(pv, out MediaElement warmPv);
-            PreviewContent = reused ? (object)warmPv : (object)_mediaRenderer.RenderSlot(pv);
+            PreviewContent = reused ? (UIElement)warmPv : _mediaRenderer.RenderSlot(pv);
         }
     }
     internal void HarnessResizeWebBrowsers() => ResizeWebBrowsersToAudience("aspect harness");
@@ -475,7 +480,7 @@ public partial class MainViewModel : ObservableObject
         if (heicEligible.Count > 0)
         {
             // Fire async check.
-            _ = ShowHeicExtensionsModalAsync(heicEligible, forceDueToFailure: false);
+            _ = ShowHeicExtensionsModalAsync(heicEligible, isVideo: false);
         }
         if (hevcEligible.Count > 0)
         {
@@ -514,7 +519,7 @@ public partial class MainViewModel : ObservableObject
         }
         if (hadHevcFailure.Count > 0)
         {
-            _ = ShowHeicExtensionsModalAsync(hadHevcFailure, forceDueToFailure: true);
+            _ = ShowHeicExtensionsModalAsync(hadHevcFailure, isVideo: true);
         }
     }
 }
