@@ -10,9 +10,12 @@ namespace CefSharp
 {
     public static class Cef
     {
-        /// <summary>Does nothing and reports that no browser engine was initialized.</summary>
+        /// <summary>
+        /// There is no engine to start, so this reports success and the app's code runs on; the
+        /// browsers it then makes never load or paint.
+        /// </summary>
         public static bool Initialize(CefSettings settings, bool performDependencyCheck,
-            IBrowserProcessHandler? browserProcessHandler) => false;
+            IBrowserProcessHandler? browserProcessHandler) => true;
 
         public static void Shutdown() { }
 
