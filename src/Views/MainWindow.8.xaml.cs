@@ -1,6 +1,12 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Shell;
+using DralaFen.App.Models;
 using Button = System.Windows.Controls.Button;
 using Path = System.Windows.Shapes.Path;
 using Rectangle = System.Windows.Shapes.Rectangle;
@@ -169,10 +175,33 @@ public partial class MainWindow : Window
     /// Builds the whole visual tree in code. Each field is assigned before the element is placed in
     /// its parent, so handlers can reach any control once this method returns. Setting Name in code
     /// does not register the name in the window's name scope, so FindName will not find these
-    /// elements; use the fields instead.
+    /// elements; use the fields instead. The bindings read the MainViewModel the constructor sets
+    /// as DataContext straight after this method.
     /// </summary>
     private void InitializeComponent()
     {
+        // The toast sizes FindResource reads: the card width, and the gap left between the cards
+        // and the scroller's bar.
+        Resources["ToastWidth"] = 360d;
+        Resources["ToastBarGap"] = 6d;
+
+        Width = 1440;
+        Height = 900;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Background = WindowBackground;
+        Foreground = Brushes.White;
+        SetBinding(TitleProperty, new Binding("WindowTitle"));
+        // The title bar is drawn by the window itself; the caption band drags the window and the
+        // edges resize it (ApplyGateLock zeroes the resize border while a licence gate is open).
+        WindowChrome.SetWindowChrome(this, new WindowChrome
+        {
+            CaptionHeight = _titleBarH,
+            ResizeBorderThickness = new Thickness(6),
+            GlassFrameThickness = new Thickness(0),
+            CornerRadius = new CornerRadius(0),
+            UseAeroCaptionButtons = false,
+        });
+
         SizeChanged += Window_SizeChanged;
         Closing += Window_Closing;
         StateChanged += Window_StateChanged;
@@ -182,13 +211,29 @@ public partial class MainWindow : Window
         Activated += Window_Activated;
         Deactivated += Window_Deactivated;
 
-        LoadingShowOverlay = new Border { Name = "LoadingShowOverlay" };
+        LoadingShowOverlay = new Border
+        {
+            Name = "LoadingShowOverlay",
+            Background = Dim,
+            Child = Caption("Loading show…", 16),
+        };
+        ((TextBlock)LoadingShowOverlay.Child).HorizontalAlignment = HorizontalAlignment.Center;
+        ShowWhen(LoadingShowOverlay, "IsPresetLoading", "True");
+        Grid.SetRow(LoadingShowOverlay, 1);
 
-        GateBlockOverlay = new Border { Name = "GateBlockOverlay" };
+        // Covers the content area below the title bar; it must have a background to catch the
+        // mouse and the drags while a licence gate is open.
+        GateBlockOverlay = new Border
+        {
+            Name = "GateBlockOverlay",
+            Background = new SolidColorBrush(Color.FromArgb(0x66, 0, 0, 0)),
+            Visibility = Visibility.Collapsed,
+        };
         GateBlockOverlay.DragOver += GateBlockOverlay_DragOver;
         GateBlockOverlay.Drop += GateBlockOverlay_Drop;
+        Grid.SetRow(GateBlockOverlay, 1);
 
-        RootGrid = WithChildren(new Grid { Name = "RootGrid" },
+        RootGrid = WithChildren(Layout(new Grid { Name = "RootGrid", Background = WindowBackground, AllowDrop = true }, "Auto *", ""),
             BuildTitlebar(),
             BuildMainBody(),
             BuildAddPopup(),
@@ -205,37 +250,62 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Title bar: logo and trial pill on the left, an empty centre grid, then save and settings,
-    /// then the window buttons. All four are children of one Grid and overlap unless positioned
-    /// elsewhere.
+    /// Title bar: logo and trial pill on the left, the show's name in the centre grid, then save,
+    /// settings and the window buttons on the right. The window buttons sit inside
+    /// RightControlsPanel, in WindowButtonsPanel, which ApplyTitleBarLock leaves enabled while a
+    /// licence gate locks the rest of the bar.
     /// </summary>
     private Grid BuildTitlebar()
     {
-        TrialPillText = new TextBlock { Name = "TrialPillText" };
-        TrialPill = new Border { Name = "TrialPill", Child = TrialPillText };
+        TrialPillText = new TextBlock { Name = "TrialPillText", FontSize = 11 };
+        TrialPill = new Border
+        {
+            Name = "TrialPill",
+            Child = TrialPillText,
+            Background = LiveOrange,
+            CornerRadius = new CornerRadius(9),
+            Padding = new Thickness(8, 1, 8, 2),
+            VerticalAlignment = VerticalAlignment.Center,
+            Cursor = Cursors.Hand,
+            // RefreshLicencePill shows it while the licence is a trial.
+            Visibility = Visibility.Collapsed,
+        };
         // A Border has no Click event, so MouseLeftButtonUp stands in as the click for the pill.
         TrialPill.MouseLeftButtonUp += TrialPill_Click;
-        LogoPanel = WithChildren(new StackPanel { Name = "LogoPanel" }, TrialPill);
+        WindowChrome.SetIsHitTestVisibleInChrome(TrialPill, true);
+        // The logo comes first: the start-up fly-in fades LogoPanel.Children[0] in.
+        var logo = Caption("DralaFen", 15);
+        logo.FontWeight = FontWeights.SemiBold;
+        logo.Margin = new Thickness(14, 0, 10, 0);
+        LogoPanel = WithChildren(new StackPanel { Name = "LogoPanel", Orientation = Orientation.Horizontal }, logo, TrialPill);
 
-        TitlebarCentrePanel = new Grid { Name = "TitlebarCentrePanel" };
+        var showName = Bind(Caption("", 12, MutedText), TextBlock.TextProperty, "CurrentPresetFileName");
+        showName.Margin = new Thickness(10, 0, 0, 0);
+        TitlebarCentrePanel = At(WithChildren(new Grid { Name = "TitlebarCentrePanel" }, showName), 0, 1);
 
-        SettingsButton = CreateButton("SettingsButton", SettingsButton_Click);
-        RightControlsPanel = WithChildren(new StackPanel { Name = "RightControlsPanel" },
-            BuildSaveButtonArea(),
-            SettingsButton);
+        SettingsButton = CreateButton("SettingsButton", SettingsButton_Click, "⚙");
+        SettingsButton.ToolTip = "Settings";
 
         // These window buttons have no names and are reachable only through
         // WindowButtonsPanel.Children, in the order minimize, maximize/restore, close.
-        WindowButtonsPanel = WithChildren(new StackPanel { Name = "WindowButtonsPanel" },
-            CreateButton(null, MinimizeButton_Click),
-            CreateButton(null, MaximizeRestoreButton_Click),
-            CreateButton(null, CloseButton_Click));
+        WindowButtonsPanel = WithChildren(new StackPanel { Name = "WindowButtonsPanel", Orientation = Orientation.Horizontal },
+            CreateButton(null, MinimizeButton_Click, "—"),
+            CreateButton(null, MaximizeRestoreButton_Click, "☐"),
+            CreateButton(null, CloseButton_Click, "✕"));
+        foreach (Button windowButton in WindowButtonsPanel.Children)
+            windowButton.Width = 46;
 
-        TitlebarGrid = WithChildren(new Grid { Name = "TitlebarGrid" },
+        RightControlsPanel = At(WithChildren(new StackPanel { Name = "RightControlsPanel", Orientation = Orientation.Horizontal },
+            BuildSaveButtonArea(),
+            SettingsButton,
+            WindowButtonsPanel), 0, 2);
+        // The panel's buttons take clicks inside the caption band instead of dragging the window.
+        WindowChrome.SetIsHitTestVisibleInChrome(RightControlsPanel, true);
+
+        TitlebarGrid = WithChildren(Layout(new Grid { Name = "TitlebarGrid", Height = _titleBarH, Background = TitleBackground }, "", "Auto * Auto"),
             LogoPanel,
             TitlebarCentrePanel,
-            RightControlsPanel,
-            WindowButtonsPanel);
+            RightControlsPanel);
         return TitlebarGrid;
     }
 
@@ -244,14 +314,20 @@ public partial class MainWindow : Window
     /// </summary>
     private Grid BuildSaveButtonArea()
     {
-        SaveGlyphButton = CreateButton("SaveGlyphButton", SaveGlyphButton_Click);
+        SaveGlyphButton = CreateButton("SaveGlyphButton", SaveGlyphButton_Click, "Save");
 
-        var saveItem = new Border();
+        var saveItem = DropdownItem("Save");
         saveItem.MouseLeftButtonUp += SaveDropdown_Save_Click;
-        var saveAsItem = new Border();
+        var saveAsItem = DropdownItem("Save As…");
         saveAsItem.MouseLeftButtonUp += SaveDropdown_SaveAs_Click;
 
-        var dropdownFrame = new Border { Child = WithChildren(new StackPanel(), saveItem, saveAsItem) };
+        var dropdownFrame = new Border
+        {
+            Background = PanelBackground,
+            BorderBrush = DividerBrush,
+            BorderThickness = new Thickness(1),
+            Child = WithChildren(new StackPanel(), saveItem, saveAsItem),
+        };
         // The popup content is hosted in a separate window, so moving the pointer from the button
         // into the dropdown raises MouseLeave on SaveButtonArea. The same enter and leave handlers
         // are attached to both so a handler can tell the pointer is still within the save area.
@@ -259,7 +335,13 @@ public partial class MainWindow : Window
         dropdownFrame.MouseLeave += SaveArea_MouseLeave;
         // A Popup is a legal child of the Grid. It takes no layout space there and shows its Child
         // only when opened.
-        SaveDropdownPopup = new Popup { Name = "SaveDropdownPopup", Child = dropdownFrame };
+        SaveDropdownPopup = new Popup
+        {
+            Name = "SaveDropdownPopup",
+            Child = dropdownFrame,
+            PlacementTarget = SaveGlyphButton,
+            Placement = PlacementMode.Bottom,
+        };
 
         SaveButtonArea = WithChildren(new Grid { Name = "SaveButtonArea" }, SaveGlyphButton, SaveDropdownPopup);
         SaveButtonArea.MouseEnter += SaveArea_MouseEnter;
@@ -273,37 +355,111 @@ public partial class MainWindow : Window
     /// </summary>
     private Grid BuildMainBody()
     {
-        StatusBar = new Border { Name = "StatusBar" };
-        StatusBarContainer = new Border { Name = "StatusBarContainer", Child = StatusBar };
+        var figures = Caption("", 11, MutedText);
+        var line = new MultiBinding { StringFormat = "{0} fps  ·  {1} ms a frame  ·  CPU {2}%" };
+        line.Bindings.Add(new Binding("CurrentFps"));
+        line.Bindings.Add(new Binding("RenderTimeMs"));
+        line.Bindings.Add(new Binding("CpuPercent"));
+        figures.SetBinding(TextBlock.TextProperty, line);
+        StatusBar = new Border { Name = "StatusBar", Padding = new Thickness(12, 2, 12, 3), Child = figures };
+        StatusBarContainer = At(new Border
+        {
+            Name = "StatusBarContainer",
+            Child = StatusBar,
+            Background = TitleBackground,
+            BorderBrush = DividerBrush,
+            BorderThickness = new Thickness(0, 1, 0, 0),
+        }, 2, 0);
 
-        MainBodyGrid = WithChildren(new Grid { Name = "MainBodyGrid" },
+        MainBodyGrid = At(WithChildren(Layout(new Grid { Name = "MainBodyGrid" }, "Auto * Auto", ""),
             BuildTileStrip(),
             BuildPanelArea(),
-            StatusBarContainer);
+            StatusBarContainer), 1, 0);
         return MainBodyGrid;
     }
 
     /// <summary>
-    /// Tile strip: every child shares the grid, and drag feedback is handled at grid level.
+    /// Tile strip: the label row, then the tiles (one per slot of the view model's Slots) beside
+    /// the Add button, then the strip's own scroll bar. Drag feedback is handled at grid level.
     /// </summary>
     private Grid BuildTileStrip()
     {
-        TileStripLabelRow = new StackPanel { Name = "TileStripLabelRow" };
-        TileStripScrollBar = new ScrollBar { Name = "TileStripScrollBar" };
-        TileScrollViewer = new ScrollViewer { Name = "TileScrollViewer" };
-        AddButton = CreateButton("AddButton", AddButton_Click);
-        TrialLockedTile = CreateButton("TrialLockedTile", TrialLockedTile_Click);
-        MediaTypesInfoGlyph = new Border { Name = "MediaTypesInfoGlyph" };
-        DragDropIndicator = new Rectangle { Name = "DragDropIndicator" };
+        TileStripLabelRow = At(WithChildren(new StackPanel { Name = "TileStripLabelRow", Orientation = Orientation.Horizontal, Height = _inputsRowH },
+            Caption("INPUTS", 11, MutedText)), 0, 0);
 
-        TileStripGrid = WithChildren(new Grid { Name = "TileStripGrid" },
+        var rack = new TileRack(BuildTile);
+        rack.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("Slots"));
+        TileScrollViewer = At(new ScrollViewer
+        {
+            Name = "TileScrollViewer",
+            Content = rack,
+            // The strip's own scroll bar below stands in for the viewer's.
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
+        }, 1, 0);
+        Bind(TileScrollViewer, HeightProperty, "RowH", source: Tile);
+
+        TileStripScrollBar = At(new ScrollBar
+        {
+            Name = "TileStripScrollBar",
+            Orientation = Orientation.Horizontal,
+            Height = 8,
+            Visibility = Visibility.Hidden,
+        }, 2, 0);
+        // The bar and the viewer follow each other: the viewer's extent sizes the bar, and a drag
+        // on the bar moves the viewer.
+        TileScrollViewer.ScrollChanged += (_, _) =>
+        {
+            TileStripScrollBar.Maximum = TileScrollViewer.ScrollableWidth;
+            TileStripScrollBar.ViewportSize = TileScrollViewer.ViewportWidth;
+            TileStripScrollBar.LargeChange = TileScrollViewer.ViewportWidth;
+            TileStripScrollBar.Value = TileScrollViewer.HorizontalOffset;
+            TileStripScrollBar.Visibility = TileScrollViewer.ScrollableWidth > 0 ? Visibility.Visible : Visibility.Hidden;
+        };
+        TileStripScrollBar.Scroll += (_, e) => TileScrollViewer.ScrollToHorizontalOffset(e.NewValue);
+
+        AddButton = At(CreateButton("AddButton", AddButton_Click, "+ Add input"), 1, 1);
+        AddButton.VerticalAlignment = VerticalAlignment.Top;
+        AddButton.Height = 60;
+        AddButton.Margin = new Thickness(6, 0, 0, 0);
+        TrialLockedTile = At(ShowWhen(CreateButton("TrialLockedTile", TrialLockedTile_Click, "🔒 See plans"), "IsTrialAtCap", "True"), 1, 2);
+        TrialLockedTile.VerticalAlignment = VerticalAlignment.Top;
+        TrialLockedTile.Height = 60;
+        TrialLockedTile.Margin = new Thickness(6, 0, 0, 0);
+        MediaTypesInfoGlyph = At(new Border
+        {
+            Name = "MediaTypesInfoGlyph",
+            Child = Caption("ⓘ", 12, MutedText),
+            Background = Brushes.Transparent,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            ToolTip = "Images, videos, audio, PowerPoint and PDF files, image folders, colours, web pages and cameras.\n" +
+                      "Drop files here, or use Add input.",
+        }, 0, 1);
+        // Its Margin.Left is set in TileStripGrid coordinates by Tile_DragOver, so it sits at the
+        // strip's left edge and never takes the drag itself.
+        DragDropIndicator = At(new Rectangle
+        {
+            Name = "DragDropIndicator",
+            Width = 3,
+            Fill = PreviewGreen,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            IsHitTestVisible = false,
+            Visibility = Visibility.Collapsed,
+        }, 1, 0);
+
+        TileStripGrid = At(WithChildren(Layout(new Grid
+            {
+                Name = "TileStripGrid",
+                Background = WindowBackground,
+                Margin = new Thickness(10, 4, 10, 0),
+            }, "Auto Auto Auto", "* Auto Auto"),
             TileStripLabelRow,
             TileStripScrollBar,
             TileScrollViewer,
             AddButton,
             TrialLockedTile,
             MediaTypesInfoGlyph,
-            DragDropIndicator);
+            DragDropIndicator), 0, 0);
         TileStripGrid.DragOver += TileStrip_DragOver;
         TileStripGrid.Drop += TileStrip_Drop;
         // DragLeave is wired with DragOver so the drop indicator can be cleared when a drag leaves
@@ -312,9 +468,15 @@ public partial class MainWindow : Window
         return TileStripGrid;
     }
 
+    /// <summary>
+    /// The panel area stretches over the window's width, because ApplyPanelSizes sizes the panels
+    /// from its width and height; the two columns sit in its middle with equal gutters.
+    /// </summary>
     private Grid BuildPanelArea()
     {
-        PanelArea = WithChildren(new Grid { Name = "PanelArea" }, BuildPreviewColumn(), BuildDisplayColumn());
+        PanelArea = At(WithChildren(Layout(new Grid { Name = "PanelArea", Margin = new Thickness(0, 6, 0, 4) }, "", "* Auto Auto *"),
+            At(BuildPreviewColumn(), 0, 1),
+            At(BuildDisplayColumn(), 0, 2)), 1, 0);
         // Panel sizing reacts to this grid's size, separately from the window's SizeChanged.
         PanelArea.SizeChanged += PanelArea_SizeChanged;
         return PanelArea;
@@ -322,86 +484,193 @@ public partial class MainWindow : Window
 
     private Grid BuildPreviewColumn()
     {
-        PreviewRenameBtn = CreateButton("PreviewRenameBtn", PreviewRenameBtn_Click);
-        PreviewHeaderGrid = WithChildren(new Grid { Name = "PreviewHeaderGrid" }, PreviewRenameBtn);
+        PreviewRenameBtn = CreateButton("PreviewRenameBtn", PreviewRenameBtn_Click, "✎");
+        PreviewHeaderGrid = PanelHeader("PreviewHeaderGrid", "PreviewSlot", PreviewRenameBtn);
 
-        PreviewContentControl = new ContentControl { Name = "PreviewContentControl" };
-        PreviewTimerOverlay = new TextBlock { Name = "PreviewTimerOverlay" };
-        PreviewSpeakerNotesOverlay = new TextBlock { Name = "PreviewSpeakerNotesOverlay" };
+        PreviewContentControl = new ContentControl
+        {
+            Name = "PreviewContentControl",
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            VerticalContentAlignment = VerticalAlignment.Stretch,
+        };
+        Bind(PreviewContentControl, ContentProperty, "PreviewContent");
+        PreviewTimerOverlay = TimerOverlay("PreviewTimerOverlay", "PreviewSlot");
+        PreviewSpeakerNotesOverlay = SpeakerNotesOverlay("PreviewSpeakerNotesOverlay", "PreviewSlot");
         // Built without CreateButton and with no Click handler; the expand button is driven only
         // by the raw mouse handlers below.
-        PreviewExpandBtn = new Button { Name = "PreviewExpandBtn" };
+        PreviewExpandBtn = ExpandButton("PreviewExpandBtn", "PreviewSlot");
         PreviewExpandBtn.PreviewMouseLeftButtonDown += PreviewExpandBtn_MouseDown;
         PreviewExpandBtn.PreviewMouseMove += PreviewExpandBtn_MouseMove;
         PreviewExpandBtn.PreviewMouseLeftButtonUp += PreviewExpandBtn_MouseUp;
         // LostMouseCapture is wired so that a press ending by losing capture rather than by a
         // button-up still reaches a handler. Without it, drag state could outlive the gesture.
         PreviewExpandBtn.LostMouseCapture += PreviewExpandBtn_LostMouseCapture;
-        PreviewBody = WithChildren(new Grid { Name = "PreviewBody" },
+        PreviewBody = WithChildren(PanelBody("PreviewBody"),
             PreviewContentControl,
             PreviewTimerOverlay,
             PreviewSpeakerNotesOverlay,
-            PreviewExpandBtn);
+            // The expand button is placed by Canvas.Left/Top, so it sits on a canvas over the body.
+            WithChildren(new Canvas(), PreviewExpandBtn));
         // Tunnelling, so this fires even when the click lands on the content or an overlay inside
         // the body.
         PreviewBody.PreviewMouseLeftButtonDown += PreviewBody_MouseDown;
 
-        PreviewControlBar = new Border { Name = "PreviewControlBar", Child = BuildPreviewControlStack() };
+        // The control bar hangs under the panel border, outside it, as the layout pass expects.
+        PreviewControlBar = new Border
+        {
+            Name = "PreviewControlBar",
+            Child = BuildPreviewControlStack(),
+            Background = PanelBackground,
+            BorderBrush = DividerBrush,
+            BorderThickness = new Thickness(1, 0, 1, 1),
+            Padding = new Thickness(4, 2, 4, 2),
+            Margin = new Thickness(4, 0, 4, 0),
+        };
 
         PreviewPanelBorder = new Border
         {
             Name = "PreviewPanelBorder",
-            Child = WithChildren(new Grid(), PreviewHeaderGrid, PreviewBody, PreviewControlBar)
+            Child = WithChildren(Layout(new Grid(), "Auto Auto", ""), PreviewHeaderGrid, At(PreviewBody, 1, 0)),
+            Background = PanelBackground,
+            BorderBrush = PreviewGreen,
+            BorderThickness = new Thickness(1.5),
+            HorizontalAlignment = HorizontalAlignment.Center,
         };
         PreviewPanelBorder.DragOver += PreviewPanel_DragOver;
         PreviewPanelBorder.Drop += PreviewPanel_Drop;
 
-        PreviewBadge = new StackPanel { Name = "PreviewBadge" };
-        PreviewPanelGroup = WithChildren(new StackPanel { Name = "PreviewPanelGroup" }, PreviewBadge, PreviewPanelBorder);
+        PreviewBadge = WithChildren(new StackPanel { Name = "PreviewBadge", Orientation = Orientation.Horizontal, Height = _badgeRowH },
+            Caption("PREVIEW", 11, PreviewGreen));
+        PreviewBadge.Margin = new Thickness(6, 0, 0, 0);
+        PreviewPanelGroup = WithChildren(new StackPanel { Name = "PreviewPanelGroup" }, PreviewBadge, PreviewPanelBorder, PreviewControlBar);
 
-        AutoPlayToggle = new ToggleButton { Name = "AutoPlayToggle" };
-        TransitionPanel = WithChildren(new StackPanel { Name = "TransitionPanel" }, AutoPlayToggle);
+        AutoPlayToggle = new ToggleButton
+        {
+            Name = "AutoPlayToggle",
+            Content = "Auto-play",
+            ToolTip = "Start video and audio as they are switched to program",
+            Margin = new Thickness(8, 0, 8, 10),
+        };
+        Bind(AutoPlayToggle, ToggleButton.IsCheckedProperty, "IsAutoPlayOnSwitch", BindingMode.TwoWay);
+        // The switch pill must stay the first Border child: the start-up fly-in lands on it.
+        TransitionPanel = At(WithChildren(new StackPanel { Name = "TransitionPanel", VerticalAlignment = VerticalAlignment.Center },
+            BuildSwitchPill(),
+            AutoPlayToggle,
+            BuildTransitionChips()), 0, 1);
 
-        PreviewColumnGrid = WithChildren(new Grid { Name = "PreviewColumnGrid" }, PreviewPanelGroup, TransitionPanel);
+        PreviewColumnGrid = WithChildren(Layout(new Grid { Name = "PreviewColumnGrid", VerticalAlignment = VerticalAlignment.Top }, "", "Auto 110"),
+            PreviewPanelGroup,
+            TransitionPanel);
         return PreviewColumnGrid;
+    }
+
+    /// <summary>
+    /// The take button: preview (green, left) goes to program (orange, right). The same switch
+    /// runs from the hotkey and from dropping the preview tile on program.
+    /// </summary>
+    private Border BuildSwitchPill()
+    {
+        var halves = WithChildren(Layout(new Grid(), "", "* *"),
+            At(Caption("◀", 14), 0, 0), At(Caption("▶", 14), 0, 1));
+        foreach (TextBlock arrow in halves.Children)
+            arrow.HorizontalAlignment = HorizontalAlignment.Center;
+        var take = Cmd(new Button
+        {
+            Content = halves,
+            ToolTip = "Switch preview to program",
+            Background = Brushes.Transparent,
+            Foreground = Brushes.White,
+            BorderThickness = new Thickness(0),
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        }, "SwitchMediaCommand");
+        var twoTone = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
+        twoTone.GradientStops.Add(new GradientStop(PreviewGreen.Color, 0.5));
+        twoTone.GradientStops.Add(new GradientStop(LiveOrange.Color, 0.5));
+        return new Border
+        {
+            Background = twoTone,
+            CornerRadius = new CornerRadius(6),
+            Height = 34,
+            Margin = new Thickness(8, 0, 8, 10),
+            Child = take,
+        };
+    }
+
+    /// <summary>
+    /// The switch-transition style chips, shown while switch transitions are on in Settings. The
+    /// chip style carries the setter the generated connector adds (connection 74): pressing the
+    /// chip that is already checked turns the transition off.
+    /// </summary>
+    private StackPanel BuildTransitionChips()
+    {
+        var chipStyle = new Style(typeof(RadioButton));
+        ((IStyleConnector)this).Connect(74, chipStyle);
+
+        RadioButton Chip(string text, SwitchTransitionStyle style)
+        {
+            var chip = new RadioButton
+            {
+                Content = text,
+                GroupName = "SwitchTransitionStyle",
+                Style = chipStyle,
+                Foreground = Brushes.White,
+                Margin = new Thickness(0, 2, 0, 2),
+            };
+            return Bind(chip, ToggleButton.IsCheckedProperty, "SelectedSwitchTransitionStyle", BindingMode.TwoWay,
+                match: style.ToString());
+        }
+
+        var chips = WithChildren(new StackPanel { Margin = new Thickness(12, 0, 8, 0) },
+            Caption("Transition", 11, MutedText),
+            Chip("Fade", SwitchTransitionStyle.Fade),
+            Chip("Random", SwitchTransitionStyle.Random));
+        return ShowWhen(chips, "SwitchTransitionsEnabled", "True");
     }
 
     private Grid BuildPreviewControlStack()
     {
         // Both auto-advance buttons share one Click handler, which must use the sender to tell
         // slide mode from folder mode.
-        PreviewSlideAutoAdvanceBtn = CreateButton("PreviewSlideAutoAdvanceBtn", PreviewAutoAdvanceBtn_Click);
-        PreviewFolderAutoAdvanceBtn = CreateButton("PreviewFolderAutoAdvanceBtn", PreviewAutoAdvanceBtn_Click);
-        PreviewFolderVideoScrubber = new Slider { Name = "PreviewFolderVideoScrubber" };
+        PreviewSlideAutoAdvanceBtn = CreateButton("PreviewSlideAutoAdvanceBtn", PreviewAutoAdvanceBtn_Click, "Auto");
+        PreviewFolderAutoAdvanceBtn = CreateButton("PreviewFolderAutoAdvanceBtn", PreviewAutoAdvanceBtn_Click, "Auto");
+        PreviewFolderVideoScrubber = Scrubber("PreviewFolderVideoScrubber", "PreviewSlot");
         // Both scrubbers get the same set of handlers, so those handlers must work with the sender
         // rather than assume PreviewScrubber.
         AttachPreviewScrubberHandlers(PreviewFolderVideoScrubber);
-        PreviewScrubber = new Slider { Name = "PreviewScrubber" };
+        PreviewScrubber = Scrubber("PreviewScrubber", "PreviewSlot");
         AttachPreviewScrubberHandlers(PreviewScrubber);
 
         // The row holds three groups of unnamed restart, prev and next buttons that share the same
         // three handlers. They can be reached only by position in Children, so inserting a child
-        // shifts every later index.
-        PreviewPlaybackRow = WithChildren(new Grid { Name = "PreviewPlaybackRow" },
-            CreateButton(null, PreviewRestartBtn_Click),
-            PreviewSlideAutoAdvanceBtn,
-            CreateButton(null, PreviewPrevBtn_Click),
-            CreateButton(null, PreviewNextBtn_Click),
-            CreateButton(null, PreviewRestartBtn_Click),
-            PreviewFolderAutoAdvanceBtn,
-            PreviewFolderVideoScrubber,
-            CreateButton(null, PreviewPrevBtn_Click),
-            CreateButton(null, PreviewNextBtn_Click),
-            CreateButton(null, PreviewRestartBtn_Click),
-            PreviewScrubber);
+        // shifts every later index. Each group shows for its kind of input: slides, an image
+        // folder, then video and audio.
+        PreviewPlaybackRow = WithChildren(Layout(new Grid { Name = "PreviewPlaybackRow" }, "", "Auto Auto Auto * Auto"),
+            At(ShowWhen(CreateButton(null, PreviewRestartBtn_Click, "⟲"), "PreviewSlot.Type", SlideTypes), 0, 0),
+            At(ShowWhen(PreviewSlideAutoAdvanceBtn, "PreviewSlot.Type", SlideTypes), 0, 1),
+            At(ShowWhen(CreateButton(null, PreviewPrevBtn_Click, "◀"), "PreviewSlot.Type", SlideTypes), 0, 2),
+            At(ShowWhen(CreateButton(null, PreviewNextBtn_Click, "▶"), "PreviewSlot.Type", SlideTypes), 0, 4),
+            At(ShowWhen(CreateButton(null, PreviewRestartBtn_Click, "⟲"), "PreviewSlot.Type", FolderTypes), 0, 0),
+            At(ShowWhen(PreviewFolderAutoAdvanceBtn, "PreviewSlot.Type", FolderTypes), 0, 1),
+            At(ShowWhen(PreviewFolderVideoScrubber, "PreviewSlot.IsFolderVideoItem", "True"), 0, 3),
+            At(ShowWhen(CreateButton(null, PreviewPrevBtn_Click, "◀"), "PreviewSlot.Type", FolderTypes), 0, 2),
+            At(ShowWhen(CreateButton(null, PreviewNextBtn_Click, "▶"), "PreviewSlot.Type", FolderTypes), 0, 4),
+            At(ShowWhen(CreateButton(null, PreviewRestartBtn_Click, "⟲"), "PreviewSlot.Type", MediaTypes), 0, 0),
+            At(ShowWhen(PreviewScrubber, "PreviewSlot.Type", MediaTypes), 0, 3));
+        Bind(PreviewSlideAutoAdvanceBtn, OpacityProperty, "PreviewSlot.IsAutoAdvancing", match: "True");
+        Bind(PreviewFolderAutoAdvanceBtn, OpacityProperty, "PreviewSlot.IsAutoAdvancing", match: "True");
 
-        // The web, loop, audio and timer buttons here get no Click handler in this method. Any
-        // behaviour must be attached elsewhere.
-        PreviewWebBackBtn = CreateButton("PreviewWebBackBtn", null);
-        PreviewWebForwardBtn = CreateButton("PreviewWebForwardBtn", null);
-        PreviewWebRefreshBtn = CreateButton("PreviewWebRefreshBtn", null);
+        // The web, loop, audio and timer buttons run view-model commands on the preview slot.
+        PreviewWebBackBtn = Cmd(CreateButton("PreviewWebBackBtn", null, "←"), "WebGoBackPreviewCommand");
+        PreviewWebForwardBtn = Cmd(CreateButton("PreviewWebForwardBtn", null, "→"), "WebGoForwardPreviewCommand");
+        PreviewWebRefreshBtn = Cmd(CreateButton("PreviewWebRefreshBtn", null, "⟳"), "WebReloadPreviewCommand");
+        Bind(PreviewWebBackBtn, IsEnabledProperty, "PreviewSlotCanGoBack");
+        Bind(PreviewWebForwardBtn, IsEnabledProperty, "PreviewSlotCanGoForward");
 
-        PreviewUrlBar = new TextBox { Name = "PreviewUrlBar" };
+        PreviewUrlBar = new TextBox { Name = "PreviewUrlBar", VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 2, 0, 2) };
+        // Two-way but written back only on request, so typing never changes the slot's address;
+        // Enter navigates and the browser reports the new address.
+        PreviewUrlBar.SetBinding(TextBox.TextProperty,
+            new Binding("PreviewSlot.WebViewUrl") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.Explicit });
         PreviewUrlBar.GotFocus += PreviewUrlBar_GotFocus;
         PreviewUrlBar.LostFocus += PreviewUrlBar_LostFocus;
         PreviewUrlBar.KeyDown += PreviewUrlBar_KeyDown;
@@ -409,101 +678,156 @@ public partial class MainWindow : Window
         // can act before the caret is placed.
         PreviewUrlBar.PreviewMouseLeftButtonDown += PreviewUrlBar_PreviewMouseLeftButtonDown;
 
-        PreviewLoopBtn = CreateButton("PreviewLoopBtn", null);
-        PreviewAudioBtn = CreateButton("PreviewAudioBtn", null);
+        PreviewLoopBtn = Cmd(CreateButton("PreviewLoopBtn", null, "Loop"), "ToggleLoopCommand", "PreviewSlot.SlotIndex");
+        Bind(PreviewLoopBtn, OpacityProperty, "PreviewSlot.LoopEnabled", match: "True");
+        PreviewAudioBtn = Cmd(CreateButton("PreviewAudioBtn", null, "🔊"), "ToggleAudioCommand", "PreviewSlot.SlotIndex");
+        Bind(PreviewAudioBtn, OpacityProperty, "PreviewSlot.AudioEnabled", match: "True");
 
-        PreviewVolumeSlider = new Slider { Name = "PreviewVolumeSlider" };
+        PreviewVolumeSlider = new Slider { Name = "PreviewVolumeSlider", Minimum = 0, Maximum = 1, Value = 1, Width = 70, VerticalAlignment = VerticalAlignment.Center };
         PreviewVolumeSlider.ValueChanged += PreviewVolumeSlider_ValueChanged;
 
         // This timer box is local and kept in no field, so after construction it can be reached
         // only through PreviewControlStack.Children or the sender in its handlers. GotFocus is
         // shared with the display timer box, while KeyDown and LostFocus are specific to the
-        // preview.
-        var timerTextBox = new TextBox();
+        // preview. It holds the preview slot's auto-advance seconds.
+        var timerTextBox = new TextBox { Width = 34, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(2), ToolTip = "Seconds per slide when auto-advancing" };
+        timerTextBox.SetBinding(TextBox.TextProperty, new Binding("PreviewSlot.AutoAdvanceSeconds"));
         timerTextBox.GotFocus += TimerTextBox_GotFocus;
         timerTextBox.KeyDown += PreviewTimerTextBox_KeyDown;
         timerTextBox.LostFocus += PreviewTimerTextBox_LostFocus;
 
-        PreviewTimerPlayPauseBtn = CreateButton("PreviewTimerPlayPauseBtn", null);
-        PreviewTimerBtn = CreateButton("PreviewTimerBtn", null);
-        PreviewBackgroundBtn = CreateButton("PreviewBackgroundBtn", PreviewBackgroundBtn_Click);
-        PreviewSettingsBtn = CreateButton("PreviewSettingsBtn", PreviewSettingsBtn_Click);
+        PreviewTimerPlayPauseBtn = Cmd(CreateButton("PreviewTimerPlayPauseBtn", null, "⏯"), "ToggleTimerPlayPausePreviewCommand");
+        PreviewTimerBtn = Cmd(CreateButton("PreviewTimerBtn", null, "⏱"), "OpenTimerDialogPreviewCommand");
+        PreviewTimerBtn.ToolTip = "Timer and speaker notes";
+        PreviewBackgroundBtn = CreateButton("PreviewBackgroundBtn", PreviewBackgroundBtn_Click, "🖼");
+        PreviewBackgroundBtn.ToolTip = "Set as desktop background";
+        PreviewSettingsBtn = CreateButton("PreviewSettingsBtn", PreviewSettingsBtn_Click, "⚙");
 
-        PreviewControlStack = WithChildren(new Grid { Name = "PreviewControlStack" },
-            PreviewPlaybackRow,
-            PreviewWebBackBtn,
-            PreviewWebForwardBtn,
-            PreviewWebRefreshBtn,
-            PreviewUrlBar,
-            PreviewLoopBtn,
-            PreviewAudioBtn,
-            PreviewVolumeSlider,
-            timerTextBox,
-            PreviewTimerPlayPauseBtn,
-            PreviewTimerBtn,
-            PreviewBackgroundBtn,
-            PreviewSettingsBtn);
+        // Three fixed-height rows, so the bar keeps its height whichever controls the input shows:
+        // playback, then the web address, then the settings.
+        PreviewControlStack = WithChildren(Layout(new Grid { Name = "PreviewControlStack" }, "28 28 28", "Auto Auto Auto * Auto Auto Auto Auto"),
+            At(PreviewPlaybackRow, 0, 0, 8),
+            At(ShowWhen(PreviewWebBackBtn, "PreviewSlot.Type", "WebView"), 1, 0),
+            At(ShowWhen(PreviewWebForwardBtn, "PreviewSlot.Type", "WebView"), 1, 1),
+            At(ShowWhen(PreviewWebRefreshBtn, "PreviewSlot.Type", "WebView"), 1, 2),
+            At(ShowWhen(PreviewUrlBar, "PreviewSlot.Type", "WebView"), 1, 3, 5),
+            At(ShowWhen(PreviewLoopBtn, "PreviewSlot.Type", LoopTypes), 2, 0),
+            At(ShowWhen(PreviewAudioBtn, "PreviewSlot.Type", AudioTypes), 2, 1),
+            At(ShowWhen(PreviewVolumeSlider, "PreviewSlot.Type", AudioTypes), 2, 2),
+            At(ShowWhen(timerTextBox, "PreviewSlot.Type", SteppedTypes), 2, 3),
+            At(ShowWhen(PreviewTimerPlayPauseBtn, "PreviewSlot.TimerEnabled", "True"), 2, 4),
+            At(PreviewTimerBtn, 2, 5),
+            At(PreviewBackgroundBtn, 2, 6),
+            At(PreviewSettingsBtn, 2, 7));
         return PreviewControlStack;
     }
 
     /// <summary>
     /// Display column, mirroring the preview column plus a transition cover host and an outline
-    /// path drawn over the panel.
+    /// path drawn over the panel and its control bar.
     /// </summary>
     private Grid BuildDisplayColumn()
     {
-        DisplayRenameBtn = CreateButton("DisplayRenameBtn", DisplayRenameBtn_Click);
-        DisplayHeaderGrid = WithChildren(new Grid { Name = "DisplayHeaderGrid" }, DisplayRenameBtn);
+        DisplayRenameBtn = CreateButton("DisplayRenameBtn", DisplayRenameBtn_Click, "✎");
+        DisplayHeaderGrid = PanelHeader("DisplayHeaderGrid", "LiveSlot", DisplayRenameBtn);
 
-        ProgramContentControl = new ContentControl { Name = "ProgramContentControl" };
+        ProgramContentControl = new ContentControl
+        {
+            Name = "ProgramContentControl",
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            VerticalContentAlignment = VerticalAlignment.Stretch,
+        };
+        Bind(ProgramContentControl, ContentProperty, "ProgramContent");
         // This host sits after the program content in the same grid, so anything placed in it
         // covers the program content and stays under the overlays and the expand button.
-        ProgramTransitionCoverHost = new Grid { Name = "ProgramTransitionCoverHost" };
-        DisplayTimerOverlay = new TextBlock { Name = "DisplayTimerOverlay" };
-        DisplaySpeakerNotesOverlay = new TextBlock { Name = "DisplaySpeakerNotesOverlay" };
-        ExpandBtn = new Button { Name = "ExpandBtn" };
+        ProgramTransitionCoverHost = new Grid { Name = "ProgramTransitionCoverHost", IsHitTestVisible = false };
+        DisplayTimerOverlay = TimerOverlay("DisplayTimerOverlay", "LiveSlot");
+        DisplaySpeakerNotesOverlay = SpeakerNotesOverlay("DisplaySpeakerNotesOverlay", "LiveSlot");
+        ExpandBtn = ExpandButton("ExpandBtn", "LiveSlot");
         ExpandBtn.PreviewMouseLeftButtonDown += ExpandBtn_MouseDown;
         ExpandBtn.PreviewMouseMove += ExpandBtn_MouseMove;
         ExpandBtn.PreviewMouseLeftButtonUp += ExpandBtn_MouseUp;
         ExpandBtn.LostMouseCapture += ExpandBtn_LostMouseCapture;
-        ProgramBody = WithChildren(new Grid { Name = "ProgramBody" },
+        ProgramBody = WithChildren(PanelBody("ProgramBody"),
             ProgramContentControl,
             ProgramTransitionCoverHost,
             DisplayTimerOverlay,
             DisplaySpeakerNotesOverlay,
-            ExpandBtn);
+            WithChildren(new Canvas(), ExpandBtn));
         ProgramBody.PreviewMouseLeftButtonDown += ProgramBody_MouseDown;
 
-        DisplayControlBar = new Border { Name = "DisplayControlBar", Child = BuildDisplayControlStack() };
-        DisplayControlBarFrame = new Border { Name = "DisplayControlBarFrame", Child = DisplayControlBar };
+        DisplayControlBar = new Border { Name = "DisplayControlBar", Child = BuildDisplayControlStack(), Padding = new Thickness(4, 2, 4, 2) };
+        // The frame is as wide as the display unit, so it can be wider than the live panel above
+        // it; UpdateDisplayFrameOutline then traces both with one outline.
+        DisplayControlBarFrame = new Border
+        {
+            Name = "DisplayControlBarFrame",
+            Child = DisplayControlBar,
+            Background = PanelBackground,
+            BorderBrush = LiveOrange,
+            BorderThickness = new Thickness(1.5, 0, 1.5, 1.5),
+            Margin = new Thickness(4, 0, 4, 0),
+        };
 
         DisplayPanelBorder = new Border
         {
             Name = "DisplayPanelBorder",
-            Child = WithChildren(new Grid(), DisplayHeaderGrid, ProgramBody, DisplayControlBarFrame)
+            Child = WithChildren(Layout(new Grid(), "Auto Auto", ""), DisplayHeaderGrid, At(ProgramBody, 1, 0)),
+            Background = PanelBackground,
+            BorderBrush = LiveOrange,
+            BorderThickness = new Thickness(1.5, 1.5, 1.5, 0),
+            HorizontalAlignment = HorizontalAlignment.Center,
         };
         DisplayPanelBorder.DragOver += DisplayPanel_DragOver;
         DisplayPanelBorder.Drop += DisplayPanel_Drop;
 
-        DisplayFrameOutline = new Path { Name = "DisplayFrameOutline" };
-        // The outline is added after the panel border, so it draws on top of the panel.
-        DisplayFrameHost = WithChildren(new Grid { Name = "DisplayFrameHost" }, DisplayPanelBorder, DisplayFrameOutline);
+        DisplayFrameOutline = new Path
+        {
+            Name = "DisplayFrameOutline",
+            Stroke = LiveOrange,
+            StrokeThickness = 1.5,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top,
+            IsHitTestVisible = false,
+            Visibility = Visibility.Collapsed,
+        };
+        // The outline is added after the panel and its bar, so it draws on top of both.
+        DisplayFrameHost = WithChildren(new Grid { Name = "DisplayFrameHost" },
+            WithChildren(new StackPanel(), DisplayPanelBorder, DisplayControlBarFrame),
+            DisplayFrameOutline);
 
-        DisplayBadge = new StackPanel { Name = "DisplayBadge" };
+        DisplayBadge = WithChildren(new StackPanel { Name = "DisplayBadge", Orientation = Orientation.Horizontal, Height = _badgeRowH },
+            Caption("PROGRAM", 11, LiveOrange));
+        DisplayBadge.Margin = new Thickness(6, 0, 0, 0);
         DisplayPanelUnit = WithChildren(new StackPanel { Name = "DisplayPanelUnit" }, DisplayBadge, DisplayFrameHost);
 
-        FtbButton = new ToggleButton { Name = "FtbButton" };
-        BugReportLink = new TextBlock { Name = "BugReportLink" };
+        FtbButton = new ToggleButton { Name = "FtbButton", Content = "FTB", ToolTip = "Fade to black", Padding = new Thickness(10, 3, 10, 3) };
+        Bind(FtbButton, ToggleButton.IsCheckedProperty, "IsFtbActive", BindingMode.TwoWay);
+        // The toggle writes the requested state first, then the command shows the audience display
+        // or refuses and sets the state back.
+        var displayToggle = Cmd(new ToggleButton
+        {
+            Content = "Display",
+            ToolTip = "Show program on the audience display",
+            Padding = new Thickness(10, 3, 10, 3),
+            Margin = new Thickness(6, 0, 0, 0),
+        }, "ToggleDisplayCommand");
+        Bind(displayToggle, ToggleButton.IsCheckedProperty, "IsDisplayActive", BindingMode.TwoWay);
+        BugReportLink = Link("BugReportLink", "Report a bug");
         // A TextBlock has no Click event, so mouse-down acts as the click for these links.
         BugReportLink.MouseLeftButtonDown += BugReportLink_Click;
-        StatusBarToggleLink = new TextBlock { Name = "StatusBarToggleLink" };
+        StatusBarToggleLink = Link("StatusBarToggleLink", "Status bar");
+        StatusBarToggleLink.Margin = new Thickness(12, 0, 0, 0);
         StatusBarToggleLink.MouseLeftButtonDown += StatusBarToggleLink_Click;
-        DisplayControlsRow = WithChildren(new Grid { Name = "DisplayControlsRow" },
+        DisplayControlsRow = At(WithChildren(Layout(new Grid { Name = "DisplayControlsRow", Margin = new Thickness(4, 6, 4, 0) }, "", "Auto Auto * Auto Auto"),
             FtbButton,
-            BugReportLink,
-            StatusBarToggleLink);
+            At(displayToggle, 0, 1),
+            At(BugReportLink, 0, 3),
+            At(StatusBarToggleLink, 0, 4)), 1, 0);
 
-        DisplayColumnGrid = WithChildren(new Grid { Name = "DisplayColumnGrid" }, DisplayPanelUnit, DisplayControlsRow);
+        DisplayColumnGrid = WithChildren(Layout(new Grid { Name = "DisplayColumnGrid", VerticalAlignment = VerticalAlignment.Top }, "Auto Auto", ""),
+            DisplayPanelUnit,
+            DisplayControlsRow);
         return DisplayColumnGrid;
     }
 
@@ -513,77 +837,96 @@ public partial class MainWindow : Window
     /// </summary>
     private Grid BuildDisplayControlStack()
     {
-        // Most display buttons are created here with no Click handler. Only DisplaySettingsBtn
-        // gets one in this method.
-        DisplayRestartBtn = CreateButton("DisplayRestartBtn", null);
-        DisplaySlideAutoAdvanceBtn = CreateButton("DisplaySlideAutoAdvanceBtn", null);
-        DisplayPrevBtn = CreateButton("DisplayPrevBtn", null);
-        DisplaySlideCounter = new TextBlock { Name = "DisplaySlideCounter" };
-        DisplayNextBtn = CreateButton("DisplayNextBtn", null);
-        DisplayFolderAutoAdvanceBtn = CreateButton("DisplayFolderAutoAdvanceBtn", null);
-        DisplayFolderVideoScrubber = new Slider { Name = "DisplayFolderVideoScrubber" };
+        // The display buttons run view-model commands on the live slot; only DisplaySettingsBtn
+        // has a Click handler.
+        DisplayRestartBtn = Cmd(CreateButton("DisplayRestartBtn", null, "⟲"), "RestartSlideCommand", "LiveSlot.SlotIndex");
+        DisplaySlideAutoAdvanceBtn = Cmd(CreateButton("DisplaySlideAutoAdvanceBtn", null, "Auto"), "ToggleAutoAdvanceCommand", "LiveSlot.SlotIndex");
+        Bind(DisplaySlideAutoAdvanceBtn, OpacityProperty, "LiveSlot.IsAutoAdvancing", match: "True");
+        DisplayPrevBtn = Cmd(CreateButton("DisplayPrevBtn", null, "◀"), "PrevSlideCommand", "LiveSlot.SlotIndex");
+        DisplaySlideCounter = Bind(Caption("", 11), TextBlock.TextProperty, "LiveSlot.SlideCounterText");
+        DisplaySlideCounter.Name = "DisplaySlideCounter";
+        DisplayNextBtn = Cmd(CreateButton("DisplayNextBtn", null, "▶"), "NextSlideCommand", "LiveSlot.SlotIndex");
+        DisplayFolderAutoAdvanceBtn = Cmd(CreateButton("DisplayFolderAutoAdvanceBtn", null, "Auto"), "ToggleAutoAdvanceCommand", "LiveSlot.SlotIndex");
+        Bind(DisplayFolderAutoAdvanceBtn, OpacityProperty, "LiveSlot.IsAutoAdvancing", match: "True");
+        DisplayFolderVideoScrubber = Scrubber("DisplayFolderVideoScrubber", "LiveSlot");
+        DisplayFolderVideoScrubber.Margin = new Thickness(84, 0, 4, 0);
         AttachDisplayScrubberHandlers(DisplayFolderVideoScrubber);
-        DisplayImageCounter = new TextBlock { Name = "DisplayImageCounter" };
-        DisplayPlayPauseBtn = CreateButton("DisplayPlayPauseBtn", null);
-        DisplayScrubber = new Slider { Name = "DisplayScrubber" };
+        DisplayImageCounter = Bind(Caption("", 11), TextBlock.TextProperty, "LiveSlot.SlideCounterText");
+        DisplayImageCounter.Name = "DisplayImageCounter";
+        DisplayPlayPauseBtn = Cmd(CreateButton("DisplayPlayPauseBtn", null, "⏯"), "TogglePlayPauseCommand", "LiveSlot.SlotIndex");
+        DisplayScrubber = Scrubber("DisplayScrubber", "LiveSlot");
         AttachDisplayScrubberHandlers(DisplayScrubber);
 
-        DisplayPlaybackRow = WithChildren(new Grid { Name = "DisplayPlaybackRow" },
-            DisplayRestartBtn,
-            DisplaySlideAutoAdvanceBtn,
-            DisplayPrevBtn,
-            DisplaySlideCounter,
-            DisplayNextBtn,
-            DisplayFolderAutoAdvanceBtn,
-            DisplayFolderVideoScrubber,
-            DisplayImageCounter,
-            DisplayPlayPauseBtn,
-            DisplayScrubber);
+        // Restart shows for every input that steps or plays; the other controls for their kind.
+        DisplayPlaybackRow = WithChildren(Layout(new Grid { Name = "DisplayPlaybackRow" }, "", "Auto Auto Auto * Auto Auto"),
+            At(ShowWhen(DisplayRestartBtn, "LiveSlot.Type", LoopTypes), 0, 0),
+            At(ShowWhen(DisplaySlideAutoAdvanceBtn, "LiveSlot.Type", SlideTypes), 0, 1),
+            At(ShowWhen(DisplayPrevBtn, "LiveSlot.Type", SteppedTypes), 0, 2),
+            At(ShowWhen(DisplaySlideCounter, "LiveSlot.Type", SlideTypes), 0, 3),
+            At(ShowWhen(DisplayNextBtn, "LiveSlot.Type", SteppedTypes), 0, 4),
+            At(ShowWhen(DisplayFolderAutoAdvanceBtn, "LiveSlot.Type", FolderTypes), 0, 1),
+            At(ShowWhen(DisplayFolderVideoScrubber, "LiveSlot.IsFolderVideoItem", "True"), 0, 3),
+            At(ShowWhen(DisplayImageCounter, "LiveSlot.Type", FolderTypes), 0, 3),
+            At(ShowWhen(DisplayPlayPauseBtn, "LiveSlot.Type", MediaTypes), 0, 5),
+            At(ShowWhen(DisplayScrubber, "LiveSlot.Type", MediaTypes), 0, 3));
+        foreach (var counter in new[] { DisplaySlideCounter, DisplayImageCounter })
+            counter.Margin = new Thickness(6, 0, 6, 0);
 
-        DisplayWebBackBtn = CreateButton("DisplayWebBackBtn", null);
-        DisplayWebForwardBtn = CreateButton("DisplayWebForwardBtn", null);
-        DisplayWebRefreshBtn = CreateButton("DisplayWebRefreshBtn", null);
-        DisplayUrlBar = new TextBox { Name = "DisplayUrlBar" };
+        DisplayWebBackBtn = Cmd(CreateButton("DisplayWebBackBtn", null, "←"), "WebGoBackCommand");
+        DisplayWebForwardBtn = Cmd(CreateButton("DisplayWebForwardBtn", null, "→"), "WebGoForwardCommand");
+        DisplayWebRefreshBtn = Cmd(CreateButton("DisplayWebRefreshBtn", null, "⟳"), "WebReloadCommand");
+        Bind(DisplayWebBackBtn, IsEnabledProperty, "LiveSlotCanGoBack");
+        Bind(DisplayWebForwardBtn, IsEnabledProperty, "LiveSlotCanGoForward");
+        DisplayUrlBar = new TextBox { Name = "DisplayUrlBar", VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 2, 0, 2) };
+        DisplayUrlBar.SetBinding(TextBox.TextProperty,
+            new Binding("LiveSlot.WebViewUrl") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.Explicit });
         DisplayUrlBar.GotFocus += DisplayUrlBar_GotFocus;
         DisplayUrlBar.LostFocus += DisplayUrlBar_LostFocus;
         DisplayUrlBar.KeyDown += DisplayUrlBar_KeyDown;
         DisplayUrlBar.PreviewMouseLeftButtonDown += DisplayUrlBar_PreviewMouseLeftButtonDown;
-        DisplayUrlBarRow = WithChildren(new Grid { Name = "DisplayUrlBarRow" },
+        DisplayUrlBarRow = ShowWhen(WithChildren(Layout(new Grid { Name = "DisplayUrlBarRow" }, "", "Auto Auto Auto *"),
             DisplayWebBackBtn,
-            DisplayWebForwardBtn,
-            DisplayWebRefreshBtn,
-            DisplayUrlBar);
+            At(DisplayWebForwardBtn, 0, 1),
+            At(DisplayWebRefreshBtn, 0, 2),
+            At(DisplayUrlBar, 0, 3)), "LiveSlot.Type", "WebView");
 
-        DisplayLoopBtn = CreateButton("DisplayLoopBtn", null);
-        DisplayAudioBtn = CreateButton("DisplayAudioBtn", null);
-        DisplayVolumeSlider = new Slider { Name = "DisplayVolumeSlider" };
+        DisplayLoopBtn = Cmd(CreateButton("DisplayLoopBtn", null, "Loop"), "ToggleLoopCommand", "LiveSlot.SlotIndex");
+        Bind(DisplayLoopBtn, OpacityProperty, "LiveSlot.LoopEnabled", match: "True");
+        DisplayAudioBtn = Cmd(CreateButton("DisplayAudioBtn", null, "🔊"), "ToggleAudioCommand", "LiveSlot.SlotIndex");
+        Bind(DisplayAudioBtn, OpacityProperty, "LiveSlot.AudioEnabled", match: "True");
+        DisplayVolumeSlider = new Slider { Name = "DisplayVolumeSlider", Minimum = 0, Maximum = 1, Value = 1, Width = 70, VerticalAlignment = VerticalAlignment.Center };
         DisplayVolumeSlider.ValueChanged += DisplayVolumeSlider_ValueChanged;
 
         // A separate local timer box for the display side. It shares GotFocus with the preview box
-        // but uses the display KeyDown and LostFocus handlers.
-        var timerTextBox = new TextBox();
+        // but uses the display KeyDown and LostFocus handlers. It holds the live slot's
+        // auto-advance seconds.
+        var timerTextBox = new TextBox { Width = 34, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(2), ToolTip = "Seconds per slide when auto-advancing" };
+        timerTextBox.SetBinding(TextBox.TextProperty, new Binding("LiveSlot.AutoAdvanceSeconds"));
         timerTextBox.GotFocus += TimerTextBox_GotFocus;
         timerTextBox.KeyDown += TimerTextBox_KeyDown;
         timerTextBox.LostFocus += TimerTextBox_LostFocus;
 
-        DisplayTimerPlayPauseBtn = CreateButton("DisplayTimerPlayPauseBtn", null);
-        DisplayTimerBtn = CreateButton("DisplayTimerBtn", null);
-        DisplayBackgroundBtn = CreateButton("DisplayBackgroundBtn", null);
-        DisplaySettingsBtn = CreateButton("DisplaySettingsBtn", DisplaySettingsBtn_Click);
-        DisplaySettingsRow = WithChildren(new Grid { Name = "DisplaySettingsRow" },
-            DisplayLoopBtn,
-            DisplayAudioBtn,
-            DisplayVolumeSlider,
-            timerTextBox,
-            DisplayTimerPlayPauseBtn,
-            DisplayTimerBtn,
-            DisplayBackgroundBtn,
-            DisplaySettingsBtn);
+        DisplayTimerPlayPauseBtn = Cmd(CreateButton("DisplayTimerPlayPauseBtn", null, "⏯"), "ToggleTimerPlayPauseCommand");
+        DisplayTimerBtn = Cmd(CreateButton("DisplayTimerBtn", null, "⏱"), "OpenTimerDialogCommand");
+        DisplayTimerBtn.ToolTip = "Timer and speaker notes";
+        DisplayBackgroundBtn = Cmd(CreateButton("DisplayBackgroundBtn", null, "🖼"), "OpenWallpaperDialogCommand", "LiveSlot");
+        DisplayBackgroundBtn.ToolTip = "Set as desktop background";
+        DisplaySettingsBtn = CreateButton("DisplaySettingsBtn", DisplaySettingsBtn_Click, "⚙");
+        DisplaySettingsRow = WithChildren(Layout(new Grid { Name = "DisplaySettingsRow" }, "", "Auto Auto Auto * Auto Auto Auto Auto"),
+            ShowWhen(DisplayLoopBtn, "LiveSlot.Type", LoopTypes),
+            At(ShowWhen(DisplayAudioBtn, "LiveSlot.Type", AudioTypes), 0, 1),
+            At(ShowWhen(DisplayVolumeSlider, "LiveSlot.Type", AudioTypes), 0, 2),
+            At(ShowWhen(timerTextBox, "LiveSlot.Type", SteppedTypes), 0, 3),
+            At(ShowWhen(DisplayTimerPlayPauseBtn, "LiveSlot.TimerEnabled", "True"), 0, 4),
+            At(DisplayTimerBtn, 0, 5),
+            At(DisplayBackgroundBtn, 0, 6),
+            At(DisplaySettingsBtn, 0, 7));
 
-        DisplayControlStack = WithChildren(new Grid { Name = "DisplayControlStack" },
+        // Fixed row heights keep the bar's height the same for every kind of input.
+        DisplayControlStack = WithChildren(Layout(new Grid { Name = "DisplayControlStack" }, "28 28 28", ""),
             DisplayPlaybackRow,
-            DisplayUrlBarRow,
-            DisplaySettingsRow);
+            At(DisplayUrlBarRow, 1, 0),
+            At(DisplaySettingsRow, 2, 0));
         return DisplayControlStack;
     }
 
@@ -596,19 +939,29 @@ public partial class MainWindow : Window
         AddPopup = new Popup
         {
             Name = "AddPopup",
-            Child = WithChildren(new StackPanel(),
-                CreateButton(null, PopupFile_Click),
-                CreateButton(null, PopupFolder_Click),
-                CreateButton(null, PopupColour_Click),
-                CreateButton(null, PopupWebBrowser_Click),
-                CreateButton(null, PopupCamera_Click))
+            PlacementTarget = AddButton,
+            Placement = PlacementMode.Bottom,
+            StaysOpen = false,
+            Child = new Border
+            {
+                Background = PanelBackground,
+                BorderBrush = DividerBrush,
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(4),
+                Child = WithChildren(new StackPanel { MinWidth = 150 },
+                    CreateButton(null, PopupFile_Click, "File…"),
+                    CreateButton(null, PopupFolder_Click, "Image folder…"),
+                    CreateButton(null, PopupColour_Click, "Colour…"),
+                    CreateButton(null, PopupWebBrowser_Click, "Web page"),
+                    CreateButton(null, PopupCamera_Click, "Camera…")),
+            },
         };
         return AddPopup;
     }
 
     private Popup BuildRenamePopup()
     {
-        RenameBox = new TextBox { Name = "RenameBox" };
+        RenameBox = new TextBox { Name = "RenameBox", Width = 220, Padding = new Thickness(4, 2, 4, 2) };
         // The rename box has both KeyDown and LostFocus wired, so leaving the box by focus change
         // reaches a handler as well as keys do.
         RenameBox.KeyDown += RenameBox_KeyDown;
@@ -619,77 +972,100 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Builds every toast up front in one StackPanel. The order of the list below is the order they
-    /// stack on screen.
+    /// stack on screen. Every toast starts hidden; its Show method makes it visible.
     /// </summary>
     private ScrollViewer BuildToastScroller()
     {
-        TrialLadderToastAction = CreateButton("TrialLadderToastAction", TrialLadderToastAction_Click);
-        TrialLadderToastClose = CreateButton("TrialLadderToastClose", TrialLadderToastClose_Click);
+        TrialLadderToastAction = CreateButton("TrialLadderToastAction", TrialLadderToastAction_Click, "See plans");
+        TrialLadderToastClose = CreateButton("TrialLadderToastClose", TrialLadderToastClose_Click, "✕");
         // Every toast is built by CreatePersistentToast, so all of them share the same mouse-down
         // handler.
-        TrialLadderToast = CreatePersistentToast("TrialLadderToast", TrialLadderToastAction, TrialLadderToastClose);
+        TrialLadderToast = CreatePersistentToast("TrialLadderToast",
+            ToastHeader(ToastText("You are on the free trial"), TrialLadderToastClose),
+            TrialLadderToastAction);
 
-        LicenceToastIcon = new Path { Name = "LicenceToastIcon" };
-        LicenceToastIconDot = new Path { Name = "LicenceToastIconDot" };
-        LicenceToastTitle = new TextBlock { Name = "LicenceToastTitle" };
-        LicenceToastBody = new TextBlock { Name = "LicenceToastBody" };
-        LicenceToastAction = CreateButton("LicenceToastAction", LicenceToastAction_Click);
-        LicenceToastClose = CreateButton("LicenceToastClose", LicenceToastClose_Click);
-        LicenceToast = CreatePersistentToast("LicenceToast",
+        LicenceToastIcon = new Path { Name = "LicenceToastIcon", StrokeThickness = 1.5, Stretch = Stretch.Uniform };
+        LicenceToastIconDot = new Path { Name = "LicenceToastIconDot", Stretch = Stretch.Uniform };
+        LicenceToastTitle = ToastText("");
+        LicenceToastTitle.Name = "LicenceToastTitle";
+        LicenceToastBody = ToastText("");
+        LicenceToastBody.Name = "LicenceToastBody";
+        LicenceToastBody.Foreground = MutedText;
+        LicenceToastAction = CreateButton("LicenceToastAction", LicenceToastAction_Click, "");
+        LicenceToastClose = CreateButton("LicenceToastClose", LicenceToastClose_Click, "✕");
+        // The dot draws over the icon, in one glyph column beside the title.
+        var licenceIcon = WithChildren(new Grid { Width = 20, Height = 20, Margin = new Thickness(0, 0, 8, 0) },
             LicenceToastIcon,
-            LicenceToastIconDot,
-            LicenceToastTitle,
+            LicenceToastIconDot);
+        LicenceToast = CreatePersistentToast("LicenceToast",
+            ToastHeader(WithChildren(new StackPanel { Orientation = Orientation.Horizontal }, licenceIcon, LicenceToastTitle), LicenceToastClose),
             LicenceToastBody,
-            LicenceToastAction,
-            LicenceToastClose);
+            LicenceToastAction);
 
-        MonitorStateToastGlyph = new Path { Name = "MonitorStateToastGlyph" };
-        MonitorStateToastText = new TextBlock { Name = "MonitorStateToastText" };
-        MonitorStateToastSubtext = new TextBlock { Name = "MonitorStateToastSubtext" };
+        MonitorStateToastGlyph = ToastGlyphPath("MonitorStateToastGlyph");
+        MonitorStateToastText = ToastText("");
+        MonitorStateToastText.Name = "MonitorStateToastText";
+        MonitorStateToastSubtext = ToastText("");
+        MonitorStateToastSubtext.Name = "MonitorStateToastSubtext";
+        MonitorStateToastSubtext.Foreground = MutedText;
         MonitorStateToast = CreatePersistentToast("MonitorStateToast",
-            MonitorStateToastGlyph,
-            MonitorStateToastText,
-            MonitorStateToastSubtext);
+            WithGlyph(new Viewbox { Child = MonitorStateToastGlyph },
+                WithChildren(new StackPanel(), MonitorStateToastText, MonitorStateToastSubtext)));
 
         InfoToastGlyphFill = new Path { Name = "InfoToastGlyphFill" };
-        InfoToastGlyphStroke = new Path { Name = "InfoToastGlyphStroke" };
+        InfoToastGlyphStroke = new Path { Name = "InfoToastGlyphStroke", StrokeThickness = 1.5 };
+        // Both glyph paths are drawn in a 24-unit box, which the Viewbox scales into the column.
         InfoToastGlyph = new Viewbox
         {
             Name = "InfoToastGlyph",
-            Child = WithChildren(new Grid(), InfoToastGlyphFill, InfoToastGlyphStroke)
+            Child = WithChildren(new Grid { Width = 24, Height = 24 }, InfoToastGlyphFill, InfoToastGlyphStroke)
         };
-        PresetToastTextBlock = new TextBlock { Name = "PresetToastTextBlock" };
-        PresetToastSubtext = new TextBlock { Name = "PresetToastSubtext" };
-        InfoToastActionBtn = CreateButton("InfoToastActionBtn", InfoToastActionBtn_Click);
+        // Fits measures headlines with this block's font, a line height of 18 and wrapping.
+        PresetToastTextBlock = ToastText("");
+        PresetToastTextBlock.Name = "PresetToastTextBlock";
+        PresetToastSubtext = ToastText("");
+        PresetToastSubtext.Name = "PresetToastSubtext";
+        PresetToastSubtext.Foreground = MutedText;
+        InfoToastActionBtn = CreateButton("InfoToastActionBtn", InfoToastActionBtn_Click, null);
+        InfoToastActionBtn.HorizontalAlignment = HorizontalAlignment.Left;
         PresetSavedToast = CreatePersistentToast("PresetSavedToast",
-            InfoToastGlyph,
-            PresetToastTextBlock,
-            PresetToastSubtext,
-            InfoToastActionBtn);
+            WithGlyph(InfoToastGlyph, WithChildren(new StackPanel(), PresetToastTextBlock, PresetToastSubtext, InfoToastActionBtn)));
 
-        // Toasts built without content get an empty StackPanel as their child.
-        AutoMuteToast = CreatePersistentToast("AutoMuteToast");
+        AutoMuteToast = CreatePersistentToast("AutoMuteToast",
+            ToastText("Preview audio muted"),
+            ToastSubtext("The audience display is on, so only program is heard"));
 
-        UnmuteDisplayToastBtn = CreateButton("UnmuteDisplayToastBtn", UnmuteDisplayToastBtn_Click);
-        UnmuteDisplayToast = CreatePersistentToast("UnmuteDisplayToast", UnmuteDisplayToastBtn);
+        UnmuteDisplayToastBtn = CreateButton("UnmuteDisplayToastBtn", UnmuteDisplayToastBtn_Click, "Unmute");
+        UnmuteDisplayToast = CreatePersistentToast("UnmuteDisplayToast", ToastText("Display is muted"), UnmuteDisplayToastBtn);
+        // The display-mute card keeps its own colours, which the trigger panel tints with the rest.
+        Bind(UnmuteDisplayToast, Border.BackgroundProperty, "DisplayMuteToastBackgroundBrush");
+        Bind(UnmuteDisplayToast, Border.BorderBrushProperty, "DisplayMuteToastBorderBrush");
 
-        SwitchToExtendBtn = CreateButton("SwitchToExtendBtn", SwitchToExtendBtn_Click);
-        DuplicateModeToast = CreatePersistentToast("DuplicateModeToast", SwitchToExtendBtn);
+        SwitchToExtendBtn = CreateButton("SwitchToExtendBtn", SwitchToExtendBtn_Click, "Switch to Extend");
+        DuplicateModeToast = CreatePersistentToast("DuplicateModeToast",
+            ToastText("Displays set to Duplicate"),
+            ToastSubtext("The audience would see this window"),
+            SwitchToExtendBtn);
 
-        NoSecondaryToast = CreatePersistentToast("NoSecondaryToast");
-        LoadingShowToast = CreatePersistentToast("LoadingShowToast");
+        NoSecondaryToast = CreatePersistentToast("NoSecondaryToast",
+            ToastText("No secondary monitor"),
+            ToastSubtext("Connect the audience display to show program on it"));
+        LoadingShowToast = CreatePersistentToast("LoadingShowToast", ToastText("Loading show…"));
 
-        CameraBlockedToastSubtext = new TextBlock { Name = "CameraBlockedToastSubtext" };
-        CameraBlockedToastAction = CreateButton("CameraBlockedToastAction", CameraBlockedToastAction_Click);
-        CameraBlockedToastClose = CreateButton("CameraBlockedToastClose", CameraBlockedToastClose_Click);
+        CameraBlockedToastSubtext = ToastSubtext("");
+        CameraBlockedToastSubtext.Name = "CameraBlockedToastSubtext";
+        CameraBlockedToastAction = CreateButton("CameraBlockedToastAction", CameraBlockedToastAction_Click, "Open camera settings");
+        CameraBlockedToastClose = CreateButton("CameraBlockedToastClose", CameraBlockedToastClose_Click, "✕");
         CameraBlockedToast = CreatePersistentToast("CameraBlockedToast",
+            ToastHeader(ToastText("Windows is blocking the camera"), CameraBlockedToastClose),
             CameraBlockedToastSubtext,
-            CameraBlockedToastAction,
-            CameraBlockedToastClose);
+            CameraBlockedToastAction);
 
-        VolumeToastAction = CreateButton("VolumeToastAction", VolumeToastAction_Click);
-        VolumeToastClose = CreateButton("VolumeToastClose", VolumeToastClose_Click);
-        VolumeToast = CreatePersistentToast("VolumeToast", VolumeToastAction, VolumeToastClose);
+        VolumeToastAction = CreateButton("VolumeToastAction", VolumeToastAction_Click, "Open sound settings");
+        VolumeToastClose = CreateButton("VolumeToastClose", VolumeToastClose_Click, "✕");
+        VolumeToast = CreatePersistentToast("VolumeToast",
+            ToastHeader(ToastText("System sound is low or muted"), VolumeToastClose),
+            VolumeToastAction);
 
         ToastStack = WithChildren(new StackPanel { Name = "ToastStack" },
             TrialLadderToast,
@@ -704,7 +1080,16 @@ public partial class MainWindow : Window
             CameraBlockedToast,
             VolumeToast);
 
-        ToastScroller = new ScrollViewer { Name = "ToastScroller", Content = ToastStack };
+        ToastScroller = At(new ScrollViewer
+        {
+            Name = "ToastScroller",
+            Content = ToastStack,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Bottom,
+            Margin = new Thickness(0, 0, 8, 30),
+        }, 1, 0);
         ToastScroller.ScrollChanged += ToastScroller_ScrollChanged;
         // Mouse-wheel is caught in the tunnelling phase so the scroller's handler runs before any
         // nested control sees the wheel.
@@ -715,11 +1100,24 @@ public partial class MainWindow : Window
     /// <summary>
     /// Wraps the given elements in a StackPanel inside a named Border and wires the shared
     /// mouse-down handler. Each element may belong to only one toast, because a UIElement can have
-    /// only one parent.
+    /// only one parent. The card is ToastWidth wide and starts collapsed; its colours follow the
+    /// view model's toast brushes.
     /// </summary>
     private Border CreatePersistentToast(string name, params UIElement[] content)
     {
-        var toast = new Border { Name = name, Child = WithChildren(new StackPanel(), content) };
+        var toast = new Border
+        {
+            Name = name,
+            Child = WithChildren(new StackPanel(), content),
+            Margin = new Thickness(0, 0, 3, 6),
+            Padding = new Thickness(ToastPaddingH / 2, 8, ToastPaddingH / 2, 10),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(6),
+            Visibility = Visibility.Collapsed,
+        };
+        toast.SetResourceReference(WidthProperty, "ToastWidth");
+        Bind(toast, Border.BackgroundProperty, "ToastBackgroundBrush");
+        Bind(toast, Border.BorderBrushProperty, "ToastBorderBrush");
         toast.MouseLeftButtonDown += PersistentToast_MouseLeftButtonDown;
         return toast;
     }
@@ -745,12 +1143,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Makes a button, setting its name and attaching its Click handler only when each is non-null.
+    /// Makes a button, setting its name, Click handler and content only when each is non-null.
     /// A null name leaves Name at its default, and a null handler attaches nothing.
     /// </summary>
-    private static Button CreateButton(string? name, RoutedEventHandler? click)
+    private static Button CreateButton(string? name, RoutedEventHandler? click, object? content = null)
     {
-        var button = new Button();
+        var button = new Button { Content = content, Padding = new Thickness(8, 2, 8, 2) };
         if (name is not null)
         {
             button.Name = name;
