@@ -347,6 +347,9 @@ public partial class MainWindow
         {
             binding.Converter = Match;
             binding.ConverterParameter = match;
+            // A path through an empty slot ("LiveSlot.Type" with nothing live) never reaches the
+            // converter, so it falls back to the no-match answer: hidden, unchecked, dimmed.
+            binding.FallbackValue = Match.Convert(null, property.PropertyType, match, CultureInfo.InvariantCulture);
         }
         element.SetBinding(property, binding);
         return element;
