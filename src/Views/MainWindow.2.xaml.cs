@@ -165,6 +165,13 @@ public partial class MainWindow : Window
     // route MainWindow's own close through the gate's ordinary quit instead of
     // tearing the gate down with it.
 
+    /// <summary>The licence gate open over this window, or null.</summary>
+    private KeyGateWindow? _gateOverThisWindow;
+    /// <summary>The chrome's resize border as it was before the gate zeroed it.</summary>
+    private Thickness _resizeBorderBeforeGate;
+    /// <summary>True between WM_ENTERSIZEMOVE and WM_EXITSIZEMOVE (a caption drag or edge resize).</summary>
+    private bool _inSizeMoveLoop;
+
     /// <summary>True while a licence gate is open over this window (FIX-38).</summary>
     internal bool IsGateOpen => _gateOverThisWindow is not null;
 
@@ -321,6 +328,14 @@ public partial class MainWindow : Window
     }
 
     // ── Keyboard Forwarding to CefSharp ──────────────────────────────
+
+    /// <summary>The panel whose web page takes the keyboard, or None.</summary>
+    private WebFocusPanel _webFocusTarget = WebFocusPanel.None;
+    /// <summary>The slots the panels showed before their latest change, so a browser that has left
+    /// a panel can still be blurred.</summary>
+    private InputSlot? _lastSeenPreviewSlot;
+    private InputSlot? _lastSeenLiveSlot;
+
     private static char? GetCharFromKey(Key key)
     {
         // Filled by GetKeyboardState with the live state of all 256 virtual keys, so ToUnicode
@@ -465,6 +480,12 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new Action(OnDeactivatedFollowUp));
         }
     }
+
+    /// <summary>
+    /// Runs once the deactivation has settled, when the window that took the activation can be
+    /// told: web focus is kept for this app's own windows and released for any other application.
+    /// </summary>
+    private void OnDeactivatedFollowUp() => OnWindowDeactivated(this, EventArgs.Empty);
 
     private void TraceActivation(string what)
     {
@@ -744,5 +765,57 @@ public partial class MainWindow : Window
                         $"previewGuid={vm?.PreviewSlot?.WebBrowserInstanceId?.ToString() ?? "none"}, " +
                         $"liveGuid={vm?.LiveSlot?.WebBrowserInstanceId?.ToString() ?? "none"}, " +
                         $"keyboardFocus={Keyboard.FocusedElement?.GetType().Name ?? "null"}, IsKeyboardFocusWithin={IsKeyboardFocusWithin}");
+    }
+
+    // Tunnelling mouse-down on a panel body. Workspace_MouseLeftButtonDown has just released web
+    // focus; a press on the body of a panel showing a web page hands the keyboard to that page.
+    private void PreviewBody_MouseDown(object sender, MouseButtonEventArgs e) =>
+        ArmWebFocus(WebFocusPanel.Preview);
+
+    private void ProgramBody_MouseDown(object sender, MouseButtonEventArgs e) =>
+        ArmWebFocus(WebFocusPanel.Display);
+
+    private void ArmWebFocus(WebFocusPanel panel)
+    {
+        if (IsGateOpen || DataContext is not MainViewModel vm) return;
+        // The expand button sits over the page but is not part of it.
+        var expandBtn = panel == WebFocusPanel.Preview ? PreviewExpandBtn : ExpandBtn;
+        if (expandBtn.IsMouseOver) return;
+        var slot = panel == WebFocusPanel.Preview ? vm.PreviewSlot : vm.LiveSlot;
+        if (slot?.WebBrowserInstanceId is not { } id) return;
+
+        _webFocusTarget = panel;
+        CefSharpService.SetFocus(id, true);
+        // The press is left unhandled: the page's image forwards the click itself.
+        Trace.WriteLine($"[WEBVIEW] Web focus armed: target={panel}, slot={slot.SlotIndex + 1}, guid={id}");
+    }
+
+    /// <summary>
+    /// The view model changed the slot in the preview or the display panel. A web page holding the
+    /// keyboard that has left its panel loses it, and the timer and notes overlays take the new
+    /// slot's font sizes.
+    /// </summary>
+    private void OnPanelSlotsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is not MainViewModel vm) return;
+        if (e.PropertyName == nameof(MainViewModel.PreviewSlot))
+        {
+            if (ReferenceEquals(vm.PreviewSlot, _lastSeenPreviewSlot)) return;
+            if (_webFocusTarget == WebFocusPanel.Preview)
+                ReleaseWebFocus("the preview slot changed");
+            _lastSeenPreviewSlot = vm.PreviewSlot;
+        }
+        else if (e.PropertyName == nameof(MainViewModel.LiveSlot))
+        {
+            if (ReferenceEquals(vm.LiveSlot, _lastSeenLiveSlot)) return;
+            if (_webFocusTarget == WebFocusPanel.Display)
+                ReleaseWebFocus("the live slot changed");
+            _lastSeenLiveSlot = vm.LiveSlot;
+        }
+        else
+        {
+            return;
+        }
+        RefreshTimerFontSizes();
     }
 }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -71,6 +72,82 @@ public partial class MainWindow : Window
         button.BeginAnimation(Canvas.TopProperty, animT);
     }
 
+    // ── Expand buttons: a drag moves the button about its panel and snaps it to the nearest edge;
+    // a plain click opens the panel's web page in the expand popup ──
+
+    /// <summary>Where the press landed, in the panel body's coordinates.</summary>
+    private Point _expandPressPoint;
+    private double _expandPressLeft;
+    private double _expandPressTop;
+    /// <summary>True once the pointer has passed the drag threshold since the press.</summary>
+    private bool _expandDragging;
+
+    private void ExpandBtn_MouseDown(object sender, MouseButtonEventArgs e) => BeginExpandPress(ExpandBtn, ProgramBody, e);
+    private void ExpandBtn_MouseMove(object sender, MouseEventArgs e) => TrackExpandDrag(ExpandBtn, ProgramBody, e);
+    private void ExpandBtn_MouseUp(object sender, MouseButtonEventArgs e) =>
+        EndExpandPress(ExpandBtn, ProgramBody, ((MainViewModel)DataContext).LiveSlot, e);
+    private void ExpandBtn_LostMouseCapture(object sender, MouseEventArgs e) => AbandonExpandDrag(ExpandBtn, ProgramBody);
+
+    private void PreviewExpandBtn_MouseDown(object sender, MouseButtonEventArgs e) => BeginExpandPress(PreviewExpandBtn, PreviewBody, e);
+    private void PreviewExpandBtn_MouseMove(object sender, MouseEventArgs e) => TrackExpandDrag(PreviewExpandBtn, PreviewBody, e);
+    private void PreviewExpandBtn_MouseUp(object sender, MouseButtonEventArgs e) =>
+        EndExpandPress(PreviewExpandBtn, PreviewBody, ((MainViewModel)DataContext).PreviewSlot, e);
+    private void PreviewExpandBtn_LostMouseCapture(object sender, MouseEventArgs e) => AbandonExpandDrag(PreviewExpandBtn, PreviewBody);
+
+    private void BeginExpandPress(Button button, FrameworkElement body, MouseButtonEventArgs e)
+    {
+        _expandPressPoint = e.GetPosition(body);
+        // A button never placed yet has NaN coordinates; ApplyPanelSizes places it on the next pass.
+        double left = Canvas.GetLeft(button), top = Canvas.GetTop(button);
+        _expandPressLeft = double.IsNaN(left) ? 0 : left;
+        _expandPressTop = double.IsNaN(top) ? 0 : top;
+        _expandDragging = false;
+        // Captured so the release reaches the button even when the pointer has left it.
+        button.CaptureMouse();
+        e.Handled = true;
+    }
+
+    private void TrackExpandDrag(Button button, FrameworkElement body, MouseEventArgs e)
+    {
+        if (!button.IsMouseCaptured || e.LeftButton != MouseButtonState.Pressed) return;
+        Vector delta = e.GetPosition(body) - _expandPressPoint;
+        // Below the system drag threshold the press is still a click.
+        if (!_expandDragging
+            && Math.Abs(delta.X) <= SystemParameters.MinimumHorizontalDragDistance
+            && Math.Abs(delta.Y) <= SystemParameters.MinimumVerticalDragDistance)
+            return;
+        _expandDragging = true;
+        // Held inside the body while it follows the pointer.
+        Canvas.SetLeft(button, Math.Max(0, Math.Min(body.ActualWidth - button.ActualWidth, _expandPressLeft + delta.X)));
+        Canvas.SetTop(button, Math.Max(0, Math.Min(body.ActualHeight - button.ActualHeight, _expandPressTop + delta.Y)));
+        e.Handled = true;
+    }
+
+    private void EndExpandPress(Button button, FrameworkElement body, InputSlot? slot, MouseButtonEventArgs e)
+    {
+        if (!button.IsMouseCaptured) return;
+        bool dragged = _expandDragging;
+        // Cleared before the capture is released, so the LostMouseCapture that follows snaps nothing.
+        _expandDragging = false;
+        button.ReleaseMouseCapture();
+        e.Handled = true;
+        if (dragged)
+        {
+            SnapToNearestEdge(button, body);
+            return;
+        }
+        Trace.WriteLine($"[WEBVIEW] {button.Name} clicked: slot={(slot is null ? "none" : (slot.SlotIndex + 1).ToString())}");
+        ((MainViewModel)DataContext).OpenWebBrowserExpandPopupCommand.Execute(slot);
+    }
+
+    /// <summary>Capture lost mid-drag (another window took the mouse): the button still snaps.</summary>
+    private void AbandonExpandDrag(Button button, FrameworkElement body)
+    {
+        if (!_expandDragging) return;
+        _expandDragging = false;
+        SnapToNearestEdge(button, body);
+    }
+
     private void TileBorder_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         if (((Border)sender).DataContext is not InputSlot slot) return;
@@ -122,6 +199,34 @@ public partial class MainWindow : Window
         if ((sender as FrameworkElement)?.DataContext is not InputSlot slot) return;
         ((MainViewModel)DataContext).MuteUnassignedWebSlotCommand.Execute(slot.SlotIndex);
         e.Handled = true;
+    }
+
+    private void TileSettingsBtn_Click(object sender, RoutedEventArgs e)
+    {
+        // Handled so the click does not also select the tile into preview.
+        e.Handled = true;
+        if ((sender as FrameworkElement)?.DataContext is InputSlot slot)
+            OpenInputSettings(slot, "tile");
+    }
+
+    private void PreviewSettingsBtn_Click(object sender, RoutedEventArgs e) =>
+        OpenInputSettings(((MainViewModel)DataContext).PreviewSlot, "preview panel");
+
+    private void DisplaySettingsBtn_Click(object sender, RoutedEventArgs e) =>
+        OpenInputSettings(((MainViewModel)DataContext).LiveSlot, "display panel");
+
+    /// <summary>
+    /// Opens the input settings dialog over this window for one slot. OK has written the slot, so
+    /// the panels showing it are re-rendered; Cancel leaves everything as it was.
+    /// </summary>
+    private void OpenInputSettings(InputSlot? slot, string via)
+    {
+        if (slot is null || !slot.IsOccupied) return;
+        var vm = (MainViewModel)DataContext;
+        Trace.WriteLine($"[OPEN] Input settings REQUESTED: slot={slot.SlotIndex + 1} via {via}");
+        var dialog = new InputSettingsDialog(slot, vm.IsEcoMode) { Owner = this };
+        if (dialog.ShowDialog() == true)
+            vm.RefreshSlot(slot);
     }
 
 
@@ -250,6 +355,88 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
+    // The preview panel's playback buttons act on the preview slot through the view model's
+    // slot commands; nothing they do reaches the output.
+    private void PreviewRestartBtn_Click(object sender, RoutedEventArgs e)
+    {
+        var vm = (MainViewModel)DataContext;
+        if (vm.PreviewSlot is { } slot) vm.RestartSlideCommand.Execute(slot.SlotIndex);
+    }
+
+    private void PreviewPrevBtn_Click(object sender, RoutedEventArgs e)
+    {
+        var vm = (MainViewModel)DataContext;
+        if (vm.PreviewSlot is { } slot) vm.PrevSlideCommand.Execute(slot.SlotIndex);
+    }
+
+    private void PreviewNextBtn_Click(object sender, RoutedEventArgs e)
+    {
+        var vm = (MainViewModel)DataContext;
+        if (vm.PreviewSlot is { } slot) vm.NextSlideCommand.Execute(slot.SlotIndex);
+    }
+
+    /// <summary>
+    /// Shared by the slide and the folder auto-advance buttons; the command tells the two apart by
+    /// the slot's type, and the sender only names the button in the trace.
+    /// </summary>
+    private void PreviewAutoAdvanceBtn_Click(object sender, RoutedEventArgs e)
+    {
+        var vm = (MainViewModel)DataContext;
+        if (vm.PreviewSlot is not { } slot) return;
+        string mode = ReferenceEquals(sender, PreviewFolderAutoAdvanceBtn) ? "folder" : "slide";
+        Trace.WriteLine($"[PREVIEW] Auto-advance ({mode}) toggled: slot={slot.SlotIndex + 1}, was={slot.IsAutoAdvancing}");
+        vm.ToggleAutoAdvanceCommand.Execute(slot.SlotIndex);
+    }
+
+    /// <summary>
+    /// The panel buttons built without a Click handler run the view-model command their name says,
+    /// on the slot their panel shows. A button that already has a command keeps it.
+    /// </summary>
+    private void BindPanelCommands()
+    {
+        const string Live = "LiveSlot.SlotIndex", Preview = "PreviewSlot.SlotIndex";
+        (ButtonBase Button, string Command, string? Parameter)[] map =
+        {
+            (DisplayRestartBtn, nameof(MainViewModel.RestartSlideCommand), Live),
+            (DisplaySlideAutoAdvanceBtn, nameof(MainViewModel.ToggleAutoAdvanceCommand), Live),
+            (DisplayFolderAutoAdvanceBtn, nameof(MainViewModel.ToggleAutoAdvanceCommand), Live),
+            (DisplayPrevBtn, nameof(MainViewModel.PrevSlideCommand), Live),
+            (DisplayNextBtn, nameof(MainViewModel.NextSlideCommand), Live),
+            (DisplayPlayPauseBtn, nameof(MainViewModel.TogglePlayPauseCommand), Live),
+            (DisplayWebBackBtn, nameof(MainViewModel.WebGoBackCommand), null),
+            (DisplayWebForwardBtn, nameof(MainViewModel.WebGoForwardCommand), null),
+            (DisplayWebRefreshBtn, nameof(MainViewModel.WebReloadCommand), null),
+            (DisplayLoopBtn, nameof(MainViewModel.ToggleLoopCommand), Live),
+            (DisplayAudioBtn, nameof(MainViewModel.ToggleAudioCommand), Live),
+            (DisplayTimerPlayPauseBtn, nameof(MainViewModel.ToggleTimerPlayPauseCommand), null),
+            (DisplayTimerBtn, nameof(MainViewModel.OpenTimerDialogCommand), null),
+            (DisplayBackgroundBtn, nameof(MainViewModel.OpenWallpaperDialogCommand), nameof(MainViewModel.LiveSlot)),
+            (PreviewWebBackBtn, nameof(MainViewModel.WebGoBackPreviewCommand), null),
+            (PreviewWebForwardBtn, nameof(MainViewModel.WebGoForwardPreviewCommand), null),
+            (PreviewWebRefreshBtn, nameof(MainViewModel.WebReloadPreviewCommand), null),
+            (PreviewLoopBtn, nameof(MainViewModel.ToggleLoopCommand), Preview),
+            (PreviewAudioBtn, nameof(MainViewModel.ToggleAudioCommand), Preview),
+            (PreviewTimerPlayPauseBtn, nameof(MainViewModel.ToggleTimerPlayPausePreviewCommand), null),
+            (PreviewTimerBtn, nameof(MainViewModel.OpenTimerDialogPreviewCommand), null),
+        };
+        foreach (var (button, command, parameter) in map)
+        {
+            if (button.Command is not null || BindingOperations.IsDataBound(button, ButtonBase.CommandProperty))
+                continue;
+            // With no slot in the panel the parameter is null and the slot commands stay disabled.
+            if (parameter is not null)
+                button.SetBinding(ButtonBase.CommandParameterProperty, new Binding(parameter));
+            button.SetBinding(ButtonBase.CommandProperty, new Binding(command));
+        }
+    }
+
+    /// <summary>Sets the preview slot's picture as the desktop background (the wallpaper dialog).</summary>
+    private void PreviewBackgroundBtn_Click(object sender, RoutedEventArgs e)
+    {
+        var vm = (MainViewModel)DataContext;
+        vm.OpenWallpaperDialogCommand.Execute(vm.PreviewSlot);
+    }
+
     private void RenameBox_KeyDown(object sender, KeyEventArgs e)
     {
         // Enter commits immediately; the later LostFocus call finds no slot and returns.
@@ -268,6 +455,23 @@ public partial class MainWindow : Window
     }
 
     // ------------------------------------------------------------------ ApplyPanelSizes
+
+    // Full heights of the chrome rows the vertical stages shrink on a small screen (the rows start
+    // at these: _titleBarH, _headerRowH, _badgeRowH, _inputsRowH).
+    private const double TitleFull = 44d;
+    private const double HeaderFull = 32d;
+    private const double BadgeFull = 24d;
+    private const double LabelRowFull = 22d;
+    // The display column's share beside the preview's 1, and the live-frame stroke width.
+    private const double DriftToleranceSec = 1.5d;
+
+    private InputSlot? _renamingSlot;
+    private int _applyPanelSizesEntries;
+    private int _applyPanelSizesComputed;
+    private bool _applyPanelSizesReentry;
+    private bool _lastAppliedSmall;
+    /// <summary>The window height at which no stage has to give anything (see VerticalFullFloor).</summary>
+    private double _verticalFullFloorH;
 
     internal void RefreshTimerFontSizes()
     {
@@ -540,5 +744,123 @@ public partial class MainWindow : Window
         UpdateDisplayFrameOutline(displayByCard);
         TraceHorizontalLadder(w, previewUnitW, displayUnitW, groupW, gutter, MinGutter, previewByCard, displayByCard);
         TraceVerticalLadder(h, ratio, previewW, previewH, displayW, displayH, PreviewFloorW, DisplayFloorW);
+    }
+
+    /// <summary>
+    /// Applies the vertical ladder's heights: stage 1 shrinks the title bar, the panel headers and
+    /// the tile headers, stage 2 the panel badges and the tile-strip label row, stage 3 the tile's
+    /// thumbnail, slide band and gaps. Returns true when any height changed, since those settle only
+    /// after layout and the caller then runs one more pass.
+    /// </summary>
+    private bool ApplyVerticalStages(bool stage1, bool stage2, bool stage3, double titleH, double headerH,
+        double badgeH, double labelRowH, double tileRowH, double tileHeaderH, double thumbH,
+        double captionH, double spacerH, double deficit)
+    {
+        bool changed = false;
+        changed |= ApplyChromeHeight(ref _titleBarH, titleH, TitlebarGrid);
+        changed |= ApplyChromeHeight(ref _headerRowH, headerH, PreviewHeaderGrid, DisplayHeaderGrid);
+        changed |= ApplyChromeHeight(ref _badgeRowH, badgeH, PreviewBadge, DisplayBadge);
+        changed |= ApplyChromeHeight(ref _inputsRowH, labelRowH, TileStripLabelRow);
+        // The tile's controls band never shrinks.
+        changed |= Tile.Set(tileRowH, tileHeaderH, thumbH, TileBands.ControlsFull, captionH, spacerH);
+        if (changed)
+            Trace.WriteLine($"[LAYOUT] Vertical stages: deficit={deficit:F1} stage1={stage1} stage2={stage2} stage3={stage3} → " +
+                            $"title={titleH:F1} header={headerH:F1} badge={badgeH:F1} labelRow={labelRowH:F1} " +
+                            $"tileRow={tileRowH:F1} (header={tileHeaderH:F1} thumb={thumbH:F1} slide={captionH:F1} gap={spacerH:F1})");
+        return changed;
+    }
+
+    /// <summary>Sets a chrome row's height on its elements; true when the row's height moved.</summary>
+    private static bool ApplyChromeHeight(ref double current, double value, params FrameworkElement[] elements)
+    {
+        foreach (var element in elements)
+        {
+            if (double.IsNaN(element.Height) || Math.Abs(element.Height - value) >= 0.01)
+                element.Height = value;
+        }
+        if (Math.Abs(current - value) < 0.01) return false;
+        current = value;
+        return true;
+    }
+
+    /// <summary>The title bar can give up height down to its tallest control.</summary>
+    private double TitleBarMinimumHeight()
+    {
+        double tallest = 0;
+        MeasureMaxChildHeight(TitlebarGrid, ref tallest);
+        return Math.Min(TitleFull, tallest);
+    }
+
+    /// <summary>The panel headers can give up height down to their tallest control.</summary>
+    private double PanelHeaderMinimumHeight()
+    {
+        double tallest = 0;
+        MeasureMaxChildHeight(PreviewHeaderGrid, ref tallest);
+        MeasureMaxChildHeight(DisplayHeaderGrid, ref tallest);
+        return Math.Min(HeaderFull, tallest);
+    }
+
+    /// <summary>
+    /// A tile's header holds its name and its buttons (rename, audio warning, settings) and can give
+    /// up height down to the tallest of those buttons. With no tile laid out there is nothing to
+    /// measure, and the header keeps its full height.
+    /// </summary>
+    private double TileHeaderMinimumHeight()
+    {
+        double tallest = 0;
+        var pending = new Stack<DependencyObject>();
+        pending.Push(TileScrollViewer);
+        while (pending.Count > 0)
+        {
+            var node = pending.Pop();
+            // A tile's buttons carry its slot; the scroll viewer's own repeat buttons do not.
+            if (node is ButtonBase button)
+            {
+                if (button.DataContext is InputSlot)
+                    tallest = Math.Max(tallest, double.IsNaN(button.Height) ? button.DesiredSize.Height : button.Height);
+                continue;
+            }
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++)
+                pending.Push(VisualTreeHelper.GetChild(node, i));
+        }
+        return tallest > 0 ? Math.Min(TileBands.HeaderFull, tallest) : TileBands.HeaderFull;
+    }
+
+    /// <summary>
+    /// Names the horizontal rung the layout stands on: the side gutters absorbing the width, the
+    /// panels shrinking once the gutters are at their floor, or the control cards holding the units
+    /// at their width.
+    /// </summary>
+    private static void TraceHorizontalLadder(double w, double previewUnitW, double displayUnitW, double groupW,
+        double gutter, double minGutter, bool previewByCard, bool displayByCard)
+    {
+        string rung = gutter > minGutter + 0.5
+            ? "1 · gutters absorb"
+            : previewByCard || displayByCard
+                ? $"3 · cards hold ({(previewByCard ? "preview" : "")}{(previewByCard && displayByCard ? "+" : "")}{(displayByCard ? "display" : "")})"
+                : "2 · panels shrink";
+        string overflow = groupW > w ? $", group overflows the window by {groupW - w:F0}" : "";
+        Trace.WriteLine($"[LADDER] Horizontal rung {rung}: window={w:F0} preview unit={previewUnitW:F0} " +
+                        $"transition=110 display unit={displayUnitW:F0} group={groupW:F0} gutter={gutter:F1}{overflow}");
+    }
+
+    /// <summary>
+    /// Names the vertical rung: the panels against their floors at the audience ratio, and the
+    /// chrome heights the stages left.
+    /// </summary>
+    private void TraceVerticalLadder(double h, double ratio, double previewW, double previewH, double displayW,
+        double displayH, double previewFloorW, double displayFloorW)
+    {
+        bool displayUnderFloor = displayW < displayFloorW - 0.5;
+        bool previewUnderFloor = previewW < previewFloorW - 0.5;
+        string rung = _titleBarH < TitleFull || _headerRowH < HeaderFull || Tile.HeaderH < TileBands.HeaderFull
+            ? Tile.ThumbH < TileBands.ThumbFull ? "stage 3 (tile thumbnails shrinking)"
+              : _badgeRowH < BadgeFull ? "stage 2 (badges and labels draining)" : "stage 1 (title and headers shrinking)"
+            : "full (no stage gives)";
+        Trace.WriteLine($"[LADDER] Vertical {rung}: panelArea h={h:F0} ratio={ratio:F4} smallScreen={SmallScreenApp} " +
+                        $"display={displayW:F0}×{displayH:F0} (floor {displayFloorW:F0}×{displayFloorW / ratio:F0}{(displayUnderFloor ? ", UNDER" : "")}) " +
+                        $"preview={previewW:F0}×{previewH:F0} (floor {previewFloorW:F0}{(previewUnderFloor ? ", UNDER" : "")}) " +
+                        $"chrome title={_titleBarH:F1} header={_headerRowH:F1} badge={_badgeRowH:F1} labels={_inputsRowH:F1} " +
+                        $"tileRow={Tile.RowH:F1} fullFloorH={_verticalFullFloorH:F0}");
     }
 }

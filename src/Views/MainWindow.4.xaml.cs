@@ -22,6 +22,23 @@ namespace DralaFen.App.Views
     {
         internal event Action? StartupSequenceCompleted;
 
+        /// <summary>The fly-in samples the switch pill this often (ms) while it waits for the layout to settle.</summary>
+        private const int TileSlideMin = 50;
+
+        private bool _holdPresetForGate;
+        /// <summary>A show path from the command line, run once the fly-in has started (or bailed).</summary>
+        private string? _pendingStartupPreset;
+        private bool _startupSequenceCompleted;
+        /// <summary>The fly-in's ghost overlay while it animates; removed when it settles.</summary>
+        private Canvas? _capturedOverlay;
+        /// <summary>Set once the close was confirmed (or confirmation suppressed), so the next Closing passes.</summary>
+        private bool _closeConfirmed;
+
+        private bool _isScrubberDragging;
+        private bool _isPreviewScrubberDragging;
+        private bool _wasPlayingBeforeScrub;
+        private bool _wasPreviewPlayingBeforeScrub;
+
         /// <summary>
         /// Read after the fly-in queues the preset: while true, RunPendingStartupPreset returns
         /// without consuming the preset, so ReleaseStartupPreset can run it later.
@@ -629,6 +646,20 @@ namespace DralaFen.App.Views
                 if (logoElement != null) logoElement.Opacity = 1;
                 BailOutOfFlyIn();
             }
+        }
+
+        /// <summary>
+        /// The ghost has landed on the switch pill: the overlay goes and the start-up sequence ends.
+        /// </summary>
+        private void OnSplitSettleCompleted(object? sender, EventArgs e)
+        {
+            if (_capturedOverlay != null)
+            {
+                RootGrid.Children.Remove(_capturedOverlay);
+                _capturedOverlay = null;
+            }
+            Trace.WriteLine("[FLYIN] Settle complete — ghost removed, the pill and logo stand alone.");
+            CompleteStartupSequence();
         }
 
         private static bool RectsClose(Rect a, Rect b, double eps) =>

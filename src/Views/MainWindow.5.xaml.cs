@@ -151,6 +151,9 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>True while a modal lift is queued, so repeated clicks queue no second one.</summary>
+    private bool _raisingModal;
+
     /// <summary>
     /// Lifts the deepest visible, enabled window owned by this window to the foreground.
     /// The lift is deferred via the dispatcher so it happens after the current input has
@@ -274,6 +277,28 @@ public partial class MainWindow : Window
     private void SettingsButton_Click(object sender, RoutedEventArgs e) => OpenSettings();
 
     /// <summary>
+    /// The status bar's "Report a problem" link: the bug report form is on Settings' Support tab.
+    /// </summary>
+    private void BugReportLink_Click(object sender, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+        OpenSettings(supportTab: true);
+    }
+
+    /// <summary>
+    /// Shows or hides the status bar. Its container keeps its place, so the panels above do not
+    /// move; the link names what the next click does.
+    /// </summary>
+    private void StatusBarToggleLink_Click(object sender, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+        bool show = StatusBar.Visibility != Visibility.Visible;
+        StatusBar.Visibility = show ? Visibility.Visible : Visibility.Hidden;
+        StatusBarToggleLink.Text = show ? "Hide status bar" : "Show status bar";
+        Trace.WriteLine($"[STATUSBAR] Status bar {(show ? "shown" : "hidden")}.");
+    }
+
+    /// <summary>
     /// Opens the Settings dialog over this window. <paramref name="licenceCheckNow"/>
     /// opens on the Licence tab and re-checks it; <paramref name="supportTab"/> opens on the
     /// Support tab; <paramref name="audioOutput"/> opens on the Audio tab's audio-output section.
@@ -351,6 +376,9 @@ public partial class MainWindow : Window
         SaveDropdownPopup.IsOpen = false;
         vm.SavePresetCommand.Execute(null);
     }
+
+    /// <summary>Closes the save dropdown 150 ms after the pointer leaves the save area.</summary>
+    private DispatcherTimer? _saveDismissTimer;
 
     /// <summary>
     /// Mouse enters save area — dismiss timer cancelled; dropdown opens when a preset file is loaded (FR-004).
@@ -509,6 +537,13 @@ public partial class MainWindow : Window
     }
 
     // MARK: - Inline toast notifications
+
+    /// <summary>The toast scroller's scroll bar has its resize handler.</summary>
+    private bool _toastBarHooked;
+    /// <summary>True while a new toast is being brought into view, so the scroll is not read as the operator's.</summary>
+    private bool _toastAutoScrollInProgress;
+    /// <summary>True while the auto-mute toast is up.</summary>
+    private bool _toastVisible;
 
     /// <summary>
     /// Gate on the small-screen "show me what's behind" peek (Bug 070 2026-05-25). Only enabled
@@ -883,18 +918,18 @@ public partial class MainWindow : Window
     private void ShowSlotsFullToast()
         => ShowInfoToast(
             "All input slots are full",
-            accentBrushOverride: InfoToastAmberAccent,
-            subline: "remove an input to add another");
+            accent: InfoToastAmberAccent,
+            subtext: "remove an input to add another");
 
     // FTB toasts: WebView crash and monitor disconnect both force FTB on, so they use the
     // FTB accent rather than the regular info accent.
     private void ShowWebViewCrashedFtbToast()
         => ShowInfoToast(
             "WebView crashed | FTB enabled",
-            accentBrushOverride: InfoToastFtbAccent);
+            accent: InfoToastFtbAccent);
 
     private void ShowMonitorDisconnectedFtbToast()
         => ShowInfoToast(
             "Audience monitor disconnected — FTB activated",
-            accentBrushOverride: InfoToastFtbAccent);
+            accent: InfoToastFtbAccent);
 }

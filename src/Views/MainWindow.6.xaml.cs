@@ -15,12 +15,22 @@ using System.Windows.Threading;
 using DralaFen.App.Models;
 using DralaFen.App.Services;
 using DralaFen.App.ViewModels;
+using InputType = DralaFen.App.Models.InputType;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfFileDialog = Microsoft.Win32.OpenFileDialog;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 
 public partial class MainWindow : Window
 {
+    // Border accents of the info toasts: red for FTB, amber for a warning, green for a good state,
+    // grey otherwise.
+    private const string InfoToastFtbAccent = "#E74C3C";
+    private const string InfoToastAmberAccent = "#E0903A";
+    private const string InfoToastGreenAccent = "#27AE60";
+    private const string InfoToastDefaultAccent = "#888888";
+
+    private static SolidColorBrush Brush(string hex) => new((Color)WpfColorConverter.ConvertFromString(hex));
+
     private void ShowMonitorStateToast(string monitorClause, string? audioDevice, bool audioMoved, bool ftbOn)
     {
         // The FTB marker joins the headline rather than the subtext, so it shares the headline
@@ -203,6 +213,11 @@ public partial class MainWindow : Window
         InfoToastGlyph.Visibility = Visibility.Visible;
     }
 
+    /// <summary>The info toast's button action, read when the button is pressed.</summary>
+    private Action? _infoToastAction;
+    /// <summary>True while the unmute-display toast is up.</summary>
+    private bool _unmuteToastVisible;
+
     /// <summary>
     /// Every info toast shares the PresetSavedToast Border; a new call overwrites the text, action,
     /// accent and glyph of any toast already showing.
@@ -301,6 +316,73 @@ public partial class MainWindow : Window
         }
     }
 
+    // ── Dedicated display-state toasts: each follows the view model's state, shown while it holds
+    // and dismissed when it ends ──
+
+    /// <summary>The state toasts currently up (or fading in).</summary>
+    private readonly System.Collections.Generic.HashSet<Border> _stateToastsUp = new();
+
+    /// <summary>
+    /// Duplicate displays put the operator's screen in front of the audience; no secondary display
+    /// leaves nothing to show on; a show being loaded covers the panels until it is in.
+    /// </summary>
+    private void SyncDisplayStateToasts(MainViewModel vm, string via)
+    {
+        SetStateToast(DuplicateModeToast, vm.CurrentTopology == DisplayTopology.Clone, via);
+        SetStateToast(NoSecondaryToast, !vm.HasSecondaryDisplay && vm.CurrentTopology != DisplayTopology.Clone, via);
+        SetStateToast(LoadingShowToast, vm.IsPresetLoading, via);
+        LoadingShowOverlay.Visibility = vm.IsPresetLoading ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void SetStateToast(Border toast, bool show, string via)
+    {
+        if (show == _stateToastsUp.Contains(toast)) return;
+        if (show)
+        {
+            _stateToastsUp.Add(toast);
+            ReleaseToastCollapse(toast);
+            toast.Visibility = Visibility.Visible;
+            toast.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(200)));
+            Trace.WriteLine($"[TOAST] {toast.Name} shown ({via}).");
+            return;
+        }
+        _stateToastsUp.Remove(toast);
+        BeginToastCollapse(toast, TimeSpan.FromMilliseconds(400));
+        var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(400));
+        // A state that came back during the fade keeps the toast.
+        fadeOut.Completed += (_, _) =>
+        {
+            if (!_stateToastsUp.Contains(toast)) toast.Visibility = Visibility.Collapsed;
+        };
+        toast.BeginAnimation(OpacityProperty, fadeOut);
+        Trace.WriteLine($"[TOAST] {toast.Name} dismissed ({via}).");
+    }
+
+    // The trigger panel shows these toasts by putting the view model in their state; the state
+    // saved first is restored by TeardownFiredToasts, which takes the toasts down again.
+    private void ShowDuplicateToast(string audioDevice)
+    {
+        var vm = (MainViewModel)DataContext;
+        EnsureVmStateSaved(vm);
+        Trace.WriteLine($"[TOASTPANEL] Displays set to Duplicate (audio on '{audioDevice}').");
+        vm.CurrentTopology = DisplayTopology.Clone;
+    }
+
+    private void ShowMonitorAbsentToast()
+    {
+        var vm = (MainViewModel)DataContext;
+        EnsureVmStateSaved(vm);
+        vm.CurrentTopology = DisplayTopology.Single;
+        vm.HasSecondaryDisplay = false;
+    }
+
+    private void ShowLoadingToast()
+    {
+        var vm = (MainViewModel)DataContext;
+        EnsureVmStateSaved(vm);
+        vm.IsPresetLoading = true;
+    }
+
     private static System.Windows.Media.Brush MakePanelBrush(bool background)
     {
         // The return value of TryGetToastColors is ignored; the out strings are parsed as colours
@@ -308,6 +390,11 @@ public partial class MainWindow : Window
         SlotColor.TryGetToastColors(SlotColor.Palette[0], out string toastBackground, out string toastBorder);
         return new SolidColorBrush((Color)WpfColorConverter.ConvertFromString(background ? toastBackground : toastBorder));
     }
+
+    /// <summary>The open trigger panel, or null.</summary>
+    private Window? _toastPanel;
+    /// <summary>Clears the fired toasts PanelTeardownDelay after the last trigger press.</summary>
+    private DispatcherTimer? _toastPanelTeardownTimer;
 
     private void ShowToastTriggerPanel()
     {
@@ -441,15 +528,15 @@ public partial class MainWindow : Window
         trigger("T2 · reconnected", () => ShowCameraReconnectedToast("Logi C920 (Slot 1)"));
         trigger("T2 · reconnected — LONG name", () => ShowCameraReconnectedToast("PTZOptics 4K NDI Camera"));
         trigger("T3 · in use by {app}", () => ShowCameraInUseToast("Logi C920 (Slot 1)", "Microsoft Teams"));
-        trigger("T3b · in use, holder unknown", () => ShowCameraInUseToast("Logi C920 (Slot 1)", null));
-        trigger("T4 · hardware limit (UNVERIFIED)", () => ShowCameraCapacityToast("Logi C920 (Slot 1)"));
+        trigger("T3b · in use, holder unknown", () => ShowCameraInUseUnknownToast("Logi C920 (Slot 1)"));
+        trigger("T4 · hardware limit (UNVERIFIED)", () => ShowCameraHardwareLimitToast("Logi C920 (Slot 1)"));
         trigger("T5 · Windows blocking camera", ShowCameraBlockedToast);
-        trigger("T6 · audio pairing failed", () => ShowCameraAudioPairFailedToast("Logi C920 (Slot 1)"));
-        trigger("T7 · third camera added", () => ShowCameraThirdAddedToast("Logi C920 (Slot 3)"));
+        trigger("T6 · audio pairing failed", () => ShowCameraAudioFailedToast("Logi C920 (Slot 1)"));
+        trigger("T7 · third camera added", () => ShowThirdCameraToast(3));
 
         header("DEDICATED TOASTS — 7 Borders");
         trigger("T7 — free trial ladder", ShowTrialLadderToast);
-        trigger("Preview audio muted (auto-mute)", () => ShowAutoMuteToast("Slot 88 PPTX (require rebuild)"));
+        trigger("Preview audio muted (auto-mute)", () => { EnsureAccentTint(vm); ShowAutoMuteToast(); });
         trigger("Display is muted (unmute)", ShowUnmuteDisplayToast);
         trigger("Displays set to Duplicate", () => ShowDuplicateToast("Speakers (Realtek)"));
         trigger("No secondary monitor", ShowMonitorAbsentToast);
@@ -472,6 +559,17 @@ public partial class MainWindow : Window
         FileDaysLeft = leaseDays,
         PolicyId = policyId,
     };
+
+    // What the trigger panel changed on the view model, saved once per panel session.
+    private bool _panelTintSaved;
+    private bool _panelVmStateSaved;
+    private System.Windows.Media.Brush? _savedToastBackground;
+    private System.Windows.Media.Brush? _savedToastBorder;
+    private System.Windows.Media.Brush? _savedMuteBackground;
+    private System.Windows.Media.Brush? _savedMuteBorder;
+    private DisplayTopology _savedTopology;
+    private bool _savedHasSecondary;
+    private bool _savedIsPresetLoading;
 
     private void EnsureAccentTint(MainViewModel vm)
     {

@@ -64,6 +64,9 @@ namespace DralaFen.App.Views
             System.Diagnostics.Trace.WriteLine($"[TOASTPANEL] Fired toasts cleared and operator state restored ({via}).");
         }
 
+        /// <summary>The trial toast's next showing; null while no schedule runs.</summary>
+        private System.Windows.Threading.DispatcherTimer? _trialToastTimer;
+
         /// <summary>
         /// Drives the trial toast's schedule from the licence verdict. An active trial arms the
         /// schedule if it isn't already running; a paid verdict stops it and dismisses any trial
@@ -612,7 +615,7 @@ namespace DralaFen.App.Views
             // Opens the Settings Audio Output section, which hosts the in-app volume slider.
             // Opening the page resolves nothing: the toast stays up.
             System.Diagnostics.Trace.WriteLine("[VOLUME] Open sound settings: opening Settings → General → AUDIO OUTPUT (the in-app volume slider). 🔴 Opening the page resolves nothing — the toast stays up.");
-            OpenSettings(showShortcutsHelp: false, showUpdateChecker: false, showAudioOutput: true);
+            OpenSettings(licenceCheckNow: false, supportTab: false, audioOutput: true);
         }
 
         private void VolumeToastClose_Click(object sender, RoutedEventArgs e)

@@ -32,6 +32,8 @@ public partial class MainWindow : Window, IStyleConnector
     private static readonly TimeSpan TrialToastRepeatDelay = TimeSpan.FromHours(1);
 
     internal static readonly TimeSpan SmallScreenSettleDelay = TimeSpan.FromSeconds(1);
+    /// <summary>Runs the small-screen evaluation once the work area has stopped changing.</summary>
+    private System.Windows.Threading.DispatcherTimer? _smallScreenSettle;
 
     [System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.7.0")]

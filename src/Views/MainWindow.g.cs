@@ -61,6 +61,21 @@ namespace DralaFen.App.Views {
 
         internal bool HeightFloorEvaluatedOnce { get; private set; }
 
+        /// <summary>
+        /// True when this screen's work area is shorter than the full-band height: the chrome stages
+        /// may then drain and the window may be dragged down to the Windows 11 usable floor.
+        /// </summary>
+        internal bool SmallScreenApp { get; set; }
+
+        // Windows 11's smallest screen is 1280 × 720, of which 672 is usable above the taskbar.
+        private const double Win11UsableHeight = 672d;
+        private const double WidthFloor = 1280d;
+
+        /// <summary>The height at which every band shows in full, from the last sizing pass.</summary>
+        private double VerticalFullFloor => _verticalFullFloorH;
+
+        private readonly SwitchTransitionRunner _programSwitchTransition;
+
         public MainWindow() {
             InitializeComponent();
             DataContext = new DralaFen.App.ViewModels.MainViewModel(App.WallpaperService);

@@ -81,6 +81,10 @@ namespace DralaFen.App.Views
 
         private void CameraBlockedToastClose_Click(object? sender, RoutedEventArgs e) => DismissCameraBlockedToast("✕");
 
+        // The toast's horizontal padding (both sides) and the glyph column beside its text.
+        private const double ToastPaddingH = 36d;
+        private const double ToastGlyphCol = 28d;
+
         /// <summary>
         /// The toast's text width — `ToastWidth` minus the toast's own margins, padding and border,
         /// minus one glyph column when there's a glyph.
@@ -291,21 +295,21 @@ namespace DralaFen.App.Views
             trigger("Save Failed",
                 () => MessageDialogs.SaveFailed(this, "Access to the path is denied."));
             trigger("WebView Crashed — FTB enabled (live)",
-                () => MessageDialogs.WebViewCrashed(this, wasDisplayActive: true, slotNumber: 1, inputName: "Web Browser 1"));
+                () => MessageDialogs.WebViewCrashed(this, wasLive: true, slotNumber: 1, displayName: "Web Browser 1"));
             trigger("Web Browser slot crashed (not live)",
-                () => MessageDialogs.WebViewCrashed(this, wasDisplayActive: false, slotNumber: 2, inputName: "Web Browser 2"));
+                () => MessageDialogs.WebViewCrashed(this, wasLive: false, slotNumber: 2, displayName: "Web Browser 2"));
             trigger("Web Browser repeatedly crashed",
-                () => MessageDialogs.WebViewCrashLoop(this, slotNumber: 2, inputName: "Web Browser 2"));
+                () => MessageDialogs.WebViewCrashLoop(this, slotNumber: 2, displayName: "Web Browser 2"));
             trigger("Clear current show",
                 () => MessageDialogs.ClearShow(this));
             trigger("File doesn't match (relink)",
-                () => MessageDialogs.RelinkMismatch(this, newFile: "Ceremony-final.mp4", expected: "Ceremony.mp4"));
+                () => MessageDialogs.RelinkMismatch(this, pickedName: "Ceremony-final.mp4", expectedName: "Ceremony.mp4"));
             trigger("Load Failed — could not read",
                 () => MessageDialogs.LoadFailed(this, "The file is in use by another process."));
             trigger("Load Failed — damaged / incompatible",
                 () => MessageDialogs.ShowFileUnusable(this));
             trigger("Import Summary — some skipped",
-                () => MessageDialogs.ImportSummary(this, imported: 4, skipped:["Clip.mov (unsupported)", "Notes.docx (unsupported)"]));
+                () => MessageDialogs.ImportSummary(this, loaded: 4, skipped:["Clip.mov (unsupported)", "Notes.docx (unsupported)"]));
             trigger("Capture failed (wallpaper)",
                 () => MessageDialogs.CaptureFailed(this));
 
@@ -471,6 +475,11 @@ namespace DralaFen.App.Views
             DisplayName = "Sample input",
             Type = Models.InputType.Video
         };
+
+        /// <summary>The tile pressed for a reorder drag, until the drag starts or the press ends.</summary>
+        private InputSlot? _draggedSlot;
+        /// <summary>Where the tile press landed, in window coordinates.</summary>
+        private Point _dragStartPoint;
 
         private void Grid_DragOver(object sender, DragEventArgs e)
         {
