@@ -281,7 +281,6 @@ public partial class MainViewModel : ObservableObject
                 if (_appSettings.FtbOnMonitorDisconnect)
                 {
                     IsFtbActive = true;
-                    MonitorDisconnectedWithFtb?.Invoke();
                     Trace.WriteLine("[OUTPUT] Disconnect FTB latch is ON — FTB raised and held.");
                 }
                 else

@@ -97,6 +97,10 @@ namespace DralaFen.App.Views {
             vm.WebViewCrashedWithFtb += ShowWebViewCrashedFtbToast;
             vm.MonitorDisconnectedWithFtb += ShowMonitorDisconnectedFtbToast;
             vm.MonitorStateToastRequested += ShowMonitorStateToast;
+            vm.DisplayActivationRefused += reason => SetStateToast(
+                reason == DralaFen.App.Services.DisplayActivationRefusal.CloneActive ? DuplicateModeToast : NoSecondaryToast,
+                true, "display activation refused: " + reason);
+            vm.DisplayTopologyChanged += (from, to) => SyncDisplayStateToasts(vm, $"topology {from}→{to}");
             vm.DeferredLoadSkippedToastRequested += ShowDeferredLoadSkippedToast;
             vm.PresetLoadRaisedFtb += ShowPresetLoadFtbToast;
             vm.UnmuteDisplayToastRequested += ShowUnmuteDisplayToast;

@@ -22,11 +22,12 @@ public sealed class SwitchTransitionRunner
     private static readonly Duration FlashOutDuration = TimeSpan.FromMilliseconds(300);
 
     // Random picks one look per switch. The program panel and the output window each run their
-    // own transition for the same switch a moment apart, so a pick made within the last second
-    // is reused and both surfaces show the same look.
+    // own transition for the same switch, the panel first: the first runner to begin a switch
+    // draws, and a runner that has not used that draw yet takes it, so both show the same look.
     private static readonly Random Picker = new();
     private static Look _randomPick;
-    private static DateTime _randomPickedAt = DateTime.MinValue;
+    private static int _randomPickSerial;
+    private int _usedPickSerial;
 
     private readonly Panel _coverHost;
     private readonly string _name;
@@ -46,6 +47,8 @@ public sealed class SwitchTransitionRunner
         // A transition still running is settled first, so its terminal runs before this one starts.
         CancelToTerminal("superseded");
 
+        // Drawn before the cut test, so a surface that cuts still uses up this switch's draw.
+        var look = style == SwitchTransitionStyle.Random ? PickRandomLook() : Look.Fade;
         if (cover is null || style == SwitchTransitionStyle.None)
         {
             Trace.WriteLine($"[TRANS] {_name}: cut (cover={(cover is null ? "none" : "present")}, style={style}); " +
@@ -54,7 +57,6 @@ public sealed class SwitchTransitionRunner
             return;
         }
 
-        var look = style == SwitchTransitionStyle.Random ? PickRandomLook() : Look.Fade;
         int generation = ++_generation;
         _cover = cover;
         _onTerminal = onTerminal;
@@ -120,14 +122,14 @@ public sealed class SwitchTransitionRunner
         terminal?.Invoke();
     }
 
-    private static Look PickRandomLook()
+    private Look PickRandomLook()
     {
-        var now = DateTime.UtcNow;
-        if (now - _randomPickedAt > TimeSpan.FromSeconds(1))
+        if (_usedPickSerial == _randomPickSerial)
         {
             _randomPick = Picker.Next(2) == 0 ? Look.Fade : Look.Flash;
-            _randomPickedAt = now;
+            _randomPickSerial++;
         }
+        _usedPickSerial = _randomPickSerial;
         return _randomPick;
     }
 }
