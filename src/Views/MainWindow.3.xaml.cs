@@ -5,6 +5,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Shell;
 using System.Windows.Threading;
 using DralaFen.App.Models;
 using DralaFen.App.Services;
@@ -388,48 +389,6 @@ public partial class MainWindow : Window
         vm.ToggleAutoAdvanceCommand.Execute(slot.SlotIndex);
     }
 
-    /// <summary>
-    /// The panel buttons built without a Click handler run the view-model command their name says,
-    /// on the slot their panel shows. A button that already has a command keeps it.
-    /// </summary>
-    private void BindPanelCommands()
-    {
-        const string Live = "LiveSlot.SlotIndex", Preview = "PreviewSlot.SlotIndex";
-        (ButtonBase Button, string Command, string? Parameter)[] map =
-        {
-            (DisplayRestartBtn, nameof(MainViewModel.RestartSlideCommand), Live),
-            (DisplaySlideAutoAdvanceBtn, nameof(MainViewModel.ToggleAutoAdvanceCommand), Live),
-            (DisplayFolderAutoAdvanceBtn, nameof(MainViewModel.ToggleAutoAdvanceCommand), Live),
-            (DisplayPrevBtn, nameof(MainViewModel.PrevSlideCommand), Live),
-            (DisplayNextBtn, nameof(MainViewModel.NextSlideCommand), Live),
-            (DisplayPlayPauseBtn, nameof(MainViewModel.TogglePlayPauseCommand), Live),
-            (DisplayWebBackBtn, nameof(MainViewModel.WebGoBackCommand), null),
-            (DisplayWebForwardBtn, nameof(MainViewModel.WebGoForwardCommand), null),
-            (DisplayWebRefreshBtn, nameof(MainViewModel.WebReloadCommand), null),
-            (DisplayLoopBtn, nameof(MainViewModel.ToggleLoopCommand), Live),
-            (DisplayAudioBtn, nameof(MainViewModel.ToggleAudioCommand), Live),
-            (DisplayTimerPlayPauseBtn, nameof(MainViewModel.ToggleTimerPlayPauseCommand), null),
-            (DisplayTimerBtn, nameof(MainViewModel.OpenTimerDialogCommand), null),
-            (DisplayBackgroundBtn, nameof(MainViewModel.OpenWallpaperDialogCommand), nameof(MainViewModel.LiveSlot)),
-            (PreviewWebBackBtn, nameof(MainViewModel.WebGoBackPreviewCommand), null),
-            (PreviewWebForwardBtn, nameof(MainViewModel.WebGoForwardPreviewCommand), null),
-            (PreviewWebRefreshBtn, nameof(MainViewModel.WebReloadPreviewCommand), null),
-            (PreviewLoopBtn, nameof(MainViewModel.ToggleLoopCommand), Preview),
-            (PreviewAudioBtn, nameof(MainViewModel.ToggleAudioCommand), Preview),
-            (PreviewTimerPlayPauseBtn, nameof(MainViewModel.ToggleTimerPlayPausePreviewCommand), null),
-            (PreviewTimerBtn, nameof(MainViewModel.OpenTimerDialogPreviewCommand), null),
-        };
-        foreach (var (button, command, parameter) in map)
-        {
-            if (button.Command is not null || BindingOperations.IsDataBound(button, ButtonBase.CommandProperty))
-                continue;
-            // With no slot in the panel the parameter is null and the slot commands stay disabled.
-            if (parameter is not null)
-                button.SetBinding(ButtonBase.CommandParameterProperty, new Binding(parameter));
-            button.SetBinding(ButtonBase.CommandProperty, new Binding(command));
-        }
-    }
-
     /// <summary>Sets the preview slot's picture as the desktop background (the wallpaper dialog).</summary>
     private void PreviewBackgroundBtn_Click(object sender, RoutedEventArgs e)
     {
@@ -757,7 +716,13 @@ public partial class MainWindow : Window
         double captionH, double spacerH, double deficit)
     {
         bool changed = false;
-        changed |= ApplyChromeHeight(ref _titleBarH, titleH, TitlebarGrid);
+        if (ApplyChromeHeight(ref _titleBarH, titleH, TitlebarGrid))
+        {
+            changed = true;
+            // The caption band that drags the window follows the title bar's height.
+            if (WindowChrome.GetWindowChrome(this) is { } chrome)
+                chrome.CaptionHeight = _titleBarH;
+        }
         changed |= ApplyChromeHeight(ref _headerRowH, headerH, PreviewHeaderGrid, DisplayHeaderGrid);
         changed |= ApplyChromeHeight(ref _badgeRowH, badgeH, PreviewBadge, DisplayBadge);
         changed |= ApplyChromeHeight(ref _inputsRowH, labelRowH, TileStripLabelRow);

@@ -331,7 +331,6 @@ public partial class MainWindow : Window
         SetStateToast(DuplicateModeToast, vm.CurrentTopology == DisplayTopology.Clone, via);
         SetStateToast(NoSecondaryToast, !vm.HasSecondaryDisplay && vm.CurrentTopology != DisplayTopology.Clone, via);
         SetStateToast(LoadingShowToast, vm.IsPresetLoading, via);
-        LoadingShowOverlay.Visibility = vm.IsPresetLoading ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void SetStateToast(Border toast, bool show, string via)

@@ -816,7 +816,7 @@ public partial class MainWindow : Window
         BugReportLink = Link("BugReportLink", "Report a bug");
         // A TextBlock has no Click event, so mouse-down acts as the click for these links.
         BugReportLink.MouseLeftButtonDown += BugReportLink_Click;
-        StatusBarToggleLink = Link("StatusBarToggleLink", "Status bar");
+        StatusBarToggleLink = Link("StatusBarToggleLink", "Hide status bar");
         StatusBarToggleLink.Margin = new Thickness(12, 0, 0, 0);
         StatusBarToggleLink.MouseLeftButtonDown += StatusBarToggleLink_Click;
         DisplayControlsRow = At(WithChildren(Layout(new Grid { Name = "DisplayControlsRow", Margin = new Thickness(4, 6, 4, 0) }, "", "Auto Auto * Auto Auto"),

@@ -65,7 +65,16 @@ namespace DralaFen.App.Views {
         /// True when this screen's work area is shorter than the full-band height: the chrome stages
         /// may then drain and the window may be dragged down to the Windows 11 usable floor.
         /// </summary>
-        internal bool SmallScreenApp { get; set; }
+        internal bool SmallScreenApp {
+            get => _smallScreenApp;
+            set {
+                if (_smallScreenApp == value) return;
+                _smallScreenApp = value;
+                // The stages drain only on a small screen, so a flip re-runs the sizing pass.
+                ApplyPanelSizes();
+            }
+        }
+        private bool _smallScreenApp;
 
         // Windows 11's smallest screen is 1280 × 720, of which 672 is usable above the taskbar.
         private const double Win11UsableHeight = 672d;
