@@ -985,7 +985,10 @@ public partial class MainWindow : Window
             TrialLadderToastAction);
 
         LicenceToastIcon = new Path { Name = "LicenceToastIcon", StrokeThickness = 1.5, Stretch = Stretch.Uniform };
-        LicenceToastIconDot = new Path { Name = "LicenceToastIconDot", Stretch = Stretch.Uniform };
+        // The urgent cards' dot: a small orange disc on the icon's top-right corner.
+        LicenceToastIconDot = new Path { Name = "LicenceToastIconDot", Stretch = Stretch.Uniform, Width = 7, Height = 7,
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
+            Fill = LiveOrange, Data = new EllipseGeometry(new Point(1, 1), 1, 1) };
         LicenceToastTitle = ToastText("");
         LicenceToastTitle.Name = "LicenceToastTitle";
         LicenceToastBody = ToastText("");
