@@ -62,7 +62,7 @@ internal sealed class AudioLevelService : IDisposable
 
         foreach (var slot in _slots)
         {
-            bool kindActive = slot.Type is InputType.Video or InputType.FolderVideo or InputType.Audio;
+            bool kindActive = slot.Type is InputType.Video or InputType.ImageFolder or InputType.Audio;
             var player = slot.ActiveMediaElement;
             // Audio slots play via the shared AudioPlaybackService session (no MediaElement
             // Position/Volume at all), so their data is sampled straight from there;

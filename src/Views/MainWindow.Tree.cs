@@ -84,8 +84,22 @@ public partial class MainWindow
         var locate = ShowWhen(new Button { Content = "Locate file…", Padding = new Thickness(6, 2, 6, 2),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, "IsMissingFile", "True");
         locate.Click += TileLocate_Click;
+        // The slot's audio level along the foot of the thumbnail. A web page shows the snake, and so
+        // does file playback while real levels are off or Eco is on; a camera's own audio is always
+        // measured.
+        var meter = ShowWhen(new AudioMeter { Height = 4, VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false },
+            "Type", AudioTypes);
+        Bind(meter, AudioMeter.LevelProperty, "LiveAudioLevel");
+        Bind(meter, AudioMeter.SnakeActiveProperty, "MeterSnakeActive");
+        Bind(meter, AudioMeter.IsWebViewProperty, "Type", match: "WebView");
+        meter.Style = new Style(typeof(AudioMeter))
+        {
+            Setters = { new Setter(AudioMeter.ForceSnakeProperty, new Binding("DataContext.MeterUseSnakeForVideo") { Source = this }) },
+            Triggers = { new DataTrigger { Binding = new Binding("Type"), Value = InputType.Camera,
+                Setters = { new Setter(AudioMeter.ForceSnakeProperty, false) } } },
+        };
         var thumbArea = Bind(WithChildren(new Grid { Background = Brushes.Black, ClipToBounds = true },
-                thumb, loadingMark, failedMark, failedSlides, cameraNote, locate),
+                thumb, loadingMark, failedMark, failedSlides, cameraNote, locate, meter),
             HeightProperty, "ThumbH", source: Tile);
 
         var liveMark = ShowWhen(Caption("LIVE", 10, LiveOrange), "IsLive", "True");
