@@ -381,7 +381,8 @@ public partial class MainWindow : Window
     private DispatcherTimer? _saveDismissTimer;
 
     /// <summary>
-    /// Mouse enters save area — dismiss timer cancelled; dropdown opens when a preset file is loaded (FR-004).
+    /// Mouse enters save area — dismiss timer cancelled; dropdown opens (FR-004), with or without a
+    /// loaded preset file, since it also holds Open and Clear show.
     /// </summary>
     private void SaveArea_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
     {
@@ -389,12 +390,8 @@ public partial class MainWindow : Window
         // the button into the popup keeps it open.
         _saveDismissTimer?.Stop();
 
-        var vm = (MainViewModel)DataContext;
-        if (!string.IsNullOrEmpty(vm.CurrentPresetFilePath))
-        {
-            System.Diagnostics.Trace.WriteLine($"[PRESET] Hover → opening dropdown: {DateTime.Now:HH:mm:ss.fff}");
-            SaveDropdownPopup.IsOpen = true;
-        }
+        System.Diagnostics.Trace.WriteLine($"[PRESET] Hover → opening dropdown: {DateTime.Now:HH:mm:ss.fff}");
+        SaveDropdownPopup.IsOpen = true;
     }
 
     /// <summary>
@@ -443,6 +440,26 @@ public partial class MainWindow : Window
         System.Diagnostics.Trace.WriteLine("[PRESET] Save As chosen from dropdown");
         SaveDropdownPopup.IsOpen = false;
         ((MainViewModel)DataContext).SaveAsPresetCommand.Execute(null);
+    }
+
+    /// <summary>
+    /// Dropdown Open chosen — opens a show from a .vids file.
+    /// </summary>
+    private void SaveDropdown_Open_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        System.Diagnostics.Trace.WriteLine("[PRESET] Open chosen from dropdown");
+        SaveDropdownPopup.IsOpen = false;
+        ((MainViewModel)DataContext).OpenPresetCommand.Execute(null);
+    }
+
+    /// <summary>
+    /// Dropdown Clear show chosen — clears every input after confirmation.
+    /// </summary>
+    private void SaveDropdown_Clear_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        System.Diagnostics.Trace.WriteLine("[PRESET] Clear show chosen from dropdown");
+        SaveDropdownPopup.IsOpen = false;
+        ((MainViewModel)DataContext).ClearShowCommand.Execute(null);
     }
 
     // MARK: - Taskbar UserPreferenceChanged Handler

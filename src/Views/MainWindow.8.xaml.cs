@@ -310,7 +310,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Save button with a hover dropdown that offers Save and Save As.
+    /// Save button with a hover dropdown that offers Save, Save As, Open and Clear show.
     /// </summary>
     private Grid BuildSaveButtonArea()
     {
@@ -320,13 +320,17 @@ public partial class MainWindow : Window
         saveItem.MouseLeftButtonUp += SaveDropdown_Save_Click;
         var saveAsItem = DropdownItem("Save As…");
         saveAsItem.MouseLeftButtonUp += SaveDropdown_SaveAs_Click;
+        var openItem = DropdownItem("Open…");
+        openItem.MouseLeftButtonUp += SaveDropdown_Open_Click;
+        var clearItem = DropdownItem("Clear show");
+        clearItem.MouseLeftButtonUp += SaveDropdown_Clear_Click;
 
         var dropdownFrame = new Border
         {
             Background = PanelBackground,
             BorderBrush = DividerBrush,
             BorderThickness = new Thickness(1),
-            Child = WithChildren(new StackPanel(), saveItem, saveAsItem),
+            Child = WithChildren(new StackPanel(), saveItem, saveAsItem, openItem, clearItem),
         };
         // The popup content is hosted in a separate window, so moving the pointer from the button
         // into the dropdown raises MouseLeave on SaveButtonArea. The same enter and leave handlers
