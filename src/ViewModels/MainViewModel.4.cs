@@ -183,7 +183,9 @@ public partial class MainViewModel : ObservableObject
             _ = ThumbnailHelper.ScanFolderAsync(slot,
                 (s, heicCount, totalCount) => HandleFolderHeicIssueAsync(s, heicCount, totalCount),
                 cts.Token,
-                cloudFilesSkipped: HandleFolderCloudFilesSkipped);
+                cloudFilesSkipped: HandleFolderCloudFilesSkipped)
+                // A panel that took the slot before its slides were listed is re-rendered.
+                .ContinueWith(_ => RefreshSlot(slot), TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         return slot;

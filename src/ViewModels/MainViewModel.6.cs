@@ -49,7 +49,9 @@ public partial class MainViewModel : ObservableObject
             // this scan.
             var folderCts = new CancellationTokenSource();
             slot.LoadCts = folderCts;
-            _ = ThumbnailHelper.ScanFolderAsync(slot, HandleFolderHeicIssueAsync, folderCts.Token, HandleFolderCloudFilesSkipped);
+            // The panels showing the slot are re-rendered once its slides are listed.
+            _ = ThumbnailHelper.ScanFolderAsync(slot, HandleFolderHeicIssueAsync, folderCts.Token, HandleFolderCloudFilesSkipped)
+                .ContinueWith(_ => RefreshSlot(slot), TaskScheduler.FromCurrentSynchronizationContext());
         }
         else if (slot.Type == InputType.PowerPoint)
         {
@@ -706,7 +708,9 @@ public partial class MainViewModel : ObservableObject
         var folderCts = new CancellationTokenSource();
         slot.LoadCts = folderCts;
         // Null callbacks mean no HEIC or cloud-file prompts during preset load.
-        var scanTask = ThumbnailHelper.ScanFolderAsync(slot, null, folderCts.Token, null);
+        // The slot may already be on a panel when its scan ends, so the panel is re-rendered then.
+        var scanTask = ThumbnailHelper.ScanFolderAsync(slot, null, folderCts.Token, null)
+            .ContinueWith(_ => RefreshSlot(slot), TaskScheduler.FromCurrentSynchronizationContext());
 
         return (slot, scanTask);
     }
