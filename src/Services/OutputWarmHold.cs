@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
 
 namespace DralaFen.App.Services;
 

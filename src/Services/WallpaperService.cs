@@ -786,7 +786,7 @@ namespace DralaFen.App.Services
     }
 
     // Shell desktop wallpaper COM interface (shobjidl_core.h). Members stand in the SDK's vtable
-    // order; the app calls only these first six, so the slideshow members after them are left out.
+    // order; the app calls only these first six, so the members after them are left out.
     [ComImport]
     [Guid("B92B56A9-8B55-4E14-9A89-0199BBB6F93B")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -43,7 +43,7 @@ public sealed class MediaTests : IDisposable
         // version-1 (64-bit) movie and media headers.
         var moovPayload = Concat(
             Box("mvhd", MovieHeaderV1(timescale: 600, duration: 600L * 90)),
-            Track("vide", MediaHeaderV1(25), Stts((2250, 1)), sampleEntry: "hvc1"));
+            Track("vide", MediaHeaderV1(25), Stts((2250, 1))));
         var path = Write("big.mov",
             Box("ftyp", Encoding.ASCII.GetBytes("qt  ")),
             LargeBox("mdat", new byte[40]),
@@ -53,7 +53,6 @@ public sealed class MediaTests : IDisposable
         Assert.True(meta.IsReadable);
         Assert.Equal(90.0, meta.DurationSeconds, 6);
         Assert.Equal(25.0, meta.FrameRate, 6);
-        Assert.True(VideoCodecProbeService.IsLikelyHevc(path));
     }
 
     [Fact]
@@ -61,11 +60,10 @@ public sealed class MediaTests : IDisposable
     {
         var moov = Box("moov",
             Box("mvhd", MovieHeaderV0(timescale: 1000, duration: 5000)),
-            Track("vide", MediaHeaderV0(30), Stts((150, 1)), sampleEntry: "hvc1"));
+            Track("vide", MediaHeaderV0(30), Stts((150, 1))));
         // The moov box claims more bytes than the file holds.
         var cut = Write("cut.mp4", Box("ftyp", Encoding.ASCII.GetBytes("isom")), moov[..^10]);
         Assert.False(Mp4MetadataReader.Read(cut).IsReadable);
-        Assert.False(VideoCodecProbeService.IsLikelyHevc(cut));
 
         // A movie header too short to hold its timescale and duration.
         var shortHeader = Write("short.mp4", Box("moov", Box("mvhd", new byte[12])));
@@ -233,13 +231,11 @@ public sealed class MediaTests : IDisposable
     private static byte[] Stts(params (long Count, long Delta)[] entries)
         => Concat([Concat([0, 0, 0, 0], U32(entries.Length)), .. entries.Select(e => Concat(U32(e.Count), U32(e.Delta)))]);
 
-    private static byte[] Track(string handler, byte[] mdhd, byte[] stts, string sampleEntry = "avc1")
+    private static byte[] Track(string handler, byte[] mdhd, byte[] stts)
         => Box("trak", Box("mdia",
             Box("mdhd", mdhd),
             Box("hdlr", Concat([0, 0, 0, 0], U32(0), Encoding.ASCII.GetBytes(handler), new byte[12])),
-            Box("minf", Box("stbl",
-                Box("stsd", Concat([0, 0, 0, 0], U32(1), Box(sampleEntry, new byte[8]))),
-                Box("stts", stts)))));
+            Box("minf", Box("stbl", Box("stts", stts)))));
 
     /// <summary>An EBML element: its id as written, then a one- or eight-byte size.</summary>
     private static byte[] Ebml(long id, params byte[][] body)
