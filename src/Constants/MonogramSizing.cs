@@ -6,11 +6,6 @@ namespace DralaFen.App.Constants;
 /// </summary>
 internal static class MonogramSizing
 {
-    /// <summary>The smallest and largest size a fit gives — the same range MonogramCanvas's corner
-    /// drag keeps to.</summary>
-    public const double MinFontSize = 8;
-    public const double MaxFontSize = 4000;
-
     /// <summary>Share of the canvas width one line may take.</summary>
     public const double WidthFill = 0.8;
 

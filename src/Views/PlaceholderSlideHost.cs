@@ -71,5 +71,3 @@ internal sealed class PlaceholderSlideHost : ITutorialSlideHost
 
     internal void RaiseLoadFailed(string reason) => LoadFailed?.Invoke(reason);
 }
-
-internal sealed record HotkeyChip(string Action, string Key, bool IsWarning);

@@ -86,7 +86,7 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
     public bool PendingAudioDeviceChanged =>
         _selectedAudioDevice is { } picked && !string.Equals(picked.Id, _liveOutput()?.Id, StringComparison.Ordinal);
 
-    /// <summary>True when Apply would change something: a stored setting or the output device.</summary>
+    /// <summary>True when the draft differs from what is in effect: the theme, a hotkey row or the output device.</summary>
     public bool IsDirty => _isDirty;
 
     /// <summary>The row's name as the Hotkeys tab labels it.</summary>
@@ -241,3 +241,5 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
 
     private void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
+
+internal sealed record HotkeyChip(string Action, string Key, bool IsWarning);

@@ -37,6 +37,6 @@ internal static class MonogramAutoFit
         var maxW = canvasW * MonogramSizing.WidthFill;
         var maxH = canvasH * MonogramSizing.HeightFill / visibleLines;
         var size = ProbeSize * Math.Min(maxW / probe.Width, maxH / probe.Height);
-        return Math.Clamp(size, MonogramSizing.MinFontSize, MonogramSizing.MaxFontSize);
+        return Math.Clamp(size, MonogramCanvas.MinFontSize, MonogramCanvas.MaxFontSize);
     }
 }

@@ -18,8 +18,8 @@ namespace DralaFen.App.Views.Controls;
 public sealed class MonogramCanvas : Grid
 {
     private static readonly Color AccentColor = Color.FromRgb(0x27, 0xAE, 0x60);
-    private const double MinFontSize = 8;
-    private const double MaxFontSize = 4000;
+    internal const double MinFontSize = 8;
+    internal const double MaxFontSize = 4000;
 
     private readonly Canvas _canvas;
     private readonly Line _hSnap;
