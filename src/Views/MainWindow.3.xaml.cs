@@ -421,7 +421,8 @@ public partial class MainWindow : Window
     private const double HeaderFull = 32d;
     private const double BadgeFull = 24d;
     private const double LabelRowFull = 22d;
-    // The display column's share beside the preview's 1, and the live-frame stroke width.
+    // The display column's share beside the preview's 1, the live-frame stroke width, and the
+    // drop bar's gap from a tile.
     private const double DriftToleranceSec = 1.5d;
 
     private InputSlot? _renamingSlot;
@@ -766,8 +767,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A tile's header holds its name and its buttons (rename, audio warning, settings) and can give
-    /// up height down to the tallest of those buttons. With no tile laid out there is nothing to
+    /// A tile's header holds its name and its rename and settings buttons, and can give up height
+    /// down to the tallest button the tiles show. With no tile laid out there is nothing to
     /// measure, and the header keeps its full height.
     /// </summary>
     private double TileHeaderMinimumHeight()

@@ -277,7 +277,7 @@ public partial class MainWindow : Window
     private void SettingsButton_Click(object sender, RoutedEventArgs e) => OpenSettings();
 
     /// <summary>
-    /// The status bar's "Report a problem" link: the bug report form is on Settings' Support tab.
+    /// The "Report a bug" link under the display panel: the bug report form is on Settings' Support tab.
     /// </summary>
     private void BugReportLink_Click(object sender, MouseButtonEventArgs e)
     {

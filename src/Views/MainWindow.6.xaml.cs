@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     // Border accents of the info toasts: red for FTB, amber for a warning, green for a good state,
     // grey otherwise.
     private const string InfoToastFtbAccent = "#E74C3C";
-    private const string InfoToastAmberAccent = "#E0903A";
+    private const string InfoToastAmberAccent = "#F39C12";
     private const string InfoToastGreenAccent = "#27AE60";
     private const string InfoToastDefaultAccent = "#888888";
 
