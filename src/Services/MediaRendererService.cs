@@ -24,7 +24,7 @@ namespace DralaFen.App.Services
         private const string GenericVideoFailureMessage = "Video failed to load";
         internal const string PlayedThenFailedMessage = "Playback stopped — this input failed while playing. Try reloading it or switching to another input.";
 
-        private static readonly HashSet<string> VideoExts = new(StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> VideoExts = new(StringComparer.OrdinalIgnoreCase)
         { ".mp4", ".mov", ".avi", ".mkv", ".wmv", ".m4v" };
 
         /// <summary>

@@ -36,11 +36,6 @@ public static partial class ThumbnailHelper
         ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".webp", ".heic", ".heif"
     };
 
-    private static readonly HashSet<string> FolderVideoExts = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ".mp4", ".mov", ".avi", ".mkv", ".wmv", ".m4v"
-    };
-
     private static bool IsHeic(string path) => Path.GetExtension(path).ToLowerInvariant() is ".heic" or ".heif";
 
     // ── Thumbnails ────────────────────────────────────────────────────────────
@@ -196,7 +191,7 @@ public static partial class ThumbnailHelper
                 var local = new List<string>();
                 var online = new List<string>();
                 foreach (var file in Directory.EnumerateFiles(folder)
-                             .Where(f => FolderImageExts.Contains(Path.GetExtension(f)) || FolderVideoExts.Contains(Path.GetExtension(f)))
+                             .Where(f => FolderImageExts.Contains(Path.GetExtension(f)) || MediaRendererService.VideoExts.Contains(Path.GetExtension(f)))
                              .OrderBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase))
                 {
                     ct.ThrowIfCancellationRequested();
