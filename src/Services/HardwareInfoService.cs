@@ -32,7 +32,7 @@ internal static class HardwareInfoService
     public static double TotalPhysicalMemoryGB { get; } = ReadTotalPhysicalMemoryGB();
 
     /// <summary>
-    /// The Web Browser count at which adding one more shows the warning: 2 under 8 GB, 3 under
+    /// The Web Browser count whose add shows the warning (at 4, adding the fourth): 2 under 8 GB, 3 under
     /// 16 GB, 4 under 32 GB, 6 from 32 GB. Unknown memory takes the cautious 2.
     /// </summary>
     public static int GetWebBrowserSlotWarningThreshold() => TotalPhysicalMemoryGB switch

@@ -65,7 +65,12 @@ public partial class MainWindow
                     Trace.WriteLine("[LICENCE-TOAST] Licence card due, but the gate is up — the gate speaks for the licence; no card.");
                     return;
                 }
-                ShowLicenceCard(App.StartupLicenceVerdict, now: false);
+                // Only the expiry card is due here; the offline pair has its own schedule below,
+                // which first asks whether this session already reached the server.
+                if (ExpiringKind(App.StartupLicenceVerdict, out var why) == LicenceCardKind.Expiring)
+                    ShowLicenceCardKind(LicenceCardKind.Expiring, App.StartupLicenceVerdict, why);
+                else
+                    Trace.WriteLine($"[LICENCE-TOAST] No expiry card: {why}.");
             };
             _licenceCardTimer.Start();
         }

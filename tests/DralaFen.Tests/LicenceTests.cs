@@ -7,16 +7,9 @@ namespace DralaFen.Tests;
 /// The licence rules that run without WPF: the key's written form, the trial plan, the refusal
 /// markers, the seat list's wording and the slot cap a licence sets.
 /// </summary>
+[Collection("AppDataDir")]
 public class LicenceTests
 {
-    static LicenceTests()
-    {
-        // The markers live in the data folder; a test never writes the operator's own.
-        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("DRALAFEN_TEST_DATA_DIR")))
-            Environment.SetEnvironmentVariable("DRALAFEN_TEST_DATA_DIR",
-                Path.Combine(Path.GetTempPath(), "dralafen-tests-" + Environment.ProcessId));
-    }
-
     [Fact]
     public void KeyFormat_MessyInputBecomesOneCanonicalKey()
     {
