@@ -9,13 +9,13 @@ public partial class MainWindow
 
     /// <summary>
     /// App.OnStartup hands over the .vids file the app was opened with, before the window loads;
-    /// RunPendingStartupPreset runs it once the fly-in is done, or once the gate is passed.
+    /// RunPendingStartupPreset runs it once the fly-in has started (or bailed), or once the gate is passed.
     /// </summary>
     internal void QueueStartupPreset(string? path)
     {
         _pendingStartupPreset = path;
         if (path is not null)
-            Trace.WriteLine($"[PRESET] Command-line preset queued for after the fly-in: '{path}'");
+            Trace.WriteLine($"[PRESET] Command-line preset queued for the fly-in: '{path}'");
     }
 
     /// <summary>A .vids file the app was opened with that does not exist: named in the load-failed toast.</summary>
