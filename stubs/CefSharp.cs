@@ -242,22 +242,12 @@ namespace CefSharp
 
     public sealed class AddressChangedEventArgs : EventArgs
     {
-        public AddressChangedEventArgs(string address) => Address = address;
-
-        public string Address { get; }
+        public string Address { get; } = string.Empty;
     }
 
     public sealed class LoadingStateChangedEventArgs : EventArgs
     {
-        public LoadingStateChangedEventArgs(IBrowser browser, bool canGoBack, bool canGoForward, bool isLoading)
-        {
-            Browser = browser;
-            CanGoBack = canGoBack;
-            CanGoForward = canGoForward;
-            IsLoading = isLoading;
-        }
-
-        public IBrowser Browser { get; }
+        public IBrowser Browser { get; } = null!;
         public bool CanGoBack { get; }
         public bool CanGoForward { get; }
         public bool IsLoading { get; }
@@ -265,9 +255,7 @@ namespace CefSharp
 
     public sealed class FrameLoadStartEventArgs : EventArgs
     {
-        public FrameLoadStartEventArgs(IFrame frame) => Frame = frame;
-
-        public IFrame Frame { get; }
+        public IFrame Frame { get; } = null!;
     }
 
     public static class WebBrowserExtensions
@@ -285,14 +273,6 @@ namespace CefSharp.OffScreen
 {
     public sealed class OnPaintEventArgs : EventArgs
     {
-        public OnPaintEventArgs(bool isPopup, int width, int height, IntPtr bufferHandle)
-        {
-            IsPopup = isPopup;
-            Width = width;
-            Height = height;
-            BufferHandle = bufferHandle;
-        }
-
         public bool IsPopup { get; }
         public int Width { get; }
         public int Height { get; }

@@ -98,7 +98,7 @@ public enum KeyGateState
     A7SeatsInUse = B4SeatsInUse,
 }
 
-/// <summary>How the gate's key field looks; None leaves it as it is.</summary>
+/// <summary>How the gate's key field looks; None hides the field.</summary>
 public enum KeyGateFieldMode
 {
     None,

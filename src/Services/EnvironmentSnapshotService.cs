@@ -7,16 +7,12 @@ namespace DralaFen.App.Services;
 /// <summary>
 /// Writes the environment a show runs in — the display topology and the audience display — to
 /// the debug log at startup, then keeps it current: a topology watcher logs a fresh snapshot
-/// whenever Windows announces a display change, and a slow sweep catches
-/// a change nothing announced (a projector that switched modes on its own). A snapshot equal to
-/// the last one logged is not repeated.
+/// whenever Windows announces a display change. A snapshot equal to the last one logged is not
+/// repeated.
 /// </summary>
 internal sealed class EnvironmentSnapshotService : IDisposable
 {
-    private static readonly TimeSpan SweepInterval = TimeSpan.FromMinutes(5);
-
     private readonly DisplayService _displayService;
-    private DispatcherTimer? _sweepTimer;
     private Dispatcher? _dispatcher;
     private string? _lastSnapshot;
     private bool _watching;
@@ -26,7 +22,7 @@ internal sealed class EnvironmentSnapshotService : IDisposable
         _displayService = displayService;
     }
 
-    /// <summary>Logs the first snapshot and starts the watcher and the sweep. Call on the UI thread.</summary>
+    /// <summary>Logs the first snapshot and starts the watcher. Call on the UI thread.</summary>
     public void Start()
     {
         _dispatcher = Dispatcher.CurrentDispatcher;
@@ -34,10 +30,6 @@ internal sealed class EnvironmentSnapshotService : IDisposable
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         _watching = true;
-
-        _sweepTimer = new DispatcherTimer { Interval = SweepInterval };
-        _sweepTimer.Tick += (_, _) => LogSnapshot("sweep");
-        _sweepTimer.Start();
     }
 
     public void Dispose()
@@ -47,8 +39,6 @@ internal sealed class EnvironmentSnapshotService : IDisposable
             SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
             _watching = false;
         }
-        _sweepTimer?.Stop();
-        _sweepTimer = null;
     }
 
     // SystemEvents may raise on its own thread; the snapshot is always taken on the UI thread.

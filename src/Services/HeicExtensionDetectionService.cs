@@ -77,10 +77,9 @@ public static class HeicExtensionDetectionService
         }
         catch (Exception ex)
         {
-            // The cache keeps its last real answer; this call reports both missing, which at
-            // worst offers the operator the Store pages.
-            Trace.WriteLine($"[VFAIL] extensions ({via}): package query FAILED ({ex.GetType().Name}: {ex.Message}) — reporting both as missing, cache unchanged");
-            return new HeicExtensionStatus(false, false);
+            // The cache keeps its last real answer; the caller gets the failure as a faulted task.
+            Trace.WriteLine($"[VFAIL] extensions ({via}): package query FAILED ({ex.GetType().Name}: {ex.Message}) — cache unchanged");
+            throw;
         }
     }
 }

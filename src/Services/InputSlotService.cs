@@ -20,7 +20,7 @@ public class InputSlotService
     /// How many slots may exist. Moved only through <see cref="ApplyLicensedSlotCap"/>, which asks
     /// <see cref="LicensedCapacity.DecideCapChange"/> first.
     /// </summary>
-    public int MaxSlots { get; set; } = LicensedCapacity.DefaultMaxSlots;
+    public int MaxSlots { get; private set; } = LicensedCapacity.DefaultMaxSlots;
 
     public int? LiveSlotIndex { get; private set; }
 

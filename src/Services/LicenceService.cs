@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 
-#nullable disable
 namespace DralaFen.App.Services
 {
     /// <summary>

@@ -1629,7 +1629,7 @@ namespace DralaFen.App.Services
         /// its video, browser or camera when available, otherwise a frozen
         /// snapshot of the surface. Null means cut without a cover.
         /// </summary>
-        public UIElement BuildSwitchCover(InputSlot outgoing, FrameworkElement surface, bool forOutput)
+        public UIElement BuildSwitchCover(InputSlot? outgoing, FrameworkElement surface, bool forOutput)
         {
             if (outgoing is null) return null;
 

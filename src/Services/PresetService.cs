@@ -109,13 +109,8 @@ public class PresetService
         Extra = s.UnknownFields,
     };
 
-    public void SaveToFile(Preset preset, string filePath)
-    {
-        // Written beside the target first, so a failed write never leaves half a show behind.
-        var temp = filePath + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(preset, JsonOptions));
-        File.Move(temp, filePath, overwrite: true);
-    }
+    public void SaveToFile(Preset preset, string filePath) =>
+        File.WriteAllText(filePath, JsonSerializer.Serialize(preset, JsonOptions));
 
     /// <summary>The show in the file; null when the file holds a JSON null. Throws when it is not a show.</summary>
     public Preset? LoadFromFile(string filePath) =>

@@ -225,8 +225,8 @@ public partial class MainViewModel : ObservableObject
         InputSlot pv = PreviewSlot;
         if (pv != null)
         {
-            bool reused = TryReuseWarmMe(pv, out MediaElement warmPv);
-            PreviewContent = reused ? (UIElement)warmPv : _mediaRenderer.RenderSlot(pv);
+            bool reused = TryReuseWarmMe(pv, out MediaElement? warmPv);
+            PreviewContent = reused ? warmPv! : _mediaRenderer.RenderSlot(pv);
         }
     }
     internal void HarnessResizeWebBrowsers() => ResizeWebBrowsersToAudience("aspect harness");

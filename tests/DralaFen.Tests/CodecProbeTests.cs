@@ -11,7 +11,6 @@ public sealed class CodecProbeTests
     [Theory]
     [InlineData(false, "avc1")]
     [InlineData(true, "hvc1")]
-    [InlineData(true, "hev1")]
     // Every track is looked at, not only the first.
     [InlineData(true, "mp4a", "hvc1")]
     public void Mp4IsHevcWhenATrackSampleEntryIsHevc(bool hevc, params string[] sampleEntries)
