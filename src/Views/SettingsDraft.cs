@@ -14,7 +14,7 @@ namespace DralaFen.App.Views;
 internal sealed class SettingsDraft : INotifyPropertyChanged
 {
     /// <summary>The hotkey rows, in the Hotkeys tab's order; each is the Tag its row buttons carry.</summary>
-    private static readonly string[] Actions = ["Next", "Back", "FadeToBlack", "TitleCard", "Blank"];
+    private static readonly string[] Actions = ["Next", "Back", "FadeToBlack"];
 
     private readonly AppSettingsService _settings;
     private readonly Func<AudioOutputDevice?> _liveOutput;
@@ -23,6 +23,11 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
     private readonly Dictionary<string, List<string>> _keys = new();
 
     private bool _isDarkTheme;
+    private bool _switchTransitionsEnabled;
+    private bool _ftbOnMonitorDisconnect;
+    private bool _ftbOnMonitorReconnect;
+    private bool _hideEcoButton;
+    private bool _liveThumbnailsEnabled;
     private AudioOutputDevice? _selectedAudioDevice;
     private bool _isDirty;
 
@@ -38,8 +43,6 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
     public ObservableCollection<HotkeyChip> HotkeyNextChips { get; } = new();
     public ObservableCollection<HotkeyChip> HotkeyBackChips { get; } = new();
     public ObservableCollection<HotkeyChip> HotkeyFadeToBlackChips { get; } = new();
-    public ObservableCollection<HotkeyChip> HotkeyTitleCardChips { get; } = new();
-    public ObservableCollection<HotkeyChip> HotkeyBlankChips { get; } = new();
 
     /// <summary>The rows' bindings in the stored comma-list form, e.g. "PageDown,Right".</summary>
     public string HotkeyNext => Binding("Next");
@@ -66,6 +69,37 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
         set => IsDarkTheme = !value;
     }
 
+    /// <summary>The Switching pane's check boxes, one per AppSettingsService setting of the same name.</summary>
+    public bool SwitchTransitionsEnabled
+    {
+        get => _switchTransitionsEnabled;
+        set => SetFlag(ref _switchTransitionsEnabled, value, nameof(SwitchTransitionsEnabled));
+    }
+
+    public bool FtbOnMonitorDisconnect
+    {
+        get => _ftbOnMonitorDisconnect;
+        set => SetFlag(ref _ftbOnMonitorDisconnect, value, nameof(FtbOnMonitorDisconnect));
+    }
+
+    public bool FtbOnMonitorReconnect
+    {
+        get => _ftbOnMonitorReconnect;
+        set => SetFlag(ref _ftbOnMonitorReconnect, value, nameof(FtbOnMonitorReconnect));
+    }
+
+    public bool HideEcoButton
+    {
+        get => _hideEcoButton;
+        set => SetFlag(ref _hideEcoButton, value, nameof(HideEcoButton));
+    }
+
+    public bool LiveThumbnailsEnabled
+    {
+        get => _liveThumbnailsEnabled;
+        set => SetFlag(ref _liveThumbnailsEnabled, value, nameof(LiveThumbnailsEnabled));
+    }
+
     /// <summary>The device picked in the AUDIO OUTPUT dropdown; null when the pick left the list.</summary>
     public AudioOutputDevice? SelectedAudioDevice
     {
@@ -86,15 +120,16 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
     public bool PendingAudioDeviceChanged =>
         _selectedAudioDevice is { } picked && !string.Equals(picked.Id, _liveOutput()?.Id, StringComparison.Ordinal);
 
-    /// <summary>True when the draft differs from what is in effect: the theme, a hotkey row or the output device.</summary>
+    /// <summary>
+    /// True when the draft differs from what is in effect: the theme, a Switching setting, a hotkey
+    /// row or the output device.
+    /// </summary>
     public bool IsDirty => _isDirty;
 
     /// <summary>The row's name as the Hotkeys tab labels it.</summary>
     public static string DisplayName(string action) => action switch
     {
         "FadeToBlack" => "Fade to black",
-        "TitleCard" => "Title card",
-        "Blank" => "Blank screen",
         _ => action,
     };
 
@@ -104,6 +139,8 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
     /// </summary>
     public string? AddKey(string action, string keyName)
     {
+        // Looked up first: a row the draft doesn't hold throws before any key has left its row.
+        var keys = _keys[action];
         string? movedFrom = null;
         foreach (var other in Actions)
         {
@@ -111,8 +148,8 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
                 movedFrom = DisplayName(other);
         }
         // Pressing a key the row already has leaves the row as it is.
-        if (!_keys[action].Exists(k => SameKey(k, keyName)))
-            _keys[action].Add(keyName);
+        if (!keys.Exists(k => SameKey(k, keyName)))
+            keys.Add(keyName);
         HotkeysChanged();
         return movedFrom;
     }
@@ -129,7 +166,7 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
         HotkeysChanged();
     }
 
-    /// <summary>Every row back to AppSettingsService's defaults; rows without one are emptied.</summary>
+    /// <summary>Every row back to AppSettingsService's defaults.</summary>
     public void ResetClickerKeys()
     {
         foreach (var action in Actions)
@@ -150,6 +187,11 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
     public void RefreshDirty()
     {
         var dirty = _isDarkTheme != _settings.AppearanceDark
+                    || _switchTransitionsEnabled != _settings.SwitchTransitionsEnabled
+                    || _ftbOnMonitorDisconnect != _settings.FtbOnMonitorDisconnect
+                    || _ftbOnMonitorReconnect != _settings.FtbOnMonitorReconnect
+                    || _hideEcoButton != _settings.HideEcoButton
+                    || _liveThumbnailsEnabled != _settings.LiveThumbnailsEnabled
                     || Actions.Any(a => Binding(a) != string.Join(",", Split(StoredBinding(a))))
                     || PendingAudioDeviceChanged;
         Raise(nameof(PendingAudioDeviceChanged));
@@ -159,17 +201,30 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Apply: writes the theme and the clicker bindings AppSettingsService stores. A binding still
-    /// equal to what is in effect is not written, so an unset key keeps following the default.
+    /// Apply: writes the theme, the Switching settings and the clicker bindings AppSettingsService
+    /// stores. The bindings are written only when a row changed, and then all three: a file without
+    /// HotkeyNext and HotkeyBack is read on the next start as a pre-clicker one, which brings a
+    /// cleared key back as its default.
     /// </summary>
     public void Commit()
     {
         _settings.AppearanceDark = _isDarkTheme;
-        if (HotkeyNext != _settings.EffectiveHotkeyNext) _settings.HotkeyNext = HotkeyNext;
-        if (HotkeyBack != _settings.EffectiveHotkeyBack) _settings.HotkeyBack = HotkeyBack;
-        if (HotkeyFadeToBlack != _settings.EffectiveHotkeyFadeToBlack) _settings.HotkeyFadeToBlack = HotkeyFadeToBlack;
-        Trace.WriteLine($"[SETTINGS] Apply: dark={_isDarkTheme}, Next='{HotkeyNext}', Back='{HotkeyBack}', " +
-                        $"FTB='{HotkeyFadeToBlack}'");
+        _settings.SwitchTransitionsEnabled = _switchTransitionsEnabled;
+        _settings.FtbOnMonitorDisconnect = _ftbOnMonitorDisconnect;
+        _settings.FtbOnMonitorReconnect = _ftbOnMonitorReconnect;
+        _settings.HideEcoButton = _hideEcoButton;
+        _settings.LiveThumbnailsEnabled = _liveThumbnailsEnabled;
+        if (HotkeyNext != _settings.EffectiveHotkeyNext || HotkeyBack != _settings.EffectiveHotkeyBack
+            || HotkeyFadeToBlack != _settings.EffectiveHotkeyFadeToBlack)
+        {
+            _settings.HotkeyNext = HotkeyNext;
+            _settings.HotkeyBack = HotkeyBack;
+            _settings.HotkeyFadeToBlack = HotkeyFadeToBlack;
+        }
+        Trace.WriteLine($"[SETTINGS] Apply: dark={_isDarkTheme}, transitions={_switchTransitionsEnabled}, " +
+                        $"ftbDisconnect={_ftbOnMonitorDisconnect}, ftbReconnect={_ftbOnMonitorReconnect}, " +
+                        $"hideEco={_hideEcoButton}, liveThumbs={_liveThumbnailsEnabled}, Next='{HotkeyNext}', " +
+                        $"Back='{HotkeyBack}', FTB='{HotkeyFadeToBlack}'");
         RefreshDirty();
     }
 
@@ -183,19 +238,26 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
     private void Load()
     {
         _isDarkTheme = _settings.AppearanceDark;
+        _switchTransitionsEnabled = _settings.SwitchTransitionsEnabled;
+        _ftbOnMonitorDisconnect = _settings.FtbOnMonitorDisconnect;
+        _ftbOnMonitorReconnect = _settings.FtbOnMonitorReconnect;
+        _hideEcoButton = _settings.HideEcoButton;
+        _liveThumbnailsEnabled = _settings.LiveThumbnailsEnabled;
         _selectedAudioDevice = _liveOutput();
         foreach (var action in Actions)
             _keys[action] = Split(StoredBinding(action)).ToList();
         Raise(nameof(IsDarkTheme));
         Raise(nameof(IsLightTheme));
+        Raise(nameof(SwitchTransitionsEnabled));
+        Raise(nameof(FtbOnMonitorDisconnect));
+        Raise(nameof(FtbOnMonitorReconnect));
+        Raise(nameof(HideEcoButton));
+        Raise(nameof(LiveThumbnailsEnabled));
         Raise(nameof(SelectedAudioDevice));
         HotkeysChanged();
     }
 
-    /// <summary>
-    /// What is in effect for the row. AppSettingsService holds no binding for Title card and Blank
-    /// screen, so those rows start empty and live only as long as the window.
-    /// </summary>
+    /// <summary>What is in effect for the row.</summary>
     private string StoredBinding(string action) => action switch
     {
         "Next" => _settings.EffectiveHotkeyNext,
@@ -216,30 +278,28 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
         FillChips(HotkeyNextChips, "Next");
         FillChips(HotkeyBackChips, "Back");
         FillChips(HotkeyFadeToBlackChips, "FadeToBlack");
-        FillChips(HotkeyTitleCardChips, "TitleCard");
-        FillChips(HotkeyBlankChips, "Blank");
         Raise(nameof(HotkeyNext));
         Raise(nameof(HotkeyBack));
         Raise(nameof(HotkeyFadeToBlack));
         RefreshDirty();
     }
 
-    /// <summary>
-    /// A chip is a warning when Switch or Play/Pause (stored, but with no row here) also hold its
-    /// key: the main window runs only the first action a key matches, so one of the two never fires.
-    /// </summary>
     private void FillChips(ObservableCollection<HotkeyChip> chips, string action)
     {
         chips.Clear();
         foreach (var key in _keys[action])
-        {
-            var shadowed = Split(_settings.EffectiveHotkeySwitch).Concat(Split(_settings.EffectiveHotkeyPlayPause))
-                .Any(k => SameKey(k, key));
-            chips.Add(new HotkeyChip(action, key, shadowed));
-        }
+            chips.Add(new HotkeyChip(action, key));
+    }
+
+    private void SetFlag(ref bool field, bool value, string name)
+    {
+        if (field == value) return;
+        field = value;
+        Raise(name);
+        RefreshDirty();
     }
 
     private void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
 
-internal sealed record HotkeyChip(string Action, string Key, bool IsWarning);
+internal sealed record HotkeyChip(string Action, string Key);

@@ -26,8 +26,49 @@ public sealed class SettingsDraftTests
 
         Assert.Equal("PageDown", settings.EffectiveHotkeyNext);
         Assert.Equal("PageUp,Left,Right", settings.EffectiveHotkeyBack);
-        // A row left as it was is not written, so it keeps following the default.
-        Assert.Null(settings.HotkeyFadeToBlack);
+        Assert.False(draft.IsDirty);
+    }
+
+    [Fact]
+    public void AClearedKeyIsStillClearedWhenTheFileIsLoadedAgain()
+    {
+        var draft = new SettingsDraft(new AppSettingsService(), () => null);
+        draft.ClearAction("FadeToBlack");
+
+        draft.Commit();
+
+        Assert.Equal("", new AppSettingsService().EffectiveHotkeyFadeToBlack);
+    }
+
+    [Fact]
+    public void AKeyCannotMoveIntoARowThatIsNotStored()
+    {
+        var draft = new SettingsDraft(new AppSettingsService(), () => null);
+
+        Assert.Throws<KeyNotFoundException>(() => draft.AddKey("Blank", "B"));
+        Assert.Equal("B", draft.HotkeyFadeToBlack);
+    }
+
+    [Fact]
+    public void TheSwitchingBoxesAreStoredOnApplyAndDroppedOnCancel()
+    {
+        var settings = new AppSettingsService();
+        var draft = new SettingsDraft(settings, () => null);
+        void TickAll() => draft.SwitchTransitionsEnabled = draft.FtbOnMonitorDisconnect =
+            draft.FtbOnMonitorReconnect = draft.HideEcoButton = draft.LiveThumbnailsEnabled = true;
+
+        TickAll();
+        Assert.True(draft.IsDirty);
+        draft.Discard();
+
+        Assert.False(draft.SwitchTransitionsEnabled || draft.FtbOnMonitorDisconnect || draft.FtbOnMonitorReconnect
+                     || draft.HideEcoButton || draft.LiveThumbnailsEnabled || draft.IsDirty);
+
+        TickAll();
+        draft.Commit();
+
+        Assert.True(settings.SwitchTransitionsEnabled && settings.FtbOnMonitorDisconnect && settings.FtbOnMonitorReconnect
+                    && settings.HideEcoButton && settings.LiveThumbnailsEnabled);
         Assert.False(draft.IsDirty);
     }
 
