@@ -188,6 +188,8 @@ public partial class MainWindow : Window
         Width = 1440;
         Height = 900;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        // The window opens maximised; App sets Normal for a gated launch (RunStartupGate maximises).
+        WindowState = WindowState.Maximized;
         Background = WindowBackground;
         Foreground = Brushes.White;
         SetBinding(TitleProperty, new Binding("WindowTitle"));
@@ -586,6 +588,7 @@ public partial class MainWindow : Window
             Foreground = Brushes.White,
             BorderThickness = new Thickness(0),
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            Focusable = false,
         }, "SwitchMediaCommand");
         var twoTone = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
         twoTone.GradientStops.Add(new GradientStop(PreviewGreen.Color, 0.5));
@@ -669,6 +672,10 @@ public partial class MainWindow : Window
         PreviewWebRefreshBtn = Cmd(CreateButton("PreviewWebRefreshBtn", null, "⟳"), "WebReloadPreviewCommand");
         Bind(PreviewWebBackBtn, IsEnabledProperty, "PreviewSlotCanGoBack");
         Bind(PreviewWebForwardBtn, IsEnabledProperty, "PreviewSlotCanGoForward");
+        var previewZoomOut = Cmd(CreateButton(null, null, "−"), "WebViewZoomOutCommand", "PreviewSlot.SlotIndex");
+        var previewZoomIn = Cmd(CreateButton(null, null, "+"), "WebViewZoomInCommand", "PreviewSlot.SlotIndex");
+        Bind(previewZoomOut, IsEnabledProperty, "PreviewSlot.CanWebViewZoomOut");
+        Bind(previewZoomIn, IsEnabledProperty, "PreviewSlot.CanWebViewZoomIn");
 
         PreviewUrlBar = new TextBox { Name = "PreviewUrlBar", VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 2, 0, 2) };
         // Two-way but written back only on request, so typing never changes the slot's address;
@@ -714,7 +721,9 @@ public partial class MainWindow : Window
             At(ShowWhen(PreviewWebBackBtn, "PreviewSlot.Type", "WebView"), 1, 0),
             At(ShowWhen(PreviewWebForwardBtn, "PreviewSlot.Type", "WebView"), 1, 1),
             At(ShowWhen(PreviewWebRefreshBtn, "PreviewSlot.Type", "WebView"), 1, 2),
-            At(ShowWhen(PreviewUrlBar, "PreviewSlot.Type", "WebView"), 1, 3, 5),
+            At(ShowWhen(PreviewUrlBar, "PreviewSlot.Type", "WebView"), 1, 3, 3),
+            At(ShowWhen(previewZoomOut, "PreviewSlot.Type", "WebView"), 1, 6),
+            At(ShowWhen(previewZoomIn, "PreviewSlot.Type", "WebView"), 1, 7),
             At(ShowWhen(PreviewLoopBtn, "PreviewSlot.Type", LoopTypes), 2, 0),
             At(ShowWhen(PreviewAudioBtn, "PreviewSlot.Type", AudioTypes), 2, 1),
             At(ShowWhen(PreviewVolumeSlider, "PreviewSlot.Type", AudioTypes), 2, 2),
@@ -805,7 +814,9 @@ public partial class MainWindow : Window
         DisplayBadge.Margin = new Thickness(6, 0, 0, 0);
         DisplayPanelUnit = WithChildren(new StackPanel { Name = "DisplayPanelUnit" }, DisplayBadge, DisplayFrameHost);
 
-        FtbButton = new ToggleButton { Name = "FtbButton", Content = "FTB", ToolTip = "Fade to black", Padding = new Thickness(10, 3, 10, 3) };
+        // The FTB, Display and ECO toggles take no keyboard focus, so a stray Enter or Space never
+        // flips them again.
+        FtbButton = new ToggleButton { Name = "FtbButton", Content = "FTB", ToolTip = "Fade to black", Padding = new Thickness(10, 3, 10, 3), Focusable = false };
         Bind(FtbButton, ToggleButton.IsCheckedProperty, "IsFtbActive", BindingMode.TwoWay);
         // The toggle writes the requested state first, then the command shows the audience display
         // or refuses and sets the state back.
@@ -815,19 +826,31 @@ public partial class MainWindow : Window
             ToolTip = "Show program on the audience display",
             Padding = new Thickness(10, 3, 10, 3),
             Margin = new Thickness(6, 0, 0, 0),
+            Focusable = false,
         }, "ToggleDisplayCommand");
         Bind(displayToggle, ToggleButton.IsCheckedProperty, "IsDisplayActive", BindingMode.TwoWay);
+        // Eco turns the real audio levels off; Settings can hide the button.
+        var ecoToggle = ShowWhen(new ToggleButton
+        {
+            Content = "ECO",
+            ToolTip = "Eco mode: no real audio levels",
+            Padding = new Thickness(10, 3, 10, 3),
+            Margin = new Thickness(6, 0, 0, 0),
+            Focusable = false,
+        }, "HideEcoButton", "False");
+        Bind(ecoToggle, ToggleButton.IsCheckedProperty, "IsEcoMode", BindingMode.TwoWay);
         BugReportLink = Link("BugReportLink", "Report a bug");
         // A TextBlock has no Click event, so mouse-down acts as the click for these links.
         BugReportLink.MouseLeftButtonDown += BugReportLink_Click;
         StatusBarToggleLink = Link("StatusBarToggleLink", "Hide status bar");
         StatusBarToggleLink.Margin = new Thickness(12, 0, 0, 0);
         StatusBarToggleLink.MouseLeftButtonDown += StatusBarToggleLink_Click;
-        DisplayControlsRow = At(WithChildren(Layout(new Grid { Name = "DisplayControlsRow", Margin = new Thickness(4, 6, 4, 0) }, "", "Auto Auto * Auto Auto"),
+        DisplayControlsRow = At(WithChildren(Layout(new Grid { Name = "DisplayControlsRow", Margin = new Thickness(4, 6, 4, 0) }, "", "Auto Auto Auto * Auto Auto"),
             FtbButton,
             At(displayToggle, 0, 1),
-            At(BugReportLink, 0, 3),
-            At(StatusBarToggleLink, 0, 4)), 1, 0);
+            At(ecoToggle, 0, 2),
+            At(BugReportLink, 0, 4),
+            At(StatusBarToggleLink, 0, 5)), 1, 0);
 
         DisplayColumnGrid = WithChildren(Layout(new Grid { Name = "DisplayColumnGrid", VerticalAlignment = VerticalAlignment.Top }, "Auto Auto", ""),
             DisplayPanelUnit,
@@ -881,6 +904,10 @@ public partial class MainWindow : Window
         DisplayWebRefreshBtn = Cmd(CreateButton("DisplayWebRefreshBtn", null, "⟳"), "WebReloadCommand");
         Bind(DisplayWebBackBtn, IsEnabledProperty, "LiveSlotCanGoBack");
         Bind(DisplayWebForwardBtn, IsEnabledProperty, "LiveSlotCanGoForward");
+        var displayZoomOut = Cmd(CreateButton(null, null, "−"), "WebViewZoomOutCommand", "LiveSlot.SlotIndex");
+        var displayZoomIn = Cmd(CreateButton(null, null, "+"), "WebViewZoomInCommand", "LiveSlot.SlotIndex");
+        Bind(displayZoomOut, IsEnabledProperty, "LiveSlot.CanWebViewZoomOut");
+        Bind(displayZoomIn, IsEnabledProperty, "LiveSlot.CanWebViewZoomIn");
         DisplayUrlBar = new TextBox { Name = "DisplayUrlBar", VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 2, 0, 2) };
         DisplayUrlBar.SetBinding(TextBox.TextProperty,
             new Binding("LiveSlot.WebViewUrl") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.Explicit });
@@ -888,11 +915,13 @@ public partial class MainWindow : Window
         DisplayUrlBar.LostFocus += DisplayUrlBar_LostFocus;
         DisplayUrlBar.KeyDown += DisplayUrlBar_KeyDown;
         DisplayUrlBar.PreviewMouseLeftButtonDown += DisplayUrlBar_PreviewMouseLeftButtonDown;
-        DisplayUrlBarRow = ShowWhen(WithChildren(Layout(new Grid { Name = "DisplayUrlBarRow" }, "", "Auto Auto Auto *"),
+        DisplayUrlBarRow = ShowWhen(WithChildren(Layout(new Grid { Name = "DisplayUrlBarRow" }, "", "Auto Auto Auto * Auto Auto"),
             DisplayWebBackBtn,
             At(DisplayWebForwardBtn, 0, 1),
             At(DisplayWebRefreshBtn, 0, 2),
-            At(DisplayUrlBar, 0, 3)), "LiveSlot.Type", "WebView");
+            At(DisplayUrlBar, 0, 3),
+            At(displayZoomOut, 0, 4),
+            At(displayZoomIn, 0, 5)), "LiveSlot.Type", "WebView");
 
         DisplayLoopBtn = Cmd(CreateButton("DisplayLoopBtn", null, "Loop"), "ToggleLoopCommand", "LiveSlot.SlotIndex");
         Bind(DisplayLoopBtn, OpacityProperty, "LiveSlot.LoopEnabled", match: "True");
@@ -1151,11 +1180,12 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Makes a button, setting its name, Click handler and content only when each is non-null.
-    /// A null name leaves Name at its default, and a null handler attaches nothing.
+    /// A null name leaves Name at its default, and a null handler attaches nothing. The button
+    /// takes no keyboard focus, so Enter or Space never presses it again after a click.
     /// </summary>
     private static Button CreateButton(string? name, RoutedEventHandler? click, object? content = null)
     {
-        var button = new Button { Content = content, Padding = new Thickness(8, 2, 8, 2) };
+        var button = new Button { Content = content, Padding = new Thickness(8, 2, 8, 2), Focusable = false };
         if (name is not null)
         {
             button.Name = name;
