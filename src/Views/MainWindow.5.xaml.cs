@@ -449,7 +449,10 @@ public partial class MainWindow : Window
     {
         System.Diagnostics.Trace.WriteLine("[PRESET] Open chosen from dropdown");
         SaveDropdownPopup.IsOpen = false;
-        ((MainViewModel)DataContext).OpenPresetCommand.Execute(null);
+        var vm = (MainViewModel)DataContext;
+        // Opening closes every slot, so unsaved changes are offered a save first.
+        if (!SaveBeforeOpenIfDirty(vm)) return;
+        vm.OpenPresetCommand.Execute(null);
     }
 
     /// <summary>
@@ -496,16 +499,25 @@ public partial class MainWindow : Window
             // Any answer but Yes leaves the current show as it is and loads nothing.
             if (openResult != MessageDialogResult.Yes) return;
 
-            if (vm.IsPresetDirty)
-            {
-                var saveResult = MessageDialogs.UnsavedChangesBeforeOpen(this);
-                // Answering Yes but then cancelling the save dialog stops the open, so unsaved
-                // work is not lost; answering No drops the unsaved changes.
-                if (saveResult == MessageDialogResult.Yes && !TrySavePresetForClose(vm)) return;
-            }
+            if (!SaveBeforeOpenIfDirty(vm)) return;
         }
 
         await vm.LoadPresetFromFile(path);
+    }
+
+    /// <summary>
+    /// Before another show is opened, offers to save unsaved changes. False stops the open.
+    /// </summary>
+    private bool SaveBeforeOpenIfDirty(MainViewModel vm)
+    {
+        if (vm.IsPresetDirty)
+        {
+            var saveResult = MessageDialogs.UnsavedChangesBeforeOpen(this);
+            // Answering Yes but then cancelling the save dialog stops the open, so unsaved
+            // work is not lost; answering No drops the unsaved changes.
+            if (saveResult == MessageDialogResult.Yes && !TrySavePresetForClose(vm)) return false;
+        }
+        return true;
     }
 
     // MARK: - Wallpaper / taskbar revert on close
