@@ -18,7 +18,11 @@ public partial class MainViewModel : ObservableObject
     {
         if (slot is null) return;
         var current = _mediaRenderer.RenderSlotForCapture(slot);
-        if (current is null) return;
+        if (current is null)
+        {
+            MessageDialogs.CaptureFailed(System.Windows.Application.Current.MainWindow);
+            return;
+        }
         var dialog = new WallpaperDialog(current, slot, _wallpaperService)
         {
             Owner = System.Windows.Application.Current.MainWindow
@@ -155,11 +159,11 @@ public partial class MainViewModel : ObservableObject
             ExpandedPopupSlot = null;
             _expandPopupWindow = null;
 
-            // If slot was live, Display content will be restored via PropertyChanged notification.
+            // If slot was live, Display content is restored from LiveSlot.
             if (isLive)
             {
                 // Clear the placeholder by recomputing ProgramContent from LiveSlot.
-                OnPropertyChanged(nameof(LiveSlot));
+                UpdateProgramContent();
             }
 
             System.Diagnostics.Trace.WriteLine($"[WEBVIEW] PopupClosed: guid={id}");
