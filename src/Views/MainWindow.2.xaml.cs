@@ -336,7 +336,7 @@ public partial class MainWindow : Window
     private InputSlot? _lastSeenPreviewSlot;
     private InputSlot? _lastSeenLiveSlot;
 
-    private static char? GetCharFromKey(Key key)
+    internal static char? GetCharFromKey(Key key)
     {
         // Filled by GetKeyboardState with the live state of all 256 virtual keys, so ToUnicode
         // applies the current Shift and Caps state.
@@ -353,7 +353,7 @@ public partial class MainWindow : Window
         return null;
     }
 
-    private static CefSharp.CefEventFlags GetCefModifiers()
+    internal static CefSharp.CefEventFlags GetCefModifiers()
     {
         var flags = CefSharp.CefEventFlags.None;
         var mods = Keyboard.Modifiers;

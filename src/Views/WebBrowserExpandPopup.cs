@@ -104,21 +104,20 @@ public sealed class WebBrowserExpandPopup : Window
         };
         _page.GotFocus += (_, _) => CefSharpService.SetFocus(_id, true);
         _page.LostFocus += (_, _) => CefSharpService.SetFocus(_id, false);
-        // Keys go to the page as virtual-key codes and typed text as characters; the window
-        // itself keeps none of them, so Tab and the arrows move within the page.
+        // Keys go to the page as virtual-key codes with the typed character, as the main window
+        // sends them; the window itself keeps none of them, so Tab and the arrows move within the
+        // page. A handled key raises no TextInput, so the character is sent from here.
         _page.PreviewKeyDown += (_, e) =>
         {
-            CefSharpService.SendKey(_id, KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key), true);
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
+            var mods = MainWindow.GetCefModifiers();
+            CefSharpService.SendKey(_id, KeyInterop.VirtualKeyFromKey(key), true, mods);
+            if (MainWindow.GetCharFromKey(key) is { } ch) CefSharpService.SendChar(_id, ch, mods);
             e.Handled = true;
         };
         _page.PreviewKeyUp += (_, e) =>
         {
             CefSharpService.SendKey(_id, KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key), false);
-            e.Handled = true;
-        };
-        _page.TextInput += (_, e) =>
-        {
-            foreach (var c in e.Text) CefSharpService.SendChar(_id, c);
             e.Handled = true;
         };
     }
