@@ -553,6 +553,8 @@ public partial class MainViewModel : ObservableObject
         UpdatePreviewWebNavState(PreviewSlot);
         if (isPreview) PreviewContent = null;
         if (isLive) UpdateProgramContent();
+        // The audience screen drops the closed input along with the program panel.
+        if (isLive) RefreshOutput();
     }
 
     [RelayCommand]
