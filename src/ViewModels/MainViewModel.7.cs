@@ -552,9 +552,12 @@ public partial class MainViewModel : ObservableObject
         UpdateWebNavState(LiveSlot);
         UpdatePreviewWebNavState(PreviewSlot);
         if (isPreview) PreviewContent = null;
-        if (isLive) UpdateProgramContent();
-        // The audience screen drops the closed input along with the program panel.
-        if (isLive) RefreshOutput();
+        if (isLive)
+        {
+            UpdateProgramContent();
+            // The audience screen drops the closed input along with the program panel.
+            RefreshOutput();
+        }
     }
 
     [RelayCommand]

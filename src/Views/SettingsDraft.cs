@@ -54,11 +54,8 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
         get => _isDarkTheme;
         set
         {
-            if (_isDarkTheme == value) return;
-            _isDarkTheme = value;
-            Raise(nameof(IsDarkTheme));
-            Raise(nameof(IsLightTheme));
-            RefreshDirty();
+            if (SetFlag(ref _isDarkTheme, value, nameof(IsDarkTheme)))
+                Raise(nameof(IsLightTheme));
         }
     }
 
@@ -291,12 +288,14 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
             chips.Add(new HotkeyChip(action, key));
     }
 
-    private void SetFlag(ref bool field, bool value, string name)
+    /// <summary>Sets a check box's field; true when it changed, which raises it and refreshes IsDirty.</summary>
+    private bool SetFlag(ref bool field, bool value, string name)
     {
-        if (field == value) return;
+        if (field == value) return false;
         field = value;
         Raise(name);
         RefreshDirty();
+        return true;
     }
 
     private void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
