@@ -107,6 +107,7 @@ internal static class CameraAudioService
             Trace.WriteLine($"[CAMAUDIO] slot={slot.SlotIndex + 1} OPEN FAILED: {ex.GetType().Name}: {ex.Message}");
             // Each cleanup step is guarded on its own so one failing dispose doesn't skip the
             // rest; the session was never added on this path unless StartRecording or Play threw.
+            if (_sessions.Remove(slot, out var added)) added.IsClosing = true;
             try { capture?.StopRecording(); } catch { }
             try { capture?.Dispose(); } catch { }
             try { output?.Dispose(); } catch { }
@@ -208,6 +209,7 @@ internal static class CameraAudioService
     private static float PeakOf(byte[] buf, int count, WaveFormat fmt)
     {
         float peak = 0f;
+        if (fmt is WaveFormatExtensible ext) fmt = ext.ToStandardWaveFormat();
         if (fmt.Encoding == WaveFormatEncoding.IeeeFloat && fmt.BitsPerSample == 32)
         {
             // A trailing partial sample is ignored; e.g. count 10 reads only the first two floats.
