@@ -301,6 +301,8 @@ internal static class CameraCaptureService
 			entry.LastFrameUtc = DateTime.UtcNow;
 		}
 
+		SetFailure(entry, CameraFailure.None, null);
+
 		Trace.WriteLine($"[CAMFAIL] REDIAL '{entry.DeviceName}': closing and reopening the device " +
 			$"({entry.Handles.Count} handle(s) share it). Operator-initiated — this may take the " +
 			$"camera back from another application.");
@@ -438,7 +440,16 @@ internal static class CameraCaptureService
 					entry.LastFrameUtc = DateTime.UtcNow;
 					SetFailure(entry, CameraFailure.None, null);
 					// Not awaited: each entry reopens on its own while the loop moves on.
-					_ = OpenDeviceAsync(entry, info);
+					CaptureDevice? old = entry.Device;
+					entry.Device = null;
+					_ = Task.Run(async () =>
+					{
+						if (old is not null)
+						{
+							await DisposeDeviceAsync(old);
+						}
+						await OpenDeviceAsync(entry, info);
+					});
 				}
 			}
 		});
