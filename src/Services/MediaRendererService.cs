@@ -963,11 +963,13 @@ namespace DralaFen.App.Services
             }
         }
 
+        // The slide number is taken from CurrentSlideIndex when the call runs, unclamped and
+        // 1-based.
         private static void SetFolderVideoItemFailureState(InputSlot slot, bool isHevc)
+            => SetFolderVideoItemFailureState(slot, isHevc, slot.CurrentSlideIndex + 1);
+
+        private static void SetFolderVideoItemFailureState(InputSlot slot, bool isHevc, int slideNum)
         {
-            // The slide number is taken from CurrentSlideIndex when the call runs, unclamped and
-            // 1-based.
-            int slideNum = slot.CurrentSlideIndex + 1;
             if (isHevc)
             {
                 // A slide can be reclassified. An HEVC verdict adds it to the HEVC set and a
@@ -1119,7 +1121,7 @@ namespace DralaFen.App.Services
                 // get an HEVC verdict.
                 ClassifyVideoFailure(path, ex.ErrorException, isHevc =>
                 {
-                    SetFolderVideoItemFailureState(slot, isHevc);
+                    SetFolderVideoItemFailureState(slot, isHevc, stateSlideIndex);
                     slot.OnMediaLoadFailed?.Invoke();
                     // During auto-advance, a failed slide signals "ended" so the sequence moves on
                     // instead of stopping on the error.
@@ -1489,16 +1491,18 @@ namespace DralaFen.App.Services
 
         /// <summary>
         /// Creates a SECOND UIElement for capture use without touching the slot's
-        /// presenter state. A standalone video slot gets a rectangle painted by a
-        /// VisualBrush of its live ActiveMediaElement (null until that element has
-        /// a size); every other type goes through RenderSlot.
+        /// presenter state. A standalone video slot, or a folder slot whose live
+        /// ActiveMediaElement holds its current slide, gets a rectangle painted by a
+        /// VisualBrush of that element (null until it has a size); every other case
+        /// goes through RenderSlot.
         /// </summary>
         public UIElement RenderSlotForCapture(InputSlot slot)
         {
             // Null means "no capture element". Callers must check for it before use.
             if (!slot.IsOccupied || slot.HasLoadFailed) return null;
 
-            if (slot.Type == InputType.Video)
+            if (slot.Type == InputType.Video ||
+                (slot.Type == InputType.ImageFolder && slot.ActiveMediaElement is { } folderMe && MeHoldsCurrentItem(slot, folderMe)))
             {
                 var me = slot.ActiveMediaElement;
                 if (me is null) return null;
