@@ -54,9 +54,9 @@ public partial class ColourMonogramEditor : System.Windows.Controls.UserControl
         System.Diagnostics.Trace.WriteLine(
             "[MONOGRAM-UI] ColourMonogramEditor initialized (in-editor preview removed; ColourChanged fires on update)");
 
-        // Loaded runs after any Initialize call made before the control is shown, so this forces
-        // the toggle back to white and overrides the bgWhite passed to Initialize.
-        Loaded += (_, _) => SetColourToggle(true);
+        // Loaded runs after any Initialize call made before the control is shown, so this
+        // re-applies the current text colour and keeps the bgWhite passed to Initialize.
+        Loaded += (_, _) => SetColourToggle(TextColourIsWhite);
     }
 
     public void Initialize(string hex,
