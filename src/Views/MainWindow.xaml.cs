@@ -168,12 +168,14 @@ namespace DralaFen.App.Views
 
         /// <summary>
         /// The app name is joined into the format string rather than passed as an argument. Braces
-        /// in an app name would therefore be read as format items by string.Format.
+        /// in an app name are therefore doubled so string.Format reads them as literal text.
         /// </summary>
         private void ShowCameraInUseToast(string? inputName, string app) =>
             // This toast's job is to say which app holds the camera.
-            ShowInfoToast(FitHeadline("\"{0}\" is in use by " + app + " - Close " + app + " and try again", inputName, hasGlyph: false),
+            ShowInfoToast(FitHeadline("\"{0}\" is in use by " + EscapeFormatBraces(app) + " - Close " + EscapeFormatBraces(app) + " and try again", inputName, hasGlyph: false),
                 TimeSpan.FromSeconds(8), glyph: ToastGlyph.None);
+
+        private static string EscapeFormatBraces(string s) => s.Replace("{", "{{").Replace("}", "}}");
 
         private void ShowCameraInUseUnknownToast(string? inputName) =>
             // The holder app's name couldn't be read — this must NOT read "in use by " with the name dropped.
