@@ -29,6 +29,7 @@ public partial class OutputWindow : Window
     private int _layoutUpdatedCount;
     private readonly System.Diagnostics.Stopwatch _paintTrack = new();
     private int _paintFrameCount;
+    private int _fadeGeneration;
 
     public OutputWindow(MediaRendererService renderer)
     {
@@ -260,6 +261,7 @@ public partial class OutputWindow : Window
             $"currentContent={OutputContent.Content?.GetType().Name ?? "null"}(#{OutputContent.Content?.GetHashCode():X}); " +
             $"timestamp={DateTime.Now:HH:mm:ss.fff}"
         );
+        CancelPendingFade();
         SetOutputContent(slot);
         System.Diagnostics.Trace.WriteLine(
             $"[PIPELINE] UpdateContent after SetOutputContent: " +
@@ -293,6 +295,7 @@ public partial class OutputWindow : Window
             $"out=slot{(outgoingSlot != null ? (object)(outgoingSlot.SlotIndex + 1) : "null")}, " +
             $"ftb={isFtbActive}; timestamp={DateTime.Now:HH:mm:ss.fff}"
         );
+        CancelPendingFade();
         // Cover of the outgoing picture, handed to the transition runner.
         var outgoingCover = _renderer.BuildSwitchCover(outgoingSlot, OutputContent, forOutput: true);
 
@@ -313,15 +316,25 @@ public partial class OutputWindow : Window
         _switchTransition.CancelToTerminal(reason);
     }
 
+    // Supersedes any faded switch in progress and restores full content opacity.
+    private void CancelPendingFade()
+    {
+        _fadeGeneration++;
+        OutputContent.BeginAnimation(OpacityProperty, null);
+        OutputContent.Opacity = 1;
+    }
+
     // Choreographed fade: outgoing fades 1→0, content swap, incoming fades 0→1
     public void UpdateContentFaded(InputSlot? slot, bool isFtbActive)
     {
+        var fadeGeneration = ++_fadeGeneration;
         var fadeOut = new DoubleAnimation(0, TimeSpan.FromMilliseconds(250));
         // HoldEnd keeps opacity at 0 between the end of the fade-out and the start of the fade-in,
         // so the swap is never visible.
         fadeOut.FillBehavior = FillBehavior.HoldEnd;
         fadeOut.Completed += (_, _) =>
         {
+            if (fadeGeneration != _fadeGeneration) return;
             // This local value only shows once the held animation is replaced. It keeps the
             // content invisible if the fade-in is later cleared with a null animation.
             OutputContent.Opacity = 0;
@@ -400,6 +413,7 @@ public partial class OutputWindow : Window
         // The transition is cancelled first so its cover and terminal callback are settled before
         // the content is cleared.
         _switchTransition.CancelToTerminal("cancel");
+        CancelPendingFade();
 
         System.Diagnostics.Trace.WriteLine(
             $"[PAINT] HideOutput entry: " +
