@@ -824,7 +824,7 @@ namespace DralaFen.App.Services
         public int bottom;
     }
 
-    // Same layout as TASKBARAPPBARDATA in MainWindow.10.xaml.cs.
+    // Same layout as TASKBARAPPBARDATA in MainWindow.NativeAndLoad.cs.
     [StructLayout(LayoutKind.Sequential)]
     internal struct APPBARDATA
     {

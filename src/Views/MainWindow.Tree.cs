@@ -17,7 +17,7 @@ using TextBox = System.Windows.Controls.TextBox;
 namespace DralaFen.App.Views;
 
 /// <summary>
-/// The tile of the tile strip, and the small helpers the code-built tree in MainWindow.8 uses to
+/// The tile of the tile strip, and the small helpers the code-built tree in MainWindow.Build uses to
 /// lay out, label and bind its elements.
 /// </summary>
 public partial class MainWindow
