@@ -836,12 +836,12 @@ public partial class App : Application
                 return;
             }
 
-            // SER-03: under the installed Velopack layout the main exe lives
+            // Under the installed Velopack layout the main exe lives
             // in current\ with a sibling Update.exe at the root; Explorer/IPC
             // must target the stub there, which always re-resolves to the
             // latest installed version.
             //
-            // F-N-01/02: when the layout is NOT an installed layout we must not
+            // When the layout is NOT an installed layout we must not
             // write global HKCU associations at all. Skip the entire
             // registration block (including SetValue/SHChangeNotify) and return.
             // No .vids association is claimed; Explorer double-click is the only
@@ -876,7 +876,7 @@ public partial class App : Application
                                             && resolvedTarget != null
                                             && string.Equals(registeredExe, NormalizeExePath(resolvedTarget), StringComparison.OrdinalIgnoreCase);
 
-            // DLL-A: also verify the DefaultIcon value too. The command
+            // Also verify the DefaultIcon value too. The command
             // check above keeps the same skip-when-current behaviour for
             // a registered command path; the icon check separately
             // detects the stale-ICO case the helper above can't see.
@@ -943,7 +943,7 @@ public partial class App : Application
                 $"[FILEASSOC] Registry keys written: runningExe='{exePath}', target='{associationTarget}', " +
                 $"command='{openCommand}', icon='{expectedIconPath}'");
 
-            // DLL-A: notify Explorer that associations changed so it doesn't
+            // Notify Explorer that associations changed so it doesn't
             // keep stale source icons around until shell restart.
             // SHCNE_ASSOCCHANGED = 0x08000000, SHCNF_IDLIST = 0x0000.
             SHChangeNotify(0x08000000, 0, IntPtr.Zero, IntPtr.Zero);
@@ -955,7 +955,7 @@ public partial class App : Application
         }
     }
 
-    // F-N-01/02: strict installed-layout gate used by RegisterFileAssociation.
+    // Strict installed-layout gate used by RegisterFileAssociation.
     //
     // Returns the root stub when — and only when — all three installed
     // conditions hold:
@@ -1157,7 +1157,7 @@ public partial class App : Application
         DralaFen.App.Services.SoundTraceService.LogSnapshot(
             $"OnExit entered, isPrimaryInstance={_isPrimaryInstance}");
 
-        // SPAWN-NEW-BUG-5 — stop the heartbeat FIRST, before the teardown below
+        // Stop the heartbeat FIRST, before the teardown below
         // that releases whatever it might be reading.
         DralaFen.App.Services.SoundTraceService.StopHeartbeat();
 
