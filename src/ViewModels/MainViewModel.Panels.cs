@@ -154,7 +154,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// Pushes current content state to the output window.
-    /// Phase 17: calls UpdateContentFaded() for freeze-frame Fade/Flash after a slot
+    /// Calls UpdateContentFaded() for freeze-frame Fade/Flash after a slot
     /// switch; UpdateContent() otherwise.
     /// </summary>
     private void RefreshOutput()
@@ -169,7 +169,7 @@ public partial class MainViewModel : ObservableObject
         if ((LiveSlot?.UseFadeTransition ?? false)
             && LiveSlot!.Type is InputType.Image or InputType.ImageFolder or InputType.Url)
         {
-            // Phase 17: Fade/Flash after a switch — fade live only, preview stays live
+            // Fade/Flash after a switch — fade live only, preview stays live
             _outputWindow?.UpdateContentFaded(LiveSlot, IsFtbActive);
             // The harness mirror gets the same call as the output window, so both show the same
             // frame.
@@ -180,7 +180,7 @@ public partial class MainViewModel : ObservableObject
             _outputWindow?.UpdateContent(LiveSlot, IsFtbActive);
             MirrorToHarness(w => w.UpdateContent(LiveSlot, IsFtbActive));
         }
-        // Phase 23: push current timer state to the output window so it can show
+        // Push current timer state to the output window so it can show
         // the timer immediately when a slot is switched while the timer is running.
         PushTimerToOutputWindow();
         PushSpeakerNotesToOutputWindow();
@@ -575,7 +575,7 @@ public partial class MainViewModel : ObservableObject
         return _videoExts.Contains(Path.GetExtension(paths[idx]));
     }
 
-    // ── Phase 22: Dirty tracking setup ───────────────────────────────────────
+    // ── Dirty tracking setup ──────────────────────────────────────────────────
 
     private void SetupDirtyTracking()
     {

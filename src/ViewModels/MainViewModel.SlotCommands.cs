@@ -132,7 +132,6 @@ public partial class MainViewModel : ObservableObject
             {
                 AudioPlaybackService.Pause(oldPreview);
                 oldPreview.IsVideoPlaying = false;
-                // [VTRACE] step B
                 System.Diagnostics.Trace.WriteLine(
                     $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={oldPreview.SlotIndex + 1} | type={oldPreview.Type} | id=#{oldPreview.ActiveMediaElement?.GetHashCode():X} | surface=- | Pause(displaced-from-preview) | leak-guard");
             }
@@ -140,7 +139,6 @@ public partial class MainViewModel : ObservableObject
             {
                 oldPreview.ActiveMediaElement.Pause();
                 oldPreview.IsVideoPlaying = false;
-                // [VTRACE] step B
                 System.Diagnostics.Trace.WriteLine(
                     $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={oldPreview.SlotIndex + 1} | type={oldPreview.Type} | id=#{oldPreview.ActiveMediaElement?.GetHashCode():X} | surface=- | Pause(displaced-from-preview) | leak-guard");
             }
@@ -156,12 +154,10 @@ public partial class MainViewModel : ObservableObject
 
         if (slot.Type == InputType.Audio && wasPlaying)
         {
-            // [VTRACE] step B
             System.Diagnostics.Trace.WriteLine(
                 $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type=Audio | surface=- | Pause(LoadPreview-into-preview)" +
                 $" | IsVideoPlayingBefore=true");
             AudioPlaybackService.Pause(slot);
-            // [VTRACE] step B
             System.Diagnostics.Trace.WriteLine(
                 $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type=Audio | surface=- | Pause(LoadPreview-into-preview)-done");
         }
@@ -175,7 +171,6 @@ public partial class MainViewModel : ObservableObject
                 $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={typeStr} | id=#{meId:X} | surface=- | Pause(LoadPreview-into-preview)" +
                 $" | IsVideoPlayingBefore=true | posBefore={me.Position.TotalSeconds:F3}");
             me.Pause();
-            // [VTRACE] step B
             System.Diagnostics.Trace.WriteLine(
                 $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={typeStr} | id=#{meId:X} | surface=- | Pause(LoadPreview-into-preview)-done" +
                 $" | posAfter={me.Position.TotalSeconds:F3}");
@@ -188,7 +183,6 @@ public partial class MainViewModel : ObservableObject
             var preservedAutoPlay = slot.AutoPlayOnLoad;
             slot.IsVideoPlaying = false;
             slot.AutoPlayOnLoad = false;
-            // [VTRACE] step B
             System.Diagnostics.Trace.WriteLine(
                 $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={(slot.Type == InputType.Video ? "Video" : "FolderVideo")} | id=#{slot.ActiveMediaElement?.GetHashCode():X} | surface=- | IsVideoPlaying-SYNC(LoadPreview-entry)" +
                 $" | IsVideoPlayingBefore={wasPlaying} | IsVideoPlayingAfter=false | AutoPlayOnLoadBefore={preservedAutoPlay} | AutoPlayOnLoadAfter=false");
@@ -198,7 +192,6 @@ public partial class MainViewModel : ObservableObject
         // its current item, show that element directly instead of rebuilding it.
         if (TryReuseWarmMe(slot, out var liveMe))
         {
-            // [VTRACE] step B
             System.Diagnostics.Trace.WriteLine(
                 $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={(slot.Type == InputType.Video ? "Video" : "FolderVideo")} | id=#{liveMe.GetHashCode():X} | surface=Preview panel | ME-REUSE(LoadPreview)" +
                 $" | IsMediaReady={slot.IsMediaReady}, IsVideoPlaying={slot.IsVideoPlaying}, VideoPosition={slot.VideoPosition:F3}");
@@ -225,7 +218,6 @@ public partial class MainViewModel : ObservableObject
         AutoMutePreviewIfNeeded(slot);
         if (slot.Type is InputType.Video or InputType.FolderVideo)
         {
-            // [VTRACE] step B
             var evMe = slot.ActiveMediaElement;
             double? evMePos = evMe?.Position.TotalSeconds;
             System.Diagnostics.Trace.WriteLine(
@@ -317,7 +309,7 @@ public partial class MainViewModel : ObservableObject
         }
         else if (slot.ActiveMediaElement != null)
         {
-            // [VTRACE] step B — RestartSlide seek + pause on both video types.
+            // RestartSlide seek + pause on both video types.
             var restartMe = slot.ActiveMediaElement;
             int restartMeId = restartMe.GetHashCode();
             string restartTypeStr = slot.Type == InputType.Video ? "Video" : "FolderVideo";
@@ -401,7 +393,7 @@ public partial class MainViewModel : ObservableObject
         // A non-audio slot with no MediaElement has nothing to play or pause, so the command does
         // nothing.
         if (slot.ActiveMediaElement == null) return;
-        // [VTRACE] step B — TogglePlayPause (Play/Pause button). Fires for both
+        // TogglePlayPause (Play/Pause button). Fires for both
         // live and preview panel toggles since both bind to ActiveMediaElement.
         var tpMe = slot.ActiveMediaElement;
         int tpMeId = tpMe.GetHashCode();
@@ -425,7 +417,6 @@ public partial class MainViewModel : ObservableObject
             if (tpMe.NaturalDuration.HasTimeSpan &&
                 tpMe.Position >= tpMe.NaturalDuration.TimeSpan - TimeSpan.FromMilliseconds(250))
             {
-                // [VTRACE] step B
                 System.Diagnostics.Trace.WriteLine(
                     $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={tpTypeStr} | id=#{tpMeId:X} | surface=- | SEEK-zero(near-end)" +
                     $" | posBefore={tpMe.Position.TotalSeconds:F3}");
