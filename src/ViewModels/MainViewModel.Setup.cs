@@ -273,7 +273,7 @@ public partial class MainViewModel : ObservableObject
                         // For example, with 8 slides and index 6 it checks 6, 7, 0, 1, 2, 3. With
                         // 3 slides it checks each slide once, because k stops at the slide count.
                         int i0 = Math.Clamp(s.CurrentSlideIndex, 0, slides.Count - 1);
-                        for (int k = 0; k <= 5 && k < slides.Count; k++)
+                        for (int k = 0; k <= FolderProbeAhead && k < slides.Count; k++)
                             paths.Add(slides[(i0 + k) % slides.Count]);
                     }
                     items.Add((s, s.FilePath, paths, s.IsMissingFile, s.Type));
