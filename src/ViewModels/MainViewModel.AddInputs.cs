@@ -185,12 +185,11 @@ public partial class MainViewModel : ObservableObject
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             VerticalAlignment = System.Windows.VerticalAlignment.Center
         };
-        var border = new System.Windows.Controls.Border
+        return new System.Windows.Controls.Border
         {
             Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x0D, 0x0D, 0x0D)),
             Child = textBlock
         };
-        return border;
     }
 
     [RelayCommand]

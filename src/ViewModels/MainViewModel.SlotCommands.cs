@@ -218,8 +218,7 @@ public partial class MainViewModel : ObservableObject
         AutoMutePreviewIfNeeded(slot);
         if (slot.Type is InputType.Video or InputType.FolderVideo)
         {
-            var evMe = slot.ActiveMediaElement;
-            double? evMePos = evMe?.Position.TotalSeconds;
+            double? evMePos = slot.ActiveMediaElement?.Position.TotalSeconds;
             System.Diagnostics.Trace.WriteLine(
                 $"[VTRACE] {System.DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={slot.Type} | id=#{slot.ActiveMediaElement?.GetHashCode():X} | surface=Preview panel | LoadPreview-EXIT" +
                 $" | IsAutoAdvancing={slot.IsAutoAdvancing}, IsVideoPlaying={slot.IsVideoPlaying}, IsMediaReady={slot.IsMediaReady}, mePos={evMePos:F3}, VP={slot.VideoPosition:F3}");
