@@ -295,11 +295,11 @@ public partial class MainViewModel : ObservableObject
                 if (!s.IsOccupied) continue;
                 // Image and video inputs keep playing after their source goes away, so they get a
                 // softer message and are never marked IsMissingFile or reloaded by the sweep.
-                bool oca = r.Type is InputType.Image or InputType.Video;
+                bool playsWithoutSource = r.Type is InputType.Image or InputType.Video;
                 switch (r.State)
                 {
                     case FileState.Missing:
-                        if (oca)
+                        if (playsWithoutSource)
                             warnings.Add(new UnavailableWarning(s,
                                 "its source file can't be found — the show still plays, but it won't load next time",
                                 new List<string>()));
@@ -323,7 +323,7 @@ public partial class MainViewModel : ObservableObject
                         if (!s.IsCloudOnly) Trace.WriteLine($"[CLOUD] Sweep: input {s.SlotIndex + 1} went ONLINE-ONLY: '{s.FilePath}'");
                         s.IsCloudOnly = true;
                         warnings.Add(new UnavailableWarning(s,
-                            oca ? "its source file is stored online — the show still plays, but it won't load next time"
+                            playsWithoutSource ? "its source file is stored online — the show still plays, but it won't load next time"
                                 : "it's stored online and isn't on this computer",
                             s.FilePath == null ? new List<string>() : new List<string> { s.FilePath }));
                         break;
