@@ -104,12 +104,12 @@ public partial class MainViewModel : ObservableObject
     private async Task<bool> HandleFolderHeicIssueAsync(InputSlot slot, int heicCount, int totalCount)
     {
         var status = await HeicExtensionDetectionService.CheckInstalledAsync().ConfigureAwait(true);
-        // heicOnly is nonzero only when the folder also holds non-HEIC files. Example: 3 HEIC
+        // skippableCount is nonzero only when the folder also holds non-HEIC files. Example: 3 HEIC
         // among 10 files gives 3; 5 of 5 gives 0.
-        var heicOnly = totalCount > heicCount ? heicCount : 0;
+        var skippableCount = totalCount > heicCount ? heicCount : 0;
 
         var dialog = new HeicExtensionsDialog(status.HeifInstalled, status.HevcInstalled, heicCount,
-            heicOnly)
+            skippableCount)
         {
             Owner = Application.Current.MainWindow
         };
