@@ -622,11 +622,11 @@ public partial class MainViewModel : ObservableObject
         {
             // Fires only on the IsVideoPlaying change to playing, not on every property change
             // while the slot plays muted.
-            bool outputBecameVisible = e.PropertyName == nameof(InputSlot.IsVideoPlaying)
+            bool startedPlayingMuted = e.PropertyName == nameof(InputSlot.IsVideoPlaying)
                 && liveInputSlot.IsVideoPlaying
                 && !liveInputSlot.AudioEnabled
                 && liveInputSlot.Type is InputType.Video or InputType.ImageFolder or InputType.Audio;
-            if (outputBecameVisible)
+            if (startedPlayingMuted)
             {
                 RaiseUnmuteDisplayToast();
             }
