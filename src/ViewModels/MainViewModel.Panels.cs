@@ -614,9 +614,9 @@ public partial class MainViewModel : ObservableObject
     private void OnSlotPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // A slot that recovers from a load failure may raise its failure toast again.
-        if (sender is InputSlot { HasLoadFailed: false } failedSlot
+        if (sender is InputSlot { HasLoadFailed: false } recoveredSlot
             && e.PropertyName == nameof(InputSlot.HasLoadFailed))
-            _liveFailureToasted.Remove(failedSlot);
+            _liveFailureToasted.Remove(recoveredSlot);
         // The live slot playing while muted raises the unmute toast; unmuting dismisses it.
         if (sender is InputSlot { } liveInputSlot && liveInputSlot == LiveSlot)
         {
