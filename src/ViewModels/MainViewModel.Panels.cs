@@ -450,7 +450,7 @@ public partial class MainViewModel : ObservableObject
             if (me != null && liveSlot != null && liveSlot.IsMediaReady)
             {
                 int meId = me.GetHashCode();
-                string venType = liveSlot.Type == InputType.Video ? "Video" : "FolderVideo";
+                string typeStr = liveSlot.Type == InputType.Video ? "Video" : "FolderVideo";
 
                 TimeSpan pos = me.Position;
                 // The slot's own duration comes first; NaturalDuration is used only when that is
@@ -460,7 +460,7 @@ public partial class MainViewModel : ObservableObject
                     : (me.NaturalDuration.HasTimeSpan ? me.NaturalDuration.TimeSpan : TimeSpan.Zero);
 
                 System.Diagnostics.Trace.WriteLine(
-                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={venType} | id=#{meId:X} | TIMECODE-READ(live)" +
+                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={typeStr} | id=#{meId:X} | TIMECODE-READ(live)" +
                     $" | pos={pos.TotalSeconds:F3}, VideoPosition_before={liveSlot.VideoPosition:F3}" +
                     (pos.TotalSeconds == 0 ? " | ***POSITION-ZERO***" : ""));
 
@@ -476,15 +476,15 @@ public partial class MainViewModel : ObservableObject
                 liveSlot.IsTimerUpdating = false;
 
                 System.Diagnostics.Trace.WriteLine(
-                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={venType} | id=#{meId:X} | VideoPosition-WRITE(timer,live)" +
+                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={typeStr} | id=#{meId:X} | VideoPosition-WRITE(timer,live)" +
                     $" | written={pos.TotalSeconds:F3}" +
                     (pos.TotalSeconds == 0 ? " | ***ZERO-WRITE***" : ""));
             }
             else if (me != null && liveSlot is { } ls2)
             {
-                string venType = ls2.Type == InputType.Video ? "Video" : "FolderVideo";
+                string typeStr = ls2.Type == InputType.Video ? "Video" : "FolderVideo";
                 System.Diagnostics.Trace.WriteLine(
-                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={venType} | id=#{me.GetHashCode():X} | TIMECODE-SKIPPED(live,IsMediaReady=false)" +
+                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={typeStr} | id=#{me.GetHashCode():X} | TIMECODE-SKIPPED(live,IsMediaReady=false)" +
                     $" | VideoPosition_preserved={ls2.VideoPosition:F3}");
             }
         }
@@ -511,7 +511,7 @@ public partial class MainViewModel : ObservableObject
         if (prevMe != null && previewSlot != null && !previewSlot.IsScrubberDragging && previewSlot.IsMediaReady)
         {
             int prevMeId = prevMe.GetHashCode();
-            string prevVenType = previewSlot.Type == InputType.Video ? "Video" : "FolderVideo";
+            string prevTypeStr = previewSlot.Type == InputType.Video ? "Video" : "FolderVideo";
 
             TimeSpan pos = prevMe.Position;
             TimeSpan dur = previewSlot.VideoDurationSeconds > 0
@@ -519,7 +519,7 @@ public partial class MainViewModel : ObservableObject
                 : (prevMe.NaturalDuration.HasTimeSpan ? prevMe.NaturalDuration.TimeSpan : TimeSpan.Zero);
 
             System.Diagnostics.Trace.WriteLine(
-                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevVenType} | id=#{prevMeId:X} | TIMECODE-READ(preview)" +
+                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevTypeStr} | id=#{prevMeId:X} | TIMECODE-READ(preview)" +
                 $" | pos={pos.TotalSeconds:F3}, VideoPosition_before={previewSlot.VideoPosition:F3}" +
                 (pos.TotalSeconds == 0 ? " | ***POSITION-ZERO***" : ""));
 
@@ -535,15 +535,15 @@ public partial class MainViewModel : ObservableObject
             previewSlot.IsTimerUpdating = false;
 
             System.Diagnostics.Trace.WriteLine(
-                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevVenType} | id=#{prevMeId:X} | VideoPosition-WRITE(timer,preview)" +
+                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevTypeStr} | id=#{prevMeId:X} | VideoPosition-WRITE(timer,preview)" +
                 $" | written={pos.TotalSeconds:F3}" +
                 (pos.TotalSeconds == 0 ? " | ***ZERO-WRITE***" : ""));
         }
         else if (prevMe != null && previewSlot is { } ps2)
         {
-            string prevVenType = ps2.Type == InputType.Video ? "Video" : "FolderVideo";
+            string prevTypeStr = ps2.Type == InputType.Video ? "Video" : "FolderVideo";
             System.Diagnostics.Trace.WriteLine(
-                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevVenType} | id=#{prevMe.GetHashCode():X} | TIMECODE-SKIPPED(preview,IsMediaReady=false)" +
+                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevTypeStr} | id=#{prevMe.GetHashCode():X} | TIMECODE-SKIPPED(preview,IsMediaReady=false)" +
                 $" | VideoPosition_preserved={ps2.VideoPosition:F3}");
         }
     }
