@@ -391,16 +391,16 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private void UpdateVideoTimecodeTimer()
     {
-        // Despite its name, this is true for any live audio slot and any live video-backed slot
-        // with an element, looped or not.
-        bool liveIsUnlooped    = LiveSlot?.Type    == InputType.Audio
+        // True for any live audio slot and any live video-backed slot with an element, looped or
+        // not.
+        bool liveNeedsTimecode    = LiveSlot?.Type    == InputType.Audio
             || (LiveSlot?.Type    is (InputType.Video or InputType.ImageFolder)
                 && LiveSlot.ActiveMediaElement != null);
-        bool previewIsUnlooped = PreviewSlot?.Type == InputType.Audio
+        bool previewNeedsTimecode = PreviewSlot?.Type == InputType.Audio
             || (PreviewSlot?.Type is (InputType.Video or InputType.ImageFolder)
                 && PreviewSlot.ActiveMediaElement != null);
 
-        if (liveIsUnlooped || previewIsUnlooped)
+        if (liveNeedsTimecode || previewNeedsTimecode)
         {
             // An existing timer is left running, so repeated calls never add a second Tick
             // handler.
