@@ -495,11 +495,11 @@ public partial class MainViewModel : ObservableObject
         if (slot.Type == InputType.Audio) AudioPlaybackService.Close(slot);
         if (slot.ActiveMediaElement is not null)
         {
-            var mhn = slot.ActiveMediaElement.GetHashCode();
-            var mtn = slot.Type == InputType.Video ? "Video"
+            var meHash = slot.ActiveMediaElement.GetHashCode();
+            var typeStr = slot.Type == InputType.Video ? "Video"
                 : slot.Type == InputType.ImageFolder ? "FolderVideo"
                 : slot.Type.ToString();
-            Trace.WriteLine($"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={mtn} | id=#{mhn:X} | surface=- | Stop(CloseSlot)" +
+            Trace.WriteLine($"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={typeStr} | id=#{meHash:X} | surface=- | Stop(CloseSlot)" +
                             $" | pos={slot.ActiveMediaElement.Position.TotalSeconds:F3}");
             slot.ActiveMediaElement.Stop();
             // The source is cleared after Stop so the media element releases the file before the
