@@ -525,8 +525,8 @@ public partial class MainViewModel : ObservableObject
         // one. So every index from here to the end is released before the removal and re-acquired
         // against the shifted slots afterwards. Closing slot 2 of 5 unwatches 2..4, then watches
         // the new 2..3.
-        var afterCount = _inputSlotService.Slots.Count;
-        for (var i = index; i < afterCount; i++)
+        var countBeforeClear = _inputSlotService.Slots.Count;
+        for (var i = index; i < countBeforeClear; i++)
         {
             _fileWatchService.UnwatchSlot(i);
             _fileLockService.UnlockSlot(i);
