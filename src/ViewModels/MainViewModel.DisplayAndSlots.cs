@@ -188,12 +188,12 @@ public partial class MainViewModel : ObservableObject
                 // Force the main window onto whatever monitor is now considered
                 // primary, so the audience window lands on the monitor that is
                 // NOT the operator's one.
-                var mainWindow0 = System.Windows.Application.Current?.MainWindow;
-                if (mainWindow0 is not null)
+                var mainWindow = System.Windows.Application.Current?.MainWindow;
+                if (mainWindow is not null)
                 {
                     // The main window must be placed first, because the audience choice below
                     // excludes the monitor the main window is on.
-                    _displayService.MoveWindowToPrimary(mainWindow0);
+                    _displayService.MoveWindowToPrimary(mainWindow);
                     Trace.WriteLine($"[OUTPUT] VidSwitchr main window force-positioned to primary monitor " +
                                     $"at {DateTime.Now:HH:mm:ss.fff}");
                 }
@@ -202,8 +202,8 @@ public partial class MainViewModel : ObservableObject
                 // audience monitor NOW (rather than at OutputWindow construction)
                 // and use its own width/height directly for the canvas size, so
                 // the media canvas matches the actual audience monitor's aspect.
-                var audience = mainWindow0 is not null
-                    ? _displayService.ChooseAudienceMonitor(mainWindow0)
+                var audience = mainWindow is not null
+                    ? _displayService.ChooseAudienceMonitor(mainWindow)
                     : null;
 
                 // "Audience" is exactly one monitor that is NOT the operator's one.
