@@ -111,11 +111,11 @@ public partial class MainViewModel : ObservableObject
         // If no recent change was taken, the current live default render device is reported
         // instead. audioSwitched stays false in that case, so the receiver can tell the two apart.
         // Both may be null.
-        var nouns = audioClause ?? audioNow;
+        var audioDevice = audioClause ?? audioNow;
 
         MonitorStateToastRequested?.Invoke(
             _monitorToastConnected ? "Monitor connected" : "Monitor disconnected",
-            nouns,
+            audioDevice,
             audioSwitched,
             IsFtbActive);
     }
