@@ -253,10 +253,10 @@ public partial class MainViewModel
         string snapSource = "none";
         try
         {
-            var _mw = Application.Current.MainWindow as MainWindow;
-            if (_mw != null)
+            var mainWindow = Application.Current.MainWindow as MainWindow;
+            if (mainWindow != null)
             {
-                var progCC = _mw.ProgramContentControl;
+                var progCC = mainWindow.ProgramContentControl;
                 // A collapsed or not yet laid-out control reports zero size, and
                 // RenderTargetBitmap rejects zero dimensions, so the snapshot is skipped and the
                 // dialog gets null.
@@ -340,8 +340,8 @@ public partial class MainViewModel
                     System.Windows.Threading.DispatcherPriority.Render,
                     new Action(() =>
                     {
-                        if (Application.Current.MainWindow is MainWindow _mwCT)
-                            _mwCT.RefreshTimerFontSizes();
+                        if (Application.Current.MainWindow is MainWindow mainWindow)
+                            mainWindow.RefreshTimerFontSizes();
                     }));
             return;
         }
@@ -382,8 +382,8 @@ public partial class MainViewModel
             System.Windows.Threading.DispatcherPriority.Render,
             new Action(() =>
             {
-                if (Application.Current.MainWindow is MainWindow _mwCT)
-                    _mwCT.RefreshTimerFontSizes();
+                if (Application.Current.MainWindow is MainWindow mainWindow)
+                    mainWindow.RefreshTimerFontSizes();
             }));
     }
 
@@ -423,10 +423,10 @@ public partial class MainViewModel
         string snapSource = "none";
         try
         {
-            var _mwP = Application.Current.MainWindow as MainWindow;
-            if (_mwP != null)
+            var mainWindow = Application.Current.MainWindow as MainWindow;
+            if (mainWindow != null)
             {
-                var prevCC = _mwP.PreviewContentControl;
+                var prevCC = mainWindow.PreviewContentControl;
                 int pw = (int)prevCC.ActualWidth, ph = (int)prevCC.ActualHeight;
                 if (pw > 0 && ph > 0)
                 {
@@ -495,8 +495,8 @@ public partial class MainViewModel
                     System.Windows.Threading.DispatcherPriority.Render,
                     new Action(() =>
                     {
-                        if (Application.Current.MainWindow is MainWindow _mwCP)
-                            _mwCP.RefreshTimerFontSizes();
+                        if (Application.Current.MainWindow is MainWindow mainWindow)
+                            mainWindow.RefreshTimerFontSizes();
                     }));
             return;
         }
@@ -525,8 +525,8 @@ public partial class MainViewModel
             System.Windows.Threading.DispatcherPriority.Render,
             new Action(() =>
             {
-                if (Application.Current.MainWindow is MainWindow _mwCP)
-                    _mwCP.RefreshTimerFontSizes();
+                if (Application.Current.MainWindow is MainWindow mainWindow)
+                    mainWindow.RefreshTimerFontSizes();
             }));
     }
 
