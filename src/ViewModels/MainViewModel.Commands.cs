@@ -284,12 +284,12 @@ public partial class MainViewModel
 
         dlg.SetSlotSnapshot(slotSnapshot);
 
-        string clonedMode = slot.TimerMode == TimerMode.CountUp ? "CountUp" : "Countdown";
+        string modeName = slot.TimerMode == TimerMode.CountUp ? "CountUp" : "Countdown";
         // A disabled timer opens with duration 0, so pressing OK without entering a time keeps it
         // cleared.
         dlg.SetValues(
             slot.TimerEnabled ? slot.TimerDurationSeconds : 0,
-            slot.TimerTextColor, clonedMode,
+            slot.TimerTextColor, modeName,
             slot.TimerPositionXPercent, slot.TimerPositionYPercent,
             slot.TimerFontSizePercent, slot.TimerFontFamily,
             slot.SpeakerNotesText, slot.SpeakerNotesFontFamily,
@@ -448,10 +448,10 @@ public partial class MainViewModel
 
         dlg.SetSlotSnapshot(slotSnapshot);
 
-        string clonedMode = slot.TimerMode == TimerMode.CountUp ? "CountUp" : "Countdown";
+        string modeName = slot.TimerMode == TimerMode.CountUp ? "CountUp" : "Countdown";
         dlg.SetValues(
             slot.TimerEnabled ? slot.TimerDurationSeconds : 0,
-            slot.TimerTextColor, clonedMode,
+            slot.TimerTextColor, modeName,
             slot.TimerPositionXPercent, slot.TimerPositionYPercent,
             slot.TimerFontSizePercent, slot.TimerFontFamily,
             slot.SpeakerNotesText, slot.SpeakerNotesFontFamily,
