@@ -269,7 +269,7 @@ public partial class MainViewModel : ObservableObject
         if (slot is null)
         {
             // A handle passed in must be released here because no slot will ever own it.
-            if (args.Handle is { } tooMany) CameraCaptureService.Release(tooMany);
+            if (args.Handle is { } unusedHandle) CameraCaptureService.Release(unusedHandle);
             InputCapReached?.Invoke();
             return;
         }
