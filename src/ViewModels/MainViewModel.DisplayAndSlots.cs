@@ -111,11 +111,11 @@ public partial class MainViewModel : ObservableObject
         // If no recent change was taken, the current live default render device is reported
         // instead. audioSwitched stays false in that case, so the receiver can tell the two apart.
         // Both may be null.
-        var nouns = audioClause ?? audioNow;
+        var audioDevice = audioClause ?? audioNow;
 
         MonitorStateToastRequested?.Invoke(
             _monitorToastConnected ? "Monitor connected" : "Monitor disconnected",
-            nouns,
+            audioDevice,
             audioSwitched,
             IsFtbActive);
     }
@@ -188,12 +188,12 @@ public partial class MainViewModel : ObservableObject
                 // Force the main window onto whatever monitor is now considered
                 // primary, so the audience window lands on the monitor that is
                 // NOT the operator's one.
-                var mainWindow0 = System.Windows.Application.Current?.MainWindow;
-                if (mainWindow0 is not null)
+                var mainWindow = System.Windows.Application.Current?.MainWindow;
+                if (mainWindow is not null)
                 {
                     // The main window must be placed first, because the audience choice below
                     // excludes the monitor the main window is on.
-                    _displayService.MoveWindowToPrimary(mainWindow0);
+                    _displayService.MoveWindowToPrimary(mainWindow);
                     Trace.WriteLine($"[OUTPUT] VidSwitchr main window force-positioned to primary monitor " +
                                     $"at {DateTime.Now:HH:mm:ss.fff}");
                 }
@@ -202,8 +202,8 @@ public partial class MainViewModel : ObservableObject
                 // audience monitor NOW (rather than at OutputWindow construction)
                 // and use its own width/height directly for the canvas size, so
                 // the media canvas matches the actual audience monitor's aspect.
-                var audience = mainWindow0 is not null
-                    ? _displayService.ChooseAudienceMonitor(mainWindow0)
+                var audience = mainWindow is not null
+                    ? _displayService.ChooseAudienceMonitor(mainWindow)
                     : null;
 
                 // "Audience" is exactly one monitor that is NOT the operator's one.
@@ -495,11 +495,11 @@ public partial class MainViewModel : ObservableObject
         if (slot.Type == InputType.Audio) AudioPlaybackService.Close(slot);
         if (slot.ActiveMediaElement is not null)
         {
-            var mhn = slot.ActiveMediaElement.GetHashCode();
-            var mtn = slot.Type == InputType.Video ? "Video"
+            var meHash = slot.ActiveMediaElement.GetHashCode();
+            var typeStr = slot.Type == InputType.Video ? "Video"
                 : slot.Type == InputType.ImageFolder ? "FolderVideo"
                 : slot.Type.ToString();
-            Trace.WriteLine($"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={mtn} | id=#{mhn:X} | surface=- | Stop(CloseSlot)" +
+            Trace.WriteLine($"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={typeStr} | id=#{meHash:X} | surface=- | Stop(CloseSlot)" +
                             $" | pos={slot.ActiveMediaElement.Position.TotalSeconds:F3}");
             slot.ActiveMediaElement.Stop();
             // The source is cleared after Stop so the media element releases the file before the
@@ -525,8 +525,8 @@ public partial class MainViewModel : ObservableObject
         // one. So every index from here to the end is released before the removal and re-acquired
         // against the shifted slots afterwards. Closing slot 2 of 5 unwatches 2..4, then watches
         // the new 2..3.
-        var afterCount = _inputSlotService.Slots.Count;
-        for (var i = index; i < afterCount; i++)
+        var countBeforeClear = _inputSlotService.Slots.Count;
+        for (var i = index; i < countBeforeClear; i++)
         {
             _fileWatchService.UnwatchSlot(i);
             _fileLockService.UnlockSlot(i);

@@ -154,7 +154,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// Pushes current content state to the output window.
-    /// Phase 17: calls UpdateContentFaded() for freeze-frame Fade/Flash after a slot
+    /// Calls UpdateContentFaded() for freeze-frame Fade/Flash after a slot
     /// switch; UpdateContent() otherwise.
     /// </summary>
     private void RefreshOutput()
@@ -169,7 +169,7 @@ public partial class MainViewModel : ObservableObject
         if ((LiveSlot?.UseFadeTransition ?? false)
             && LiveSlot!.Type is InputType.Image or InputType.ImageFolder or InputType.Url)
         {
-            // Phase 17: Fade/Flash after a switch — fade live only, preview stays live
+            // Fade/Flash after a switch — fade live only, preview stays live
             _outputWindow?.UpdateContentFaded(LiveSlot, IsFtbActive);
             // The harness mirror gets the same call as the output window, so both show the same
             // frame.
@@ -180,7 +180,7 @@ public partial class MainViewModel : ObservableObject
             _outputWindow?.UpdateContent(LiveSlot, IsFtbActive);
             MirrorToHarness(w => w.UpdateContent(LiveSlot, IsFtbActive));
         }
-        // Phase 23: push current timer state to the output window so it can show
+        // Push current timer state to the output window so it can show
         // the timer immediately when a slot is switched while the timer is running.
         PushTimerToOutputWindow();
         PushSpeakerNotesToOutputWindow();
@@ -391,16 +391,16 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private void UpdateVideoTimecodeTimer()
     {
-        // Despite its name, this is true for any live audio slot and any live video-backed slot
-        // with an element, looped or not.
-        bool liveIsUnlooped    = LiveSlot?.Type    == InputType.Audio
+        // True for any live audio slot and any live video-backed slot with an element, looped or
+        // not.
+        bool liveNeedsTimecode    = LiveSlot?.Type    == InputType.Audio
             || (LiveSlot?.Type    is (InputType.Video or InputType.ImageFolder)
                 && LiveSlot.ActiveMediaElement != null);
-        bool previewIsUnlooped = PreviewSlot?.Type == InputType.Audio
+        bool previewNeedsTimecode = PreviewSlot?.Type == InputType.Audio
             || (PreviewSlot?.Type is (InputType.Video or InputType.ImageFolder)
                 && PreviewSlot.ActiveMediaElement != null);
 
-        if (liveIsUnlooped || previewIsUnlooped)
+        if (liveNeedsTimecode || previewNeedsTimecode)
         {
             // An existing timer is left running, so repeated calls never add a second Tick
             // handler.
@@ -450,7 +450,7 @@ public partial class MainViewModel : ObservableObject
             if (me != null && liveSlot != null && liveSlot.IsMediaReady)
             {
                 int meId = me.GetHashCode();
-                string venType = liveSlot.Type == InputType.Video ? "Video" : "FolderVideo";
+                string typeStr = liveSlot.Type == InputType.Video ? "Video" : "FolderVideo";
 
                 TimeSpan pos = me.Position;
                 // The slot's own duration comes first; NaturalDuration is used only when that is
@@ -460,7 +460,7 @@ public partial class MainViewModel : ObservableObject
                     : (me.NaturalDuration.HasTimeSpan ? me.NaturalDuration.TimeSpan : TimeSpan.Zero);
 
                 System.Diagnostics.Trace.WriteLine(
-                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={venType} | id=#{meId:X} | TIMECODE-READ(live)" +
+                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={typeStr} | id=#{meId:X} | TIMECODE-READ(live)" +
                     $" | pos={pos.TotalSeconds:F3}, VideoPosition_before={liveSlot.VideoPosition:F3}" +
                     (pos.TotalSeconds == 0 ? " | ***POSITION-ZERO***" : ""));
 
@@ -476,15 +476,15 @@ public partial class MainViewModel : ObservableObject
                 liveSlot.IsTimerUpdating = false;
 
                 System.Diagnostics.Trace.WriteLine(
-                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={venType} | id=#{meId:X} | VideoPosition-WRITE(timer,live)" +
+                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={typeStr} | id=#{meId:X} | VideoPosition-WRITE(timer,live)" +
                     $" | written={pos.TotalSeconds:F3}" +
                     (pos.TotalSeconds == 0 ? " | ***ZERO-WRITE***" : ""));
             }
             else if (me != null && liveSlot is { } ls2)
             {
-                string venType = ls2.Type == InputType.Video ? "Video" : "FolderVideo";
+                string typeStr = ls2.Type == InputType.Video ? "Video" : "FolderVideo";
                 System.Diagnostics.Trace.WriteLine(
-                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={venType} | id=#{me.GetHashCode():X} | TIMECODE-SKIPPED(live,IsMediaReady=false)" +
+                    $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={liveSlot.SlotIndex + 1} | type={typeStr} | id=#{me.GetHashCode():X} | TIMECODE-SKIPPED(live,IsMediaReady=false)" +
                     $" | VideoPosition_preserved={ls2.VideoPosition:F3}");
             }
         }
@@ -511,7 +511,7 @@ public partial class MainViewModel : ObservableObject
         if (prevMe != null && previewSlot != null && !previewSlot.IsScrubberDragging && previewSlot.IsMediaReady)
         {
             int prevMeId = prevMe.GetHashCode();
-            string prevVenType = previewSlot.Type == InputType.Video ? "Video" : "FolderVideo";
+            string prevTypeStr = previewSlot.Type == InputType.Video ? "Video" : "FolderVideo";
 
             TimeSpan pos = prevMe.Position;
             TimeSpan dur = previewSlot.VideoDurationSeconds > 0
@@ -519,7 +519,7 @@ public partial class MainViewModel : ObservableObject
                 : (prevMe.NaturalDuration.HasTimeSpan ? prevMe.NaturalDuration.TimeSpan : TimeSpan.Zero);
 
             System.Diagnostics.Trace.WriteLine(
-                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevVenType} | id=#{prevMeId:X} | TIMECODE-READ(preview)" +
+                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevTypeStr} | id=#{prevMeId:X} | TIMECODE-READ(preview)" +
                 $" | pos={pos.TotalSeconds:F3}, VideoPosition_before={previewSlot.VideoPosition:F3}" +
                 (pos.TotalSeconds == 0 ? " | ***POSITION-ZERO***" : ""));
 
@@ -535,15 +535,15 @@ public partial class MainViewModel : ObservableObject
             previewSlot.IsTimerUpdating = false;
 
             System.Diagnostics.Trace.WriteLine(
-                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevVenType} | id=#{prevMeId:X} | VideoPosition-WRITE(timer,preview)" +
+                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevTypeStr} | id=#{prevMeId:X} | VideoPosition-WRITE(timer,preview)" +
                 $" | written={pos.TotalSeconds:F3}" +
                 (pos.TotalSeconds == 0 ? " | ***ZERO-WRITE***" : ""));
         }
         else if (prevMe != null && previewSlot is { } ps2)
         {
-            string prevVenType = ps2.Type == InputType.Video ? "Video" : "FolderVideo";
+            string prevTypeStr = ps2.Type == InputType.Video ? "Video" : "FolderVideo";
             System.Diagnostics.Trace.WriteLine(
-                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevVenType} | id=#{prevMe.GetHashCode():X} | TIMECODE-SKIPPED(preview,IsMediaReady=false)" +
+                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={previewSlot.SlotIndex + 1} | type={prevTypeStr} | id=#{prevMe.GetHashCode():X} | TIMECODE-SKIPPED(preview,IsMediaReady=false)" +
                 $" | VideoPosition_preserved={ps2.VideoPosition:F3}");
         }
     }
@@ -575,7 +575,7 @@ public partial class MainViewModel : ObservableObject
         return _videoExts.Contains(Path.GetExtension(paths[idx]));
     }
 
-    // ── Phase 22: Dirty tracking setup ───────────────────────────────────────
+    // ── Dirty tracking setup ──────────────────────────────────────────────────
 
     private void SetupDirtyTracking()
     {
@@ -614,19 +614,19 @@ public partial class MainViewModel : ObservableObject
     private void OnSlotPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // A slot that recovers from a load failure may raise its failure toast again.
-        if (sender is InputSlot { HasLoadFailed: false } failedSlot
+        if (sender is InputSlot { HasLoadFailed: false } recoveredSlot
             && e.PropertyName == nameof(InputSlot.HasLoadFailed))
-            _liveFailureToasted.Remove(failedSlot);
+            _liveFailureToasted.Remove(recoveredSlot);
         // The live slot playing while muted raises the unmute toast; unmuting dismisses it.
         if (sender is InputSlot { } liveInputSlot && liveInputSlot == LiveSlot)
         {
             // Fires only on the IsVideoPlaying change to playing, not on every property change
             // while the slot plays muted.
-            bool outputBecameVisible = e.PropertyName == nameof(InputSlot.IsVideoPlaying)
+            bool startedPlayingMuted = e.PropertyName == nameof(InputSlot.IsVideoPlaying)
                 && liveInputSlot.IsVideoPlaying
                 && !liveInputSlot.AudioEnabled
                 && liveInputSlot.Type is InputType.Video or InputType.ImageFolder or InputType.Audio;
-            if (outputBecameVisible)
+            if (startedPlayingMuted)
             {
                 RaiseUnmuteDisplayToast();
             }
