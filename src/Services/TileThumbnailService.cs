@@ -11,7 +11,7 @@ using DralaFen.App.Models;
 namespace DralaFen.App.Services;
 
 /// <summary>
-/// Pushes the live frame into tile thumbnails (#212).
+/// Pushes the live frame into tile thumbnails.
 ///
 /// On a clock, each occupied tile's current frame is fetched: the camera's
 /// writeable bitmap, or the web view's snapshot. That frame is copied,

@@ -9,8 +9,7 @@ namespace DralaFen.App.Services;
 
 /// <summary>
 /// Decides whether the once-only welcome Tutorial appears after startup.
-/// It deliberately does NOTHING ELSE: it never writes a Settings flag
-/// (#165).
+/// It deliberately does NOTHING ELSE: it never writes a Settings flag.
 ///
 /// A static manager owns its own timer and holds the owner window it was
 /// armed with. <see cref="Arm"/> runs on the UI thread.

@@ -8,7 +8,7 @@ using Velopack.Locators;
 namespace DralaFen.App.Services;
 
 /// <summary>
-/// The update scheduler (#111). It runs a background check, then a silent
+/// The update scheduler. It runs a background check, then a silent
 /// download. The staged update is applied when the app exits
 /// (<see cref="ApplyAtExit"/>). There is no silent install mid-session: a
 /// restart on a rig feeding a live broadcast is not acceptable.
@@ -299,7 +299,7 @@ internal static class UpdateService
                         Trace.WriteLine($"[UPDATE] download {p}%");
                     }
                 }).ConfigureAwait(false);
-            // No apply here (#111): the staged update is applied later.
+            // No apply here: the staged update is applied later.
 
             sw.Stop();
             Trace.WriteLine($"[UPDATE] download complete in {sw.ElapsedMilliseconds} ms — " +

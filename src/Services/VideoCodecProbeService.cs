@@ -8,8 +8,8 @@ using System.Text;
 namespace DralaFen.App.Services;
 
 /// <summary>
-/// Standalone container-level HEVC detection for the Files preview probe
-/// (#109). It reads only box and element HEADERS via seeks, never the
+/// Standalone container-level HEVC detection for the Files preview probe.
+/// It reads only box and element HEADERS via seeks, never the
 /// bitstream, so it is fast and read-only. It takes no lock on the source,
 /// touches no pipeline and has nothing to invalidate.
 ///
