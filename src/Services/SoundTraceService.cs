@@ -324,8 +324,8 @@ namespace DralaFen.App.Services
         private static void RollIfOversize()
         {
             FileInfo active = new(LogPath);
-            // This repeats MaxBytes (4 MiB). A file of exactly 4,194,304 bytes is not rolled.
-            if (!active.Exists || active.Length <= 4L * 1024 * 1024)
+            // A file of exactly MaxBytes (4 MiB, 4,194,304 bytes) is not rolled.
+            if (!active.Exists || active.Length <= MaxBytes)
                 return;
             try
             {
@@ -340,9 +340,9 @@ namespace DralaFen.App.Services
         private static bool TryGetBeep(out bool enabled)
         {
             int value = 0;
-            // 1 is SPI_GETBEEP. value stays 0 when the call fails, so the out value reads false
-            // and callers must check the return value.
-            bool ok = SystemParametersInfo(1u, 0u, ref value, 0u);
+            // value stays 0 when the call fails, so the out value reads false and callers must
+            // check the return value.
+            bool ok = SystemParametersInfo(SPI_GETBEEP, 0u, ref value, 0u);
             enabled = value != 0;
             return ok;
         }

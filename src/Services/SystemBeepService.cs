@@ -50,15 +50,15 @@ namespace DralaFen.App.Services
         private static bool TryGetBeep(out bool enabled)
         {
             int value = 0;
-            bool ok = SystemParametersInfo(1u, 0u, ref value, 0u);
+            bool ok = SystemParametersInfo(SPI_GETBEEP, 0u, ref value, 0u);
             enabled = value != 0;
             return ok;
         }
         private static void SetBeep(bool enabled)
         {
-            // 2 is SPI_SETBEEP. fWinIni 0 neither saves to the user profile nor broadcasts the
-            // change, and the return value is ignored.
-            SystemParametersInfo(2u, (uint)(enabled ? 1 : 0), 0, 0u);
+            // fWinIni 0 neither saves to the user profile nor broadcasts the change, and the
+            // return value is ignored.
+            SystemParametersInfo(SPI_SETBEEP, (uint)(enabled ? 1 : 0), 0, 0u);
         }
     }
 }

@@ -70,7 +70,7 @@ namespace DralaFen.App.Services
 					_fallbackPcm = SynthesizeFallback();
 				MemoryStream ms42 = new MemoryStream(_fallbackPcm, writable: false);
 				// The format must match SynthesizeFallback: 48 kHz, two channels, 32-bit float.
-				RawSourceWaveStream stream42 = new RawSourceWaveStream(ms42, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2));
+				RawSourceWaveStream stream42 = new RawSourceWaveStream(ms42, WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 2));
 				return Start(stream42, t0, "synthesised fallback — no Windows ding file found");
 			}
 			catch (Exception ex)
@@ -207,12 +207,12 @@ namespace DralaFen.App.Services
 		private static byte[] SynthesizeFallback()
 		{
 			// 0.6 s × 48000 = 28,800 mono samples.
-			int n = (int)(0.60 * 48000);
+			int n = (int)(DurationSec * SampleRate);
 			float[] s = new float[n];
 			double peak = 0.0;
 			for (int i = 0; i < n; i++)
 			{
-				double t = (double)i / 48000;
+				double t = (double)i / SampleRate;
 				// Ramps linearly over 4 ms (192 samples) to avoid a click at onset.
 				double attack = Math.Min(1.0, t / 0.004);
 				// The constants are 2π × 440, 2π × 880 and 2π × 1320, in radians per second.
