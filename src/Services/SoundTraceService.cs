@@ -187,8 +187,8 @@ namespace DralaFen.App.Services
         private static string FormatBeep()
         {
             string os;
-            bool num = TryGetBeep(out bool value);
-            os = ((!num) ? "UNREADABLE" : (value ? "ON" : "OFF"));
+            bool readable = TryGetBeep(out bool value);
+            os = ((!readable) ? "UNREADABLE" : (value ? "ON" : "OFF"));
             bool believes = App.AppSettings.BeepDisabledByApp;
             bool prior = App.AppSettings.BeepPriorValue;
             // The mismatch is flagged only in one direction: the app thinks the beep is off, but
@@ -214,13 +214,13 @@ namespace DralaFen.App.Services
         }
         private static string FormatDeviceSounds()
         {
-            (string ok, string quit, string fail) = DeviceSoundService.ReadLive();
+            (string connect, string disconnect, string fail) = DeviceSoundService.ReadLive();
             bool believes = App.AppSettings.DeviceSoundsSilencedByApp;
             // Silenced means all three OS values are empty strings. A null (absent) value counts
             // as not silenced, so it is flagged while the app flag is set.
-            bool num = ok != null && ok.Length == 0 && (quit != null && quit.Length == 0) && (fail != null && fail.Length == 0);
-            string mark = ((believes && !num) ? "  🔴 DIVERGENCE — app believes it silenced the device chime; the OS still has a sound set" : "");
-            return $"devSound: os[connect]='{xb(ok)}' os[disconnect]='{xb(quit)}' os[fail]='{xb(fail)}'" + $"  appFlag(DeviceSoundsSilencedByApp)={believes}  appPrior[connect]='{xb(App.AppSettings.DeviceSoundPriorConnect)}'" + $"  appPrior[disconnect]='{xb(App.AppSettings.DeviceSoundPriorDisconnect)}'" + $"  appPrior[fail]='{xb(App.AppSettings.DeviceSoundPriorFail)}'{mark}";
+            bool silenced = connect != null && connect.Length == 0 && (disconnect != null && disconnect.Length == 0) && (fail != null && fail.Length == 0);
+            string mark = ((believes && !silenced) ? "  🔴 DIVERGENCE — app believes it silenced the device chime; the OS still has a sound set" : "");
+            return $"devSound: os[connect]='{DescribeSoundValue(connect)}' os[disconnect]='{DescribeSoundValue(disconnect)}' os[fail]='{DescribeSoundValue(fail)}'" + $"  appFlag(DeviceSoundsSilencedByApp)={believes}  appPrior[connect]='{DescribeSoundValue(App.AppSettings.DeviceSoundPriorConnect)}'" + $"  appPrior[disconnect]='{DescribeSoundValue(App.AppSettings.DeviceSoundPriorDisconnect)}'" + $"  appPrior[fail]='{DescribeSoundValue(App.AppSettings.DeviceSoundPriorFail)}'{mark}";
         }
         private static QuietHoursState ReadQuietHours()
         {
@@ -347,7 +347,7 @@ namespace DralaFen.App.Services
             return ok;
         }
         // A null value is absent; an empty value means no sound is set.
-        internal static string xb(string v)
+        internal static string DescribeSoundValue(string v)
         {
             return v == null ? "(absent)" : v.Length == 0 ? "(none)" : v;
         }
