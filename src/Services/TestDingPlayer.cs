@@ -32,7 +32,7 @@ namespace DralaFen.App.Services
 
 		/// <summary>Milliseconds per step of the last Play, for the trace line:
 		/// (stopPrevious, resolve, open, outputCtor, init, play).</summary>
-		private static (double, double, double, double, double, double) _split;
+		private static (double StopPrevious, double Resolve, double Open, double OutputCtor, double Init, double Play) _split;
 		private static double Ms(long from) => (Stopwatch.GetTimestamp() - from) * 1000.0 / Stopwatch.Frequency;
 
 		/// <summary>Play the host's current default beep; false on any failure.</summary>
@@ -44,9 +44,9 @@ namespace DralaFen.App.Services
 				StopCurrent();
 				// Each split is measured from t0 and minus the previous part, so the six parts add
 				// up to about the total start time.
-				_split.Item1 = Ms(t0);
+				_split.StopPrevious = Ms(t0);
 				(string file, string what) = ResolveWindowsDing();
-				_split.Item2 = Ms(t0) - _split.Item1;
+				_split.Resolve = Ms(t0) - _split.StopPrevious;
 				if (file != null)
 				{
 					try
@@ -55,7 +55,7 @@ namespace DralaFen.App.Services
 						// If Start fails, it disposes this reader itself. The code then falls
 						// through to the synthesised sound.
 						AudioFileReader f = new AudioFileReader(file);
-						_split.Item3 = Ms(t2);
+						_split.Open = Ms(t2);
 						if (Start(f, t0, $"'{Path.GetFileName(file)}' ({what})"))
 							return true;
 					}
@@ -68,10 +68,10 @@ namespace DralaFen.App.Services
 				// Synthesised fallback: interleaved stereo IeeeFloat through RawSourceWaveStream.
 				if (_fallbackPcm == null)
 					_fallbackPcm = SynthesizeFallback();
-				MemoryStream ms42 = new MemoryStream(_fallbackPcm, writable: false);
+				MemoryStream pcmStream = new MemoryStream(_fallbackPcm, writable: false);
 				// The format must match SynthesizeFallback: 48 kHz, two channels, 32-bit float.
-				RawSourceWaveStream stream42 = new RawSourceWaveStream(ms42, WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 2));
-				return Start(stream42, t0, "synthesised fallback — no Windows ding file found");
+				RawSourceWaveStream fallbackStream = new RawSourceWaveStream(pcmStream, WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 2));
+				return Start(fallbackStream, t0, "synthesised fallback — no Windows ding file found");
 			}
 			catch (Exception ex)
 			{
@@ -102,7 +102,7 @@ namespace DralaFen.App.Services
 			{
 				long t1 = Stopwatch.GetTimestamp();
 				w = new WasapiOut(AudioClientShareMode.Shared, latency: 50);
-				_split.Item4 = Ms(t1);
+				_split.OutputCtor = Ms(t1);
 				WasapiOut captured = w;
 				// Disposal waits for PlaybackStopped, because the output and the source must stay
 				// alive while the sound plays.
@@ -129,18 +129,18 @@ namespace DralaFen.App.Services
 				};
 				long t3 = Stopwatch.GetTimestamp();
 				w.Init(source);
-				_split.Item5 = Ms(t3);
+				_split.Init = Ms(t3);
 				long t4 = Stopwatch.GetTimestamp();
 				// Shared-mode render: Play() returns immediately and the sound starts shortly after.
 				w.Play();
-				_split.Item6 = Ms(t4);
+				_split.Play = Ms(t4);
 				// Set only after Play succeeds, so a failed start never leaves a dead player for
 				// StopCurrent.
 				_current = w;
 				Trace.WriteLine($"[AUDIOTEST] ding played: {what} ({Ms(t0):F1} ms to start) at "
-					+ $"{DateTime.Now:HH:mm:ss.fff} — split: stopPrevious={_split.Item1:F1} resolve={_split.Item2:F1} "
-					+ $"open={_split.Item3:F1} outputCtor={_split.Item4:F1} init={_split.Item5:F1} "
-					+ $"play={_split.Item6:F1} ms");
+					+ $"{DateTime.Now:HH:mm:ss.fff} — split: stopPrevious={_split.StopPrevious:F1} resolve={_split.Resolve:F1} "
+					+ $"open={_split.Open:F1} outputCtor={_split.OutputCtor:F1} init={_split.Init:F1} "
+					+ $"play={_split.Play:F1} ms");
 				return true;
 			}
 			catch (Exception ex)
