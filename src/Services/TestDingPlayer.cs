@@ -221,8 +221,7 @@ namespace DralaFen.App.Services
 						 + 0.200 * Math.Exp(-t / 0.070) * Math.Sin(8293.804605477053 * t);
 				// Reaches 0 at the end of the buffer, so playback stops without a click.
 				double fade = Math.Min(1.0, (DurationSec - t) / 0.020);
-				double r = v * attack * fade;
-				s[i] = (float)r;
+				s[i] = (float)(v * attack * fade);
 				peak = Math.Max(peak, Math.Abs(s[i]));
 			}
 			// Scales the peak to 10^(−9/20) ≈ 0.355. This assumes peak > 0, which the 440 Hz
