@@ -142,14 +142,14 @@ internal static class TutorialTrigger
             }
 
             // An owned modal that is currently open blocks the show.
-            var head = owner is MainWindow main ? MainWindow.FindActiveOwnedModal(main) : null;
-            if (head is not null)
+            var modal = owner is MainWindow main ? MainWindow.FindActiveOwnedModal(main) : null;
+            if (modal is not null)
             {
                 // The wait is logged once per arming, not on every one-second re-check.
                 if (!_waitLogged)
                 {
                     _waitLogged = true;
-                    Trace.WriteLine($"[TUTORIAL] Waiting — '{head.GetType().Name}' is open. " +
+                    Trace.WriteLine($"[TUTORIAL] Waiting — '{modal.GetType().Name}' is open. " +
                                     $"Re-checking every {WaitRetry.TotalSeconds:0} s until it closes; " +
                                     "not skipped, not cancelled.");
                 }
