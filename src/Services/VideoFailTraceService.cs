@@ -381,13 +381,13 @@ internal static class VideoFailTraceService
         {
             // This still counts the failure against the element. A stale callback therefore raises
             // the count that later reuse and transport detectors see.
-            var priorFailures = NoteFailed(me);
+            var failCount = NoteFailed(me);
             var active = slot.ActiveMediaElement;
             var hr = error?.HResult ?? 0;
             Trace.WriteLine(
                 $"[VFAIL] stale: handler={handler}, slot={slot.SlotIndex + 1}, id=#{me.GetHashCode():X}, " +
                 $"activeId=#{active?.GetHashCode():X}, hresult=0x{unchecked((uint)hr):X8}, " +
-                $"elementFailCount={priorFailures}, slotHasLoadFailed={slot.HasLoadFailed}, " +
+                $"elementFailCount={failCount}, slotHasLoadFailed={slot.HasLoadFailed}, " +
                 $"isVideoPlaying={slot.IsVideoPlaying} " +
                 "— not classified, no failure state written, no incident (the element was already replaced)");
         }
