@@ -9,8 +9,7 @@ namespace DralaFen.App.Services;
 
 /// <summary>
 /// Decides whether the once-only welcome Tutorial appears after startup.
-/// It deliberately does NOTHING ELSE: it never writes a Settings flag
-/// (#165).
+/// It deliberately does NOTHING ELSE: it never writes a Settings flag.
 ///
 /// A static manager owns its own timer and holds the owner window it was
 /// armed with. <see cref="Arm"/> runs on the UI thread.
@@ -143,14 +142,14 @@ internal static class TutorialTrigger
             }
 
             // An owned modal that is currently open blocks the show.
-            var head = owner is MainWindow main ? MainWindow.FindActiveOwnedModal(main) : null;
-            if (head is not null)
+            var modal = owner is MainWindow main ? MainWindow.FindActiveOwnedModal(main) : null;
+            if (modal is not null)
             {
                 // The wait is logged once per arming, not on every one-second re-check.
                 if (!_waitLogged)
                 {
                     _waitLogged = true;
-                    Trace.WriteLine($"[TUTORIAL] Waiting — '{head.GetType().Name}' is open. " +
+                    Trace.WriteLine($"[TUTORIAL] Waiting — '{modal.GetType().Name}' is open. " +
                                     $"Re-checking every {WaitRetry.TotalSeconds:0} s until it closes; " +
                                     "not skipped, not cancelled.");
                 }
