@@ -10,7 +10,7 @@ namespace DralaFen.App.Views;
 
 public partial class InputSettingsDialog
 {
-    // === CAMERA OUTPUT FORMAT (CAMERA-FORMAT) ===================================
+    // === CAMERA OUTPUT FORMAT ===================================================
     // The capture format is deliberately NOT part of the operator-transforms working
     // state: unlike zoom/shift it is committed on OK (which re-creates the stream),
     // because a format change OUTPUTS A DIFFERENT IMAGE on the projector — it must

@@ -111,7 +111,7 @@ internal sealed class SettingsDraft : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// True while the pick differs from the live output, compared by intent id (spec § 7.1.5).
+    /// True while the pick differs from the live output, compared by intent id.
     /// The live output is read on each call, so a switch made by Test sound clears it.
     /// </summary>
     public bool PendingAudioDeviceChanged =>

@@ -19,7 +19,7 @@ public partial class SettingsWindow : Window
     private readonly FrameworkElement[] _panes;
     private string? _capturingAction;
 
-    // Support tab (IN-27) — the draft survives a window close; the send is a one-shot.
+    // Support tab — the draft survives a window close; the send is a one-shot.
     private static string SupportDraftDescription = "";
     private bool _sendingReport;
 
@@ -125,7 +125,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// Opens the window selected on the Support tab (VS-009 status-bar "DralaFen vX.Y.Z" link).
+    /// Opens the window selected on the Support tab (the status-bar "DralaFen vX.Y.Z" link).
     /// <para>
     /// The link sits in the main window's status bar, so the operator can reach this pane without
     /// knowing where it lives. Lands on the tab rather than drafting a mailto: the pane already
@@ -139,9 +139,8 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// Opens on General and scrolls to AUDIO OUTPUT: this path comes from the volume toast
-    /// (<c>docs/audio-output-spec.md</c> § 6), and an operator who gets here wants the device picker
-    /// in front of them.
+    /// Opens on General and scrolls to AUDIO OUTPUT: this path comes from the volume toast, and an
+    /// operator who gets here wants the device picker in front of them.
     /// </summary>
     internal void OpenOnAudioOutput()
     {
@@ -208,7 +207,7 @@ public partial class SettingsWindow : Window
     internal bool AspectHarnessRequested { get; private set; }
 
     /// <summary>
-    /// Raised on Ctrl+Shift+T — the trigger panel for the LA-6 licence toast, a developer entry
+    /// Raised on Ctrl+Shift+T — the trigger panel for the licence toast, a developer entry
     /// point like Ctrl+Shift+A. The window closes with Cancel semantics and the panel is opened by
     /// MainWindow once this window has closed.
     /// </summary>
@@ -281,14 +280,14 @@ public partial class SettingsWindow : Window
     private DispatcherTimer? _audioTestExpiry;   // 10 s countdown dropping the sequence to Neutral
     private static readonly TimeSpan AudioTestExpiry = TimeSpan.FromSeconds(10);
 
-    // Negotiated from the spec's "whatever orange the theme uses". Frozen: a singleton brush with a
-    // dispatcher affinity is a latent cross-thread trap, so the static one is frozen.
+    // Frozen: a singleton brush with a dispatcher affinity is a latent cross-thread trap, so the
+    // static one is frozen.
     private static readonly SolidColorBrush AudioTestOrange = CreateFrozenBrush(0xE6, 0x7E, 0x22);
     private static readonly SolidColorBrush AudioTestYellow =
         (SolidColorBrush)AppBrushes.AudioTestYellow; // frozen in AppBrushes
 
     // Meter: decays on the UI timer, not on callbacks, so it falls to zero if samples stop.
-    private const float AudioMeterDecayPerTick = 0.85f; // ≈0.67 s of hold at 40 ms (spec: 0.6–0.8 s)
+    private const float AudioMeterDecayPerTick = 0.85f; // ≈0.67 s of hold at 40 ms
     private EndpointPeakMeter? _endpointMeter;
     private float _audioMeterShown;
     private bool _audioMeterFailing;
@@ -297,8 +296,8 @@ public partial class SettingsWindow : Window
     private bool _audioTestBusy;
 
     // ---- Audio-output volume — its own zone, independent of the test-sound state machine ----
-    // Spec: docs/audio-output-spec.md. The slider is not part of the device pick: it writes the main
-    // output's master volume immediately, with no Apply and no confirm-or-undo beat.
+    // The slider is not part of the device pick: it writes the main output's master volume
+    // immediately, with no Apply and no confirm-or-undo beat.
     private MasterVolumeControl? _masterVolume;
     private OutputWarmHold? _warmHold;
 
@@ -317,7 +316,7 @@ public partial class SettingsWindow : Window
     /// <summary>Debounces <see cref="_pendingVolume"/>; created on the first slider move.</summary>
     private DispatcherTimer? _volumeWriteTimer;
 
-    // §5.2: the armed clicker target and the live output, kept so the dropdown can follow Windows.
+    // The armed clicker target and the live output, kept so the dropdown can follow Windows.
     // Both are INTENT IDs — the Id of the pick, which on the Windows default can be a synthetic
     // <see cref="AppSettings.SystemDefaultIdPrefix"/> one, not a real endpoint.
     private string? _audioDropdownDeviceId;
@@ -364,8 +363,8 @@ public partial class SettingsWindow : Window
             // window stays neither referenced nor called.
             Closed += (_, _) => audioVm.AudioOutputDevices.CollectionChanged -= OnAudioDevicesRebuilt;
 
-            // §5.3: outside-change detection reads the LIVE output through MainViewModel — the window
-            // never opens its own CoreAudioClient (forbidden while the window is open: 2026-07-25).
+            // Outside-change detection reads the LIVE output through MainViewModel — the window
+            // never opens its own CoreAudioClient (forbidden while the window is open).
             _audioLiveDeviceId = audioVm.SelectedAudioOutputDevice?.Id;
             audioVm.PropertyChanged += OnLiveAudioOutputChanged;
             Closed += (_, _) => audioVm.PropertyChanged -= OnLiveAudioOutputChanged;
@@ -624,7 +623,7 @@ public partial class SettingsWindow : Window
         }
     }
 
-    // ---- §5.2 dropdown vs armed target ----
+    // ---- Dropdown vs armed target ----
 
     /// <summary>
     /// A device-list rebuild (hot-plug refresh, startup) replaces the entries, the combo loses its
@@ -652,7 +651,7 @@ public partial class SettingsWindow : Window
         }
     }
 
-    /// <summary>§5.3 — the Windows-side default changed while the window is open. The dropdown follows
+    /// <summary>The Windows-side default changed while the window is open. The dropdown follows
     /// (updating the draft never calls SelectedAudioOutputDevice, so no switch is issued) and any
     /// pending/applied selection is dropped. Bound via MainViewModel's seam — never its own capture client.</summary>
     private void OnLiveAudioOutputChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -668,7 +667,7 @@ public partial class SettingsWindow : Window
         // current now, even for this window's own switches.
         if (_audioOwnSwitch || previousLive == newDevice?.Id) return; // ours, or no actual change
 
-        // Resolve by the INTENT id — never by CoreAudioId (spec §7.1.5). A synthetic reset-to-default
+        // Resolve by the INTENT id — never by CoreAudioId. A synthetic reset-to-default
         // entry has CoreAudioId == null, so an equality lookup on CoreAudioId can only ever match
         // "turned off"; matching "default" by accident is the v1.2.6 class of mistake.
         AudioOutputDevice? matched = null;
@@ -701,7 +700,7 @@ public partial class SettingsWindow : Window
         // this one.
         _audioDropdownDeviceId = matched?.Id;
         // Updating the draft's value never calls vm.SelectedAudioOutputDevice (no switch), but it
-        // re-evaluates PendingAudioDeviceChanged, which would otherwise go stale (spec § 3).
+        // re-evaluates PendingAudioDeviceChanged, which would otherwise go stale.
         _draft.SelectedAudioDevice = matched;
         _draft.RefreshDirty();
         Trace.WriteLine($"[AUDIOTEST] output changed outside the app → dropdown follows to '{matched?.FriendlyName ?? "(none)"}' " +
@@ -712,7 +711,7 @@ public partial class SettingsWindow : Window
 
     private void AudioOutputCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Remember the explicit pick, so a later rebuild can restore it by id (§5.2).
+        // Remember the explicit pick, so a later rebuild can restore it by id.
         if (AudioOutputCombo.SelectedItem is AudioOutputDevice picked)
             _audioDropdownDeviceId = picked.Id;
 
@@ -776,7 +775,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// PC output is controlled by Apply — not by selection and not by Test sound (spec § 2).
+    /// PC output is controlled by Apply — not by selection and not by Test sound.
     /// A stale selection — the device left between the pick and Apply — leaves the system default
     /// exactly as it is.
     /// </summary>
@@ -790,7 +789,7 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        // Compared by intent id against the live output (spec § 7.1.5).
+        // Compared by intent id against the live output.
         if (string.Equals(target.Id, vm.SelectedAudioOutputDevice?.Id, StringComparison.Ordinal))
             return; // already following this output — no-op
 
@@ -904,7 +903,7 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        // Ctrl+Shift+T opens the toast trigger panel (LA-6; developer tool — same handling as A
+        // Ctrl+Shift+T opens the toast trigger panel (developer tool — same handling as A
         // above). The window closes with Cancel semantics and MainWindow.OpenSettings opens the
         // panel once the dialog has closed (ToastTriggerPanelRequested).
         if (e.Key == Key.T &&
@@ -941,7 +940,7 @@ public partial class SettingsWindow : Window
         if (key != Key.Escape)
         {
             var name = KeyNames.Display(key);
-            // Unified namespace (A7): binding a key that lives on another row MOVES it there —
+            // Unified namespace: binding a key that lives on another row MOVES it there —
             // it must never land on two rows. The note below names where it came from.
             var movedFrom = _draft.AddKey(_capturingAction, name);
             Trace.WriteLine($"[CLICKER] Settings: bound key '{name}' to action '{_capturingAction}'" +
@@ -964,7 +963,7 @@ public partial class SettingsWindow : Window
     private void ResetHotkeyHint() =>
         HotkeyCaptureHint.Text = "Click Assign, then press a key. Esc cancels capture. Bindings save on Apply.";
 
-    // ---- Settings tab — Rerun Tutorial (IN-10) ----
+    // ---- Settings tab — Rerun Tutorial ----
 
     private void RerunTutorial_Click(object sender, RoutedEventArgs e)
     {
@@ -974,7 +973,7 @@ public partial class SettingsWindow : Window
         Cancel_Click(sender, e);
     }
 
-    // ---- License tab (IN-22) ----
+    // ---- License tab ----
 
     // ---------- Licence tab status.
     //
@@ -1441,7 +1440,7 @@ public partial class SettingsWindow : Window
         public bool IsThisMachine { get; init; }
         public System.Windows.Thickness Divider { get; init; }
     }
-    // ---- In-place upgrade status (IN-21) ----
+    // ---- In-place upgrade status ----
 
     // Manual trigger only: the download starts when this is pressed.
     private void UpdateDownloadButton_Click(object sender, RoutedEventArgs e)
