@@ -284,7 +284,7 @@ public partial class SettingsWindow : Window
     // static one is frozen.
     private static readonly SolidColorBrush AudioTestOrange = CreateFrozenBrush(0xE6, 0x7E, 0x22);
     private static readonly SolidColorBrush AudioTestYellow =
-        (SolidColorBrush)AppBrushes.AudioTestYellow; // frozen in AppBrushes
+        AppBrushes.AudioTestYellow; // frozen in AppBrushes
 
     // Meter: decays on the UI timer, not on callbacks, so it falls to zero if samples stop.
     private const float AudioMeterDecayPerTick = 0.85f; // ≈0.67 s of hold at 40 ms
