@@ -62,8 +62,7 @@ public partial class ColourMonogramDialog : Window
                 firstRatio = false;
             });
 
-            var displaySvc = new DisplayService();
-            var canvas = displaySvc.GetAudienceCanvasSize();
+            var canvas = new DisplayService().GetAudienceCanvasSize();
             Editor.ReferenceCanvasSize = canvas;
             _previewCanvas.SetReferenceCanvasSize(canvas.width, canvas.height);
             Editor.Initialize("#000000", null, 16.0, true);
@@ -171,8 +170,7 @@ public partial class ColourMonogramDialog : Window
         // dispatcher.
         Dispatcher.InvokeAsync(() =>
         {
-            var displaySvc = new DisplayService();
-            var canvas = displaySvc.GetAudienceCanvasSize();
+            var canvas = new DisplayService().GetAudienceCanvasSize();
             Editor.ReferenceCanvasSize = canvas;
             _previewCanvas.SetReferenceCanvasSize(canvas.width, canvas.height);
             MonogramPreviewHost.Sync(_previewCanvas, Editor);

@@ -43,8 +43,7 @@ public partial class InputSettingsDialog
 
         // For every non-camera type the rows come from the file-info service; rows the service
         // leaves null keep their XAML dash.
-        var service = new FileInfoService();
-        var info = service.GatherFileInfo(_slot);
+        var info = new FileInfoService().GatherFileInfo(_slot);
         ApplyFileInfoToRows(info);
     }
 

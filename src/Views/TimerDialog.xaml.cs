@@ -676,9 +676,8 @@ namespace DralaFen.App.Views
             // Corner numbering is 0 top-left, 1 top-right, 2 bottom-left, 3 bottom-right, and the
             // anchor is the diagonally opposite corner. CreateResizeHandles and
             // AnchorResizedElement use the same numbering.
-            Point anchor = corner switch { 0 => new Point(left + w, top + h), 1 => new Point(left, top + h),
+            _resizeAnchor = corner switch { 0 => new Point(left + w, top + h), 1 => new Point(left, top + h),
                 2 => new Point(left + w, top), _ => new Point(left, top) };
-            _resizeAnchor = anchor;
             _resizeIsTimer = isTimer; _resizeCorner = corner;
             _resizeStartDist = Math.Max(1, Distance(e.GetPosition(TimerPreviewCanvas), _resizeAnchor));
             _resizeStartRaw = isTimer ? _timerRawSize : _snRawSize;

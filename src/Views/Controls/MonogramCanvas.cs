@@ -445,14 +445,13 @@ public sealed class MonogramCanvas : Grid
         var left = Canvas.GetLeft(el.Wrapper);
         var top = Canvas.GetTop(el.Wrapper);
         // Anchor = the corner diagonally opposite the handle being dragged.
-        var anchor = corner switch
+        _resizeAnchor = corner switch
         {
             0 => new System.Windows.Point(left + w, top + h),
             1 => new System.Windows.Point(left, top + h),
             2 => new System.Windows.Point(left + w, top),
             _ => new System.Windows.Point(left, top),
         };
-        _resizeAnchor = anchor;
         _resizeEl = el;
         _resizeCorner = corner;
         // Floored at 1 so a press landing exactly on the anchor cannot make the ratio in
