@@ -89,13 +89,13 @@ public partial class OutputWindow : Window
         };
 
         // Diagnostic: ContentRendered fires after the first real paint; logged once.
-        var _contentRenderedFired = false;
+        var contentRenderedFired = false;
         // The flag is a captured local rather than a field, so only this handler sees it. Later
         // ContentRendered events return early.
         ContentRendered += (_, _) =>
         {
-            if (_contentRenderedFired) return;
-            _contentRenderedFired = true;
+            if (contentRenderedFired) return;
+            contentRenderedFired = true;
             System.Diagnostics.Trace.WriteLine(
                 $"[OUTPUT] ContentRendered (first): " +
                 $"Visibility={Visibility}, IsVisible={IsVisible}, " +
@@ -190,9 +190,9 @@ public partial class OutputWindow : Window
             // initial ShowWindow, so this ShowWindow(SW_HIDE) returns False
             // ("was not previously visible"). That result is expected: WPF's own
             // ShowWindow runs immediately afterwards and overrides this hide.
-            var ShowResult = ShowWindow(hwnd, SW_HIDE);
+            var showResult = ShowWindow(hwnd, SW_HIDE);
             System.Diagnostics.Trace.WriteLine(
-                $"[PAINT] SourceInitialized: ShowWindow(SW_HIDE) returned={ShowResult} " +
+                $"[PAINT] SourceInitialized: ShowWindow(SW_HIDE) returned={showResult} " +
                 $"(nonzero means the window WAS visible before this call; False here is CORRECT — " +
                 $"SourceInitialized runs inside Show(), before WPF's own ShowWindow, so this hide is " +
                 $"overwritten and the window is WS_VISIBLE from launch at the parked position), " +
@@ -522,10 +522,10 @@ public partial class OutputWindow : Window
         // it from the operator's view. The VisualBrush renders it without reparenting.
         if (slot?.ActiveMediaElement != null && !slot.HasLoadFailed)
         {
-            int _voutHash = slot.ActiveMediaElement.GetHashCode();
-            string _vtype = slot.Type == InputType.Video ? "Video" : "FolderVideo";
+            int mediaHash = slot.ActiveMediaElement.GetHashCode();
+            string videoType = slot.Type == InputType.Video ? "Video" : "FolderVideo";
             System.Diagnostics.Trace.WriteLine(
-                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={_vtype} | id=#{_voutHash:X} | surface=Output window | SetOutputContent-VIDEO-ASSIGN" +
+                $"[VTRACE] {DateTime.Now:HH:mm:ss.fff} | slot={slot.SlotIndex + 1} | type={videoType} | id=#{mediaHash:X} | surface=Output window | SetOutputContent-VIDEO-ASSIGN" +
                 $" | IsMediaReady={slot.IsMediaReady}, IsVideoPlaying={slot.IsVideoPlaying}," +
                 $" pos={slot.ActiveMediaElement.Position.TotalSeconds:F3}, VideoPosition={slot.VideoPosition:F3}");
             // Stretch.Uniform keeps the video's aspect ratio inside the rectangle. The rest of the
