@@ -548,17 +548,17 @@ internal static class MonogramPreviewHost
         canvas.SetBackgroundColour(bgColour);
 
         var textColour = editor.TextColourIsWhite ? Colors.White : Colors.Black;
-        foreach (var (index, name, font, size, _, posX, posY) in editor.GetLineStates())
+        foreach (var (index, text, font, size, _, posX, posY) in editor.GetLineStates())
         {
-            // Blank names remove the line from the canvas so it has no element left for position
+            // Blank text removes the line from the canvas so it has no element left for position
             // lookups.
-            if (string.IsNullOrWhiteSpace(name))
+            if (string.IsNullOrWhiteSpace(text))
             {
                 canvas.RemoveLine(index);
             }
             else
             {
-                canvas.UpsertLine(index, name, font, size, textColour, posX, posY);
+                canvas.UpsertLine(index, text, font, size, textColour, posX, posY);
             }
         }
     }
