@@ -260,8 +260,8 @@ public partial class AudioMeter : System.Windows.Controls.UserControl
 
             // Quantise onto the five precomputed palette steps; 0.75 gives step 3, 0.25 gives step
             // 1.
-            int b = (int)Math.Round(t * 4);
-            _segments[i].Background = Palette[ZoneOf(i)][b < 0 ? 0 : b > 4 ? Bright : b];
+            int b = (int)Math.Round(t * Bright);
+            _segments[i].Background = Palette[ZoneOf(i)][b < 0 ? 0 : b > Bright ? Bright : b];
         }
     }
 
