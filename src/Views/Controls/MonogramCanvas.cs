@@ -445,14 +445,13 @@ public sealed class MonogramCanvas : Grid
         var left = Canvas.GetLeft(el.Wrapper);
         var top = Canvas.GetTop(el.Wrapper);
         // Anchor = the corner diagonally opposite the handle being dragged.
-        var anchor = corner switch
+        _resizeAnchor = corner switch
         {
             0 => new System.Windows.Point(left + w, top + h),
             1 => new System.Windows.Point(left, top + h),
             2 => new System.Windows.Point(left + w, top),
             _ => new System.Windows.Point(left, top),
         };
-        _resizeAnchor = anchor;
         _resizeEl = el;
         _resizeCorner = corner;
         // Floored at 1 so a press landing exactly on the anchor cannot make the ratio in
@@ -549,17 +548,17 @@ internal static class MonogramPreviewHost
         canvas.SetBackgroundColour(bgColour);
 
         var textColour = editor.TextColourIsWhite ? Colors.White : Colors.Black;
-        foreach (var (index, name, font, size, _, posX, posY) in editor.GetLineStates())
+        foreach (var (index, text, font, size, _, posX, posY) in editor.GetLineStates())
         {
-            // Blank names remove the line from the canvas so it has no element left for position
+            // Blank text removes the line from the canvas so it has no element left for position
             // lookups.
-            if (string.IsNullOrWhiteSpace(name))
+            if (string.IsNullOrWhiteSpace(text))
             {
                 canvas.RemoveLine(index);
             }
             else
             {
-                canvas.UpsertLine(index, name, font, size, textColour, posX, posY);
+                canvas.UpsertLine(index, text, font, size, textColour, posX, posY);
             }
         }
     }
