@@ -67,12 +67,12 @@ internal sealed class AudioLevelService : IDisposable
             // Audio slots play via the shared AudioPlaybackService session (no MediaElement
             // Position/Volume at all), so their data is sampled straight from there;
             // the other kinds read the element.
-            bool fileLike = slot.Type == InputType.Audio;
+            bool isAudioSlot = slot.Type == InputType.Audio;
             // For non-Audio kinds the path comes from the element's source URI, so a null player
             // or source leaves the slot unwanted.
-            string? localPath = fileLike ? slot.FilePath : player?.Source?.LocalPath;
+            string? localPath = isAudioSlot ? slot.FilePath : player?.Source?.LocalPath;
             // A reader is only possible for an existing local file; the NDI URI etc. is never a reader source
-            bool hasReadableFile = fileLike
+            bool hasReadableFile = isAudioSlot
                 ? !string.IsNullOrEmpty(localPath) && File.Exists(localPath)
                 : player?.Source != null && player.Source.IsFile;
             bool wanted = Enabled
@@ -113,10 +113,10 @@ internal sealed class AudioLevelService : IDisposable
 
                 // Seconds, compared inside the reader with its own stream position to decide when
                 // to seek.
-                double position = fileLike
+                double position = isAudioSlot
                     ? AudioPlaybackService.GetPosition(slot)
                     : player!.Position.TotalSeconds;
-                float volume = fileLike
+                float volume = isAudioSlot
                     ? (float)AudioPlaybackService.GetVolume(slot)
                     : (float)player!.Volume;
                 // The reader seeks its own stream whenever it drifts past the threshold
@@ -223,8 +223,8 @@ internal sealed class AudioLevelService : IDisposable
             // Counts interleaved floats across all channels. At 48 kHz stereo: 48000 × 2 × 40 /
             // 1000 = 3840 floats, i.e. 40 ms of audio. Math.Max keeps at least one float per
             // channel when the formula would round down to zero.
-            int frames = Math.Max(channels, sampleRate * channels * BufferMs / 1000);
-            var buffer = new float[frames];
+            int samplesPerBuffer = Math.Max(channels, sampleRate * channels * BufferMs / 1000);
+            var buffer = new float[samplesPerBuffer];
             float decayed = 0f;
             // MinValue makes the first non-empty buffer publish immediately.
             var lastPublish = DateTime.MinValue;
@@ -250,7 +250,7 @@ internal sealed class AudioLevelService : IDisposable
                         _reader.CurrentTime = TimeSpan.FromSeconds(totalSec > 0 ? Math.Min(target, totalSec) : target);
                     }
 
-                    int read = _samples.Read(buffer, 0, frames);
+                    int read = _samples.Read(buffer, 0, samplesPerBuffer);
                     // At end of stream nothing is read and nothing is posted. The loop keeps
                     // polling and resumes once a backward jump in the target triggers a seek.
                     if (read <= 0)
