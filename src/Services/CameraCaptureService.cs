@@ -391,7 +391,7 @@ internal static class CameraCaptureService
 		CameraDeviceWatcher.Start(mainWindowHandle);
 
 		_watchdog = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-		_watchdog.Tick += (_, _) => CheckArrivals();
+		_watchdog.Tick += (_, _) => CheckForStalledDevices();
 		_watchdog.Start();
 		Trace.WriteLine("[CAMFAIL] watchdog started (1 s tick; 5 s at add, 10 s mid-show)");
 	}
@@ -459,7 +459,7 @@ internal static class CameraCaptureService
 	/// Watchdog tick: an open device whose frames stopped is either gone (not connected) or
 	/// still listed (in use by another application).
 	/// </summary>
-	private static void CheckArrivals()
+	private static void CheckForStalledDevices()
 	{
 		List<DeviceEntry> stalled;
 		lock (_lock)
