@@ -869,9 +869,9 @@ internal static class CameraCaptureService
 
 		IReadOnlyList<FlashCap.VideoCharacteristics> reported = entry.Info?.Formats ?? Array.Empty<FlashCap.VideoCharacteristics>();
 		// Case ① vs ②, decided by whether the enumerated list holds the delivered dimensions.
-		bool delivered = chosen.Width != w || chosen.Height != h;
-		FlashCap.VideoCharacteristics? match = !delivered ? null : CameraDeviceService.MatchDelivered(reported, chosen, w, h);
-		if (!delivered)
+		bool sizeDiffers = chosen.Width != w || chosen.Height != h;
+		FlashCap.VideoCharacteristics? match = !sizeDiffers ? null : CameraDeviceService.MatchDelivered(reported, chosen, w, h);
+		if (!sizeDiffers)
 		{
 			Trace.WriteLine($"[CAMFORMAT] observed '{entry.DeviceName}': delivered {w}×{h} = requested — nothing moves");
 		}
