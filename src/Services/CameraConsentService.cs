@@ -83,8 +83,8 @@ internal static class CameraConsentService
     /// </summary>
     private static string? ScanNonPackaged(RegistryKey root, string? self)
     {
-        using var non = root.OpenSubKey("NonPackaged");
-        return non is null ? null : ScanKey(non, self, packaged: false);
+        using var nonPackaged = root.OpenSubKey("NonPackaged");
+        return nonPackaged is null ? null : ScanKey(nonPackaged, self, packaged: false);
     }
 
     /// <summary>
