@@ -53,10 +53,10 @@ internal static class AudioCaptureDeviceService
         var all = new List<AudioEndpointInfo>();
         try
         {
-            using var dev = new MMDeviceEnumerator();
+            using var enumerator = new MMDeviceEnumerator();
             // Only active capture endpoints are listed, so unplugged or disabled microphones never
             // appear in the picker.
-            foreach (var mm in dev.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
+            foreach (var mm in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
             {
                 Guid? container = null;
                 try
