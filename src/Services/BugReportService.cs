@@ -98,8 +98,7 @@ public static class BugReportService
 
         // Reached after a failed upload, a thrown upload, or no endpoint; the same zip bytes built
         // once above are queued, so nothing is packed twice.
-        var local = await SaveLocallyAsync(zip).ConfigureAwait(false);
-        return local;
+        return await SaveLocallyAsync(zip).ConfigureAwait(false);
     }
 
     /// <summary>One POST of a bug-report zip. Returns the success flag
