@@ -190,10 +190,9 @@ internal static class CameraAudioService
             if ((now - s.LastPublish).TotalMilliseconds < PublishThrottleMs)
                 return;
             s.LastPublish = now;
-            var lvl = level;
             // Rechecks IsClosing on the UI thread so a queued update can't overwrite the zero
             // posted by Close.
-            s.Dispatcher.BeginInvoke(() => { if (!s.IsClosing) s.Slot.LiveAudioLevel = lvl; });
+            s.Dispatcher.BeginInvoke(() => { if (!s.IsClosing) s.Slot.LiveAudioLevel = level; });
         }
         catch (Exception ex)
         {
