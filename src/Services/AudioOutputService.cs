@@ -130,9 +130,7 @@ internal sealed partial class AudioOutputService : IDisposable
         if (DefaultDevice != null && device.Id == DefaultDevice.Id) return;
         // APP-SET line: logged BEFORE the call, stating the cached old default; the OS
         // notification it triggers later produces the CACHE line of the refresh
-        string requestedId = device.Id; // capture before possible device removal
-        string requestedName = device.FriendlyName;
-        SoundTraceService.LogDefaultChangeAttempt(requestedId, requestedName,
+        SoundTraceService.LogDefaultChangeAttempt(device.Id, device.FriendlyName,
             $"cache(DefaultDevice)='{DefaultDevice?.FriendlyName ?? "(none)"}' [{DefaultDevice?.Id ?? "-"}]");
         // DefaultDevice is not updated here; it changes only when the resulting notification
         // reaches RefreshDevices.
