@@ -423,7 +423,7 @@ public partial class MainWindow : Window
     private const double LabelRowFull = 22d;
     // The display column's share beside the preview's 1, the live-frame stroke width, and the
     // drop bar's gap from a tile.
-    private const double DriftToleranceSec = 1.5d;
+    private const double DisplayColumnShare = 1.5d;
 
     private InputSlot? _renamingSlot;
     private int _applyPanelSizesEntries;
@@ -532,7 +532,7 @@ public partial class MainWindow : Window
         double previewMaxW    = previewAtFloor ? PreviewFloorW : previewColumn;
         double displayMaxW    = previewAtFloor
             ? available - PreviewCardW - PanelPad
-            : available * DriftToleranceSec / 2.5 - PanelPad;
+            : available * DisplayColumnShare / 2.5 - PanelPad;
         // Returns before the cached inputs are updated, so a later call with the same size still
         // tries again.
         if (previewMaxW <= 0 || displayMaxW <= 0) return;

@@ -57,8 +57,8 @@ namespace DralaFen.App.Views
                 DisplayFrameOutline.Visibility = Visibility.Collapsed;
                 // The top border is left off the live panel and the bottom off the control panel,
                 // so the two join with no doubled stroke where they meet.
-                DisplayPanelBorder.BorderThickness = new Thickness(DriftToleranceSec, DriftToleranceSec, DriftToleranceSec, 0);
-                DisplayControlBarFrame.BorderThickness = new Thickness(DriftToleranceSec, 0, DriftToleranceSec, DriftToleranceSec);
+                DisplayPanelBorder.BorderThickness = new Thickness(DisplayColumnShare, DisplayColumnShare, DisplayColumnShare, 0);
+                DisplayControlBarFrame.BorderThickness = new Thickness(DisplayColumnShare, 0, DisplayColumnShare, DisplayColumnShare);
                 return;
             }
 

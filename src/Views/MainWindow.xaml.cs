@@ -620,7 +620,7 @@ namespace DralaFen.App.Views
                 // The tile's left edge in strip coordinates, so the bar is placed in the same
                 // coordinate space as its Margin.
                 double left = target.TransformToAncestor(TileStripGrid).Transform(new Point(0, 0)).X;
-                double x = after ? left + target.ActualWidth + DriftToleranceSec : left - 4.5;
+                double x = after ? left + target.ActualWidth + DisplayColumnShare : left - 4.5;
                 // Clamped between 0 and the strip width minus 3, so the bar stays inside the strip
                 // at both ends.
                 x = Math.Max(0, Math.Min(TileStripGrid.ActualWidth - 3, x));
