@@ -824,7 +824,7 @@ namespace DralaFen.App.Services
         public int bottom;
     }
 
-    // Same layout as TASKBARAPPBARDATA in MainWindow.NativeAndLoad.cs.
+    // Same layout as APPBARDATA in MainWindow.NativeAndLoad.cs.
     [StructLayout(LayoutKind.Sequential)]
     internal struct APPBARDATA
     {

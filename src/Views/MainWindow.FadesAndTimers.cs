@@ -187,11 +187,11 @@ public partial class MainWindow : Window, IStyleConnector
 
     private readonly struct ClipMonitor
     {
-        public readonly NATIVERT Rect;
+        public readonly RECT Rect;
         public readonly string Name;
         public readonly bool IsPrimary;
 
-        public ClipMonitor(NATIVERT rect, string name, bool isPrimary)
+        public ClipMonitor(RECT rect, string name, bool isPrimary)
         {
             Rect = rect;
             Name = name;

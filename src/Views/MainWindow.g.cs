@@ -149,16 +149,16 @@ namespace DralaFen.App.Views {
             GetDpiForMonitor(monitor, 0, out uint dpiX, out _);
             double scale = dpiX > 0u ? dpiX / 96d : 1d;
 
-            NATIVERT work = info.rcWork;
-            NATIVERT mon = info.rcMonitor;
+            RECT work = info.rcWork;
+            RECT mon = info.rcMonitor;
             int reportedBottom = work.Bottom;
             int? taskbarTop = TryGetVisibleBottomTaskbarTop(monitor, mon, out string why);
             bool floorApplied = taskbarTop.HasValue && taskbarTop.Value < work.Bottom;
             if (floorApplied)
                 work.Bottom = taskbarTop.Value;
 
-            mmi.ptMaxPosition = new NATIVEPT { x = work.Left - mon.Left, y = work.Top - mon.Top };
-            mmi.ptMaxSize = new NATIVEPT { x = work.Right - work.Left, y = work.Bottom - work.Top };
+            mmi.ptMaxPosition = new POINT { x = work.Left - mon.Left, y = work.Top - mon.Top };
+            mmi.ptMaxSize = new POINT { x = work.Right - work.Left, y = work.Bottom - work.Top };
 
             double workHDips = (work.Bottom - work.Top) / scale;
             double fullFloor = Math.Min(Math.Ceiling(VerticalFullFloor), workHDips);
@@ -170,7 +170,7 @@ namespace DralaFen.App.Views {
             double workWDips = (work.Right - work.Left) / scale;
             double widthFloor = Math.Min(WidthFloor, workWDips);
 
-            mmi.ptMinTrackSize = new NATIVEPT {
+            mmi.ptMinTrackSize = new POINT {
                 x = (int)Math.Ceiling(widthFloor * scale),
                 y = (int)Math.Ceiling(heightFloor * scale)
             };
@@ -231,7 +231,7 @@ namespace DralaFen.App.Views {
             if (hwnd == IntPtr.Zero || WindowState == WindowState.Maximized)
                 return;
 
-            if (!GetWindowRect(hwnd, out NATIVERT rect))
+            if (!GetWindowRect(hwnd, out RECT rect))
                 return;
 
             int size = Marshal.SizeOf<MINMAXINFO>();
@@ -259,7 +259,7 @@ namespace DralaFen.App.Views {
             }
         }
 
-        private static int? TryGetVisibleBottomTaskbarTop(nint hMon, NATIVERT rcMon, out string why) {
+        private static int? TryGetVisibleBottomTaskbarTop(nint hMon, RECT rcMon, out string why) {
             nint tray = FindWindow("Shell_TrayWnd", null);
             if (tray == IntPtr.Zero) {
                 why = "no Shell_TrayWnd";
@@ -271,13 +271,13 @@ namespace DralaFen.App.Views {
             }
 
             // 4 = ABM_GETSTATE, bit 1 = ABS_AUTOHIDE
-            var state = new TASKBARAPPBARDATA { cbSize = Marshal.SizeOf<TASKBARAPPBARDATA>() };
+            var state = new APPBARDATA { cbSize = Marshal.SizeOf<APPBARDATA>() };
             if ((SHAppBarMessage(4, ref state) & 1) != 0) {
                 why = "taskbar is auto-hidden (reserves nothing)";
                 return null;
             }
 
-            var pos = new TASKBARAPPBARDATA { cbSize = Marshal.SizeOf<TASKBARAPPBARDATA>() };
+            var pos = new APPBARDATA { cbSize = Marshal.SizeOf<APPBARDATA>() };
             if (SHAppBarMessage(ABM_GETTASKBARPOS, ref pos) == IntPtr.Zero) {
                 why = "ABM_GETTASKBARPOS failed";
                 return null;
@@ -296,7 +296,7 @@ namespace DralaFen.App.Views {
                 why = "ReBarWindow32 is not visible";
                 return null;
             }
-            if (!GetWindowRect(rebar, out NATIVERT rebarRect)) {
+            if (!GetWindowRect(rebar, out RECT rebarRect)) {
                 why = "GetWindowRect(ReBarWindow32) failed";
                 return null;
             }

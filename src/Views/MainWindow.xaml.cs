@@ -25,7 +25,7 @@ namespace DralaFen.App.Views
         /// Formats a rectangle as its two corners followed by width×height; for example, Left=10,
         /// Top=20, Right=110, Bottom=70 gives "(10,20)→(110,70) 100×50".
         /// </summary>
-        private static string FmtClipRect(NATIVERT r) => $"({r.Left},{r.Top})→({r.Right},{r.Bottom}) {r.Right - r.Left}×{r.Bottom - r.Top}";
+        private static string FmtClipRect(RECT r) => $"({r.Left},{r.Top})→({r.Right},{r.Bottom}) {r.Right - r.Left}×{r.Bottom - r.Top}";
 
         /// <summary>The name of the Windows camera privacy setting — it differs between Windows releases, so the
         /// card names exactly what the button opens on this machine.</summary>
