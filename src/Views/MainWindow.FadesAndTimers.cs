@@ -94,8 +94,8 @@ public partial class MainWindow : Window, IStyleConnector
         }
     }
 
-    // Walks the visual tree and keeps the tallest leaf element's height in t.
-    internal static void MeasureMaxChildHeight(DependencyObject d, ref double t)
+    // Walks the visual tree and keeps the tallest leaf element's height in tallest.
+    internal static void MeasureMaxChildHeight(DependencyObject d, ref double tallest)
     {
         int count = VisualTreeHelper.GetChildrenCount(d);
         for (int i = 0; i < count; i++)
@@ -103,14 +103,14 @@ public partial class MainWindow : Window, IStyleConnector
             var child = VisualTreeHelper.GetChild(d, i);
             if (child is Panel || child is Decorator || child is ContentPresenter)
             {
-                MeasureMaxChildHeight(child, ref t);
+                MeasureMaxChildHeight(child, ref tallest);
             }
             else if (child is FrameworkElement fe)
             {
                 // For items with a hardcoded Height, use that directly
                 if (!double.IsNaN(fe.Height))
-                    t = Math.Max(t, fe.Height);
-                t = Math.Max(t, fe.DesiredSize.Height);
+                    tallest = Math.Max(tallest, fe.Height);
+                tallest = Math.Max(tallest, fe.DesiredSize.Height);
             }
         }
     }

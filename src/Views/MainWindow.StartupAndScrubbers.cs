@@ -23,7 +23,7 @@ namespace DralaFen.App.Views
         internal event Action? StartupSequenceCompleted;
 
         /// <summary>The fly-in samples the switch pill this often (ms) while it waits for the layout to settle.</summary>
-        private const int TileSlideMin = 50;
+        private const int PillSampleIntervalMs = 50;
 
         private bool _holdPresetForGate;
         /// <summary>A show path from the command line, run once the fly-in has started (or bailed).</summary>
@@ -444,7 +444,7 @@ namespace DralaFen.App.Views
             bool sawClamp = false; // the height-floor evaluation has happened since we began watching
             var timer = new DispatcherTimer(DispatcherPriority.Render)
             {
-                Interval = TimeSpan.FromMilliseconds(TileSlideMin)
+                Interval = TimeSpan.FromMilliseconds(PillSampleIntervalMs)
             };
             timer.Tick += (_, _) =>
             {

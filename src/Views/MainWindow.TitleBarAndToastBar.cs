@@ -572,7 +572,7 @@ public partial class MainWindow : Window
     /// <summary>True while a new toast is being brought into view, so the scroll is not read as the operator's.</summary>
     private bool _toastAutoScrollInProgress;
     /// <summary>True while the auto-mute toast is up.</summary>
-    private bool _toastVisible;
+    private bool _autoMuteToastVisible;
 
     /// <summary>
     /// Gate on the small-screen "show me what's behind" peek (Bug 070 2026-05-25). Only enabled
@@ -894,8 +894,8 @@ public partial class MainWindow : Window
     private void ShowAutoMuteToast()
     {
         // While a mute toast is showing, further calls do nothing instead of restarting its hold.
-        if (_toastVisible) return;
-        _toastVisible = true;
+        if (_autoMuteToastVisible) return;
+        _autoMuteToastVisible = true;
 
         ReleaseToastCollapse(AutoMuteToast);
         AutoMuteToast.Visibility = Visibility.Visible;
@@ -913,7 +913,7 @@ public partial class MainWindow : Window
             {
                 // The flag is cleared only once the fade ends, so a new mute during the fade-out
                 // is ignored.
-                _toastVisible = false;
+                _autoMuteToastVisible = false;
                 AutoMuteToast.Visibility = Visibility.Collapsed;
             };
             AutoMuteToast.BeginAnimation(UIElement.OpacityProperty, fadeOut);

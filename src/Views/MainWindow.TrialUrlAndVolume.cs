@@ -48,7 +48,7 @@ namespace DralaFen.App.Views
                 if (VolumeToast.Visibility == Visibility.Visible)
                     vmTeardown.NotifyVolumeToastLeftScreen("trigger panel teardown");
             }
-            _toastVisible = false;
+            _autoMuteToastVisible = false;
             _unmuteToastVisible = false;
             foreach (var stale in new[] { PresetSavedToast, AutoMuteToast, UnmuteDisplayToast, LicenceToast, TrialLadderToast, VolumeToast })
             {
