@@ -81,9 +81,9 @@ namespace DralaFen.App.Views
             double xRight = cardClipPad + controlW; // control panel's right
             double x0 = cardClipPad + (controlW - liveW) / 2; // live panel's left
             double x1 = x0 + liveW; // live panel's right
-            double leftX = 0;
+            double yTop = 0;
             double yEdge = liveH; // live panel's bottom / control panel's top
-            double yHalt = liveH + controlH; // control panel's bottom
+            double yBottom = liveH + controlH; // control panel's bottom
             // If the live panel is as wide as or wider than the control panel there is no
             // shoulder, and the run clamps to 0 instead of going negative.
             double shoulderRun = Math.Max(0, x0 - cardClipPad); // the shoulders' run
@@ -95,34 +95,34 @@ namespace DralaFen.App.Views
             }
 
             // Stroke centre on an even 0.75 inset.
-            double a2 = cardClipPad + 0.75;
-            double b2 = xRight - 0.75;
-            double xx0 = x0 + 0.75;
-            double x3 = x1 - 0.75;
-            // leftX is 0, so this is the top edge inset by 0.75 and not an x coordinate.
-            double yT = leftX + 0.75;
-            double yB = yHalt - 0.75;
+            double xControlLeft = cardClipPad + 0.75;
+            double xControlRight = xRight - 0.75;
+            double xLiveLeft = x0 + 0.75;
+            double xLiveRight = x1 - 0.75;
+            // yTop is 0, so this is the top edge inset by 0.75.
+            double yT = yTop + 0.75;
+            double yB = yBottom - 0.75;
             var data = new StreamGeometry();
             using (StreamGeometryContext ctx = data.Open())
             {
                 // The figure runs clockwise from the live panel's top-left corner, and every
                 // fillet sweeps Clockwise. Reversing the point order would need Counterclockwise
                 // arcs or the corners would bulge outward.
-                ctx.BeginFigure(new Point(xx0, yT), isFilled: false, isClosed: true);
-                ctx.LineTo(new Point(x3, yT), isStroked: true, isSmoothJoin: false);                           // live panel's top edge
-                ctx.LineTo(new Point(x3, yEdge), isStroked: true, isSmoothJoin: false);                        // live panel's right edge
-                ctx.LineTo(new Point(b2 - r, yEdge), isStroked: true, isSmoothJoin: false);                    // right shoulder
-                Arc(ctx, new Point(b2, yEdge + r), r, SweepDirection.Clockwise);
-                ctx.LineTo(new Point(b2, yB - r), isStroked: true, isSmoothJoin: false);                       // control panel's right edge
-                Arc(ctx, new Point(b2 - r, yB), r, SweepDirection.Clockwise);
-                ctx.LineTo(new Point(a2 + r, yB), isStroked: true, isSmoothJoin: false);                       // control panel's bottom edge
-                Arc(ctx, new Point(a2, yB - r), r, SweepDirection.Clockwise);
-                ctx.LineTo(new Point(a2, yEdge + r), isStroked: true, isSmoothJoin: false);                    // control panel's left edge
-                // This last fillet ends on the shared edge at a2+r, so the left shoulder line
+                ctx.BeginFigure(new Point(xLiveLeft, yT), isFilled: false, isClosed: true);
+                ctx.LineTo(new Point(xLiveRight, yT), isStroked: true, isSmoothJoin: false);              // live panel's top edge
+                ctx.LineTo(new Point(xLiveRight, yEdge), isStroked: true, isSmoothJoin: false);           // live panel's right edge
+                ctx.LineTo(new Point(xControlRight - r, yEdge), isStroked: true, isSmoothJoin: false);    // right shoulder
+                Arc(ctx, new Point(xControlRight, yEdge + r), r, SweepDirection.Clockwise);
+                ctx.LineTo(new Point(xControlRight, yB - r), isStroked: true, isSmoothJoin: false);       // control panel's right edge
+                Arc(ctx, new Point(xControlRight - r, yB), r, SweepDirection.Clockwise);
+                ctx.LineTo(new Point(xControlLeft + r, yB), isStroked: true, isSmoothJoin: false);        // control panel's bottom edge
+                Arc(ctx, new Point(xControlLeft, yB - r), r, SweepDirection.Clockwise);
+                ctx.LineTo(new Point(xControlLeft, yEdge + r), isStroked: true, isSmoothJoin: false);     // control panel's left edge
+                // This last fillet ends on the shared edge at xControlLeft+r, so the left shoulder line
                 // continues straight to the live panel's left edge.
-                Arc(ctx, new Point(a2 + r, yEdge), r, SweepDirection.Clockwise);
-                ctx.LineTo(new Point(xx0, yEdge), isStroked: true, isSmoothJoin: false);                       // left shoulder
-                ctx.LineTo(new Point(xx0, yT), isStroked: true, isSmoothJoin: false);                          // live panel's left edge
+                Arc(ctx, new Point(xControlLeft + r, yEdge), r, SweepDirection.Clockwise);
+                ctx.LineTo(new Point(xLiveLeft, yEdge), isStroked: true, isSmoothJoin: false);            // left shoulder
+                ctx.LineTo(new Point(xLiveLeft, yT), isStroked: true, isSmoothJoin: false);               // live panel's left edge
             }
             // Freezing makes the geometry immutable, so it can be handed to the Path with no
             // change tracking.
@@ -514,12 +514,12 @@ namespace DralaFen.App.Views
             {
                 // The splash rect is in screen coordinates. It is mapped into RootGrid so that it
                 // shares a space with endRect from MeasureSwitchPillRect.
-                Rect endInApp = new(
+                Rect splashInApp = new(
                     RootGrid.PointFromScreen(splashLogoScreenRect.TopLeft),
                     RootGrid.PointFromScreen(splashLogoScreenRect.BottomRight));
                 // Zero sizes would make the scale below divide by zero or collapse the ghost, so
                 // those cases bail.
-                if (endRect.Width <= 0 || endRect.Height <= 0 || endInApp.Width <= 0 || endInApp.Height <= 0)
+                if (endRect.Width <= 0 || endRect.Height <= 0 || splashInApp.Width <= 0 || splashInApp.Height <= 0)
                 {
                     BailOutOfFlyIn();
                     return;
@@ -558,11 +558,11 @@ namespace DralaFen.App.Views
                 innerInk.Children.Add(divider);
 
                 // Start the ink scaled and translated over the splash logo's rect; the animations bring it to the pill.
-                var settleScale = new ScaleTransform(endInApp.Width / w, endInApp.Height / h);
+                var settleScale = new ScaleTransform(splashInApp.Width / w, splashInApp.Height / h);
                 // In a TransformGroup the scale applies before the translate, and both scale about
                 // the ink's top-left. The offset is therefore the plain difference of the top-left
                 // corners.
-                var settleTranslate = new TranslateTransform(endInApp.X - endRect.X, endInApp.Y - endRect.Y);
+                var settleTranslate = new TranslateTransform(splashInApp.X - endRect.X, splashInApp.Y - endRect.Y);
                 var transform = new TransformGroup();
                 transform.Children.Add(settleScale);
                 transform.Children.Add(settleTranslate);
@@ -584,7 +584,7 @@ namespace DralaFen.App.Views
                     logoElement.Opacity = 0;
                 }
 
-                var easeIn = new CubicEase { EasingMode = EasingMode.EaseOut };
+                var easeOut = new CubicEase { EasingMode = EasingMode.EaseOut };
                 var easeInOut = new CubicEase { EasingMode = EasingMode.EaseInOut };
                 TimeSpan settleDuration = TimeSpan.FromMilliseconds(700);
                 TimeSpan settleBegin = TimeSpan.FromMilliseconds(300);
@@ -595,39 +595,39 @@ namespace DralaFen.App.Views
                 _capturedOverlay = capturedOverlay;
 
                 // One animation per ScaleX / Y, one per X / Y.
-                var fadeIn = new DoubleAnimation(1, settleDuration)
+                var scaleXAnimation = new DoubleAnimation(1, settleDuration)
                 {
-                    EasingFunction = easeIn,
+                    EasingFunction = easeOut,
                     BeginTime = pillFadeBegin
                 };
-                var fadeInY = new DoubleAnimation(1, settleDuration)
+                var scaleYAnimation = new DoubleAnimation(1, settleDuration)
                 {
-                    EasingFunction = easeIn,
+                    EasingFunction = easeOut,
                     BeginTime = pillFadeBegin
                 };
-                var toDstX = new DoubleAnimation(0, settleDuration)
+                var translateXAnimation = new DoubleAnimation(0, settleDuration)
                 {
-                    EasingFunction = easeIn,
+                    EasingFunction = easeOut,
                     BeginTime = pillFadeBegin
                 };
-                var toDstY = new DoubleAnimation(0, settleDuration)
+                var translateYAnimation = new DoubleAnimation(0, settleDuration)
                 {
-                    EasingFunction = easeIn,
+                    EasingFunction = easeOut,
                     BeginTime = pillFadeBegin
                 };
 
                 // Only the ScaleX animation signals completion. All four share a duration and
                 // begin time, so they finish together.
-                fadeIn.Completed += OnSplitSettleCompleted;
-                settleScale.BeginAnimation(ScaleTransform.ScaleXProperty, fadeIn);
-                settleScale.BeginAnimation(ScaleTransform.ScaleYProperty, fadeInY);
-                settleTranslate.BeginAnimation(TranslateTransform.XProperty, toDstX);
-                settleTranslate.BeginAnimation(TranslateTransform.YProperty, toDstY);
+                scaleXAnimation.Completed += OnSplitSettleCompleted;
+                settleScale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleXAnimation);
+                settleScale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleYAnimation);
+                settleTranslate.BeginAnimation(TranslateTransform.XProperty, translateXAnimation);
+                settleTranslate.BeginAnimation(TranslateTransform.YProperty, translateYAnimation);
 
                 if (logoElement != null)
                 {
                     logoElement.BeginAnimation(UIElement.OpacityProperty,
-                        new DoubleAnimation(0, 1, settleDuration) { EasingFunction = easeIn, BeginTime = pillFadeBegin });
+                        new DoubleAnimation(0, 1, settleDuration) { EasingFunction = easeOut, BeginTime = pillFadeBegin });
                 }
 
                 // Background priority lets the animation start rendering before the preset load

@@ -872,7 +872,7 @@ public partial class MainWindow : Window
 
             // Only react to a toast becoming VISIBLE, and only when auto-scroll is allowed.
             if (e.NewValue is not true) return;
-            if (sender is not FrameworkElement sender2) return;
+            if (sender is not FrameworkElement toast) return;
             if (!ToastAutoScrollAllowed)
             {
                 Trace.WriteLine(
@@ -881,7 +881,7 @@ public partial class MainWindow : Window
                 return;
             }
             _toastAutoScrollInProgress = true;
-            sender2.BringIntoView();
+            toast.BringIntoView();
             // The flag is cleared at Background priority, after the ScrollChanged events caused by
             // BringIntoView have been handled.
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, () =>

@@ -387,29 +387,29 @@ namespace DralaFen.App.Views
         private void PreviewUrlBar_GotFocus(object sender, RoutedEventArgs e)
         {
             var vm = DataContext as ViewModels.MainViewModel;
-            var live = vm?.PreviewSlot;
+            var preview = vm?.PreviewSlot;
 
             // The preview bar does the same as the display bar but for the preview slot, so only
             // the preview browser gives up focus.
-            if (live is not null && live.WebBrowserInstanceId is { } id)
+            if (preview is not null && preview.WebBrowserInstanceId is { } id)
                 Services.CefSharpService.SetFocus(id, false);
             _webFocusTarget = WebFocusPanel.None;
 
             if (sender is TextBox tb)
             {
                 tb.SelectAll();
-                System.Diagnostics.Trace.WriteLine($"[PREVIEW] URL bar focus gained: slot={live?.SlotIndex}, guid={live?.WebBrowserInstanceId}, text='{tb.Text}'");
+                System.Diagnostics.Trace.WriteLine($"[PREVIEW] URL bar focus gained: slot={preview?.SlotIndex}, guid={preview?.WebBrowserInstanceId}, text='{tb.Text}'");
             }
         }
 
         private void PreviewUrlBar_LostFocus(object sender, RoutedEventArgs e)
         {
             var vm = DataContext as ViewModels.MainViewModel;
-            var live = vm?.PreviewSlot;
+            var preview = vm?.PreviewSlot;
 
             if (sender is TextBox tb)
             {
-                System.Diagnostics.Trace.WriteLine($"[PREVIEW] URL bar focus lost: slot={live?.SlotIndex}, guid={live?.WebBrowserInstanceId}, text='{tb.Text}'");
+                System.Diagnostics.Trace.WriteLine($"[PREVIEW] URL bar focus lost: slot={preview?.SlotIndex}, guid={preview?.WebBrowserInstanceId}, text='{tb.Text}'");
             }
         }
 
@@ -428,7 +428,7 @@ namespace DralaFen.App.Views
                 return;
 
             var vm = DataContext as ViewModels.MainViewModel;
-            var live = vm?.PreviewSlot;
+            var preview = vm?.PreviewSlot;
 
             if (e.Key == Key.Enter)
             {
@@ -450,7 +450,7 @@ namespace DralaFen.App.Views
 
                 System.Diagnostics.Trace.WriteLine($"[PREVIEW] URL bar Enter: resolved='{resolved}', navigation triggered");
 
-                if (live is not null && live.WebBrowserInstanceId is { } instanceId)
+                if (preview is not null && preview.WebBrowserInstanceId is { } instanceId)
                     Services.CefSharpService.Navigate(instanceId, resolved);
 
                 // After the preview bar navigates, focus goes back to the preview panel, not the
@@ -458,7 +458,7 @@ namespace DralaFen.App.Views
                 _webFocusTarget = WebFocusPanel.Preview;
                 Keyboard.Focus(PreviewBody);
 
-                if (live?.WebBrowserInstanceId is { } armId)
+                if (preview?.WebBrowserInstanceId is { } armId)
                     Services.CefSharpService.SetFocus(armId, true);
 
                 e.Handled = true;
@@ -468,7 +468,7 @@ namespace DralaFen.App.Views
             if (e.Key == Key.Escape)
             {
                 var previousText = tb.Text;
-                tb.Text = live?.WebViewUrl ?? "";
+                tb.Text = preview?.WebViewUrl ?? "";
                 System.Diagnostics.Trace.WriteLine($"[PREVIEW] URL bar Escape pressed: previous='{previousText}', reverted='{tb.Text}'");
                 ReleaseWebFocus("preview URL bar cancelled with Escape");
                 e.Handled = true;
@@ -478,31 +478,31 @@ namespace DralaFen.App.Views
         private void PreviewVolumeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             var vm = DataContext as ViewModels.MainViewModel;
-            var live = vm?.PreviewSlot;
-            if (live is null) return;
+            var preview = vm?.PreviewSlot;
+            if (preview is null) return;
 
-            if (live.Type == Models.InputType.WebView)
+            if (preview.Type == Models.InputType.WebView)
             {
-                if (live.WebBrowserInstanceId is { } id)
+                if (preview.WebBrowserInstanceId is { } id)
                     Services.CefSharpService.SetAudioVolume(id, (float)e.NewValue);
-                System.Diagnostics.Trace.WriteLine($"[PREVIEW] Volume: slot={live.SlotIndex}, type=WebView, volume={e.NewValue:F2}, method=JS injection");
+                System.Diagnostics.Trace.WriteLine($"[PREVIEW] Volume: slot={preview.SlotIndex}, type=WebView, volume={e.NewValue:F2}, method=JS injection");
                 // A web view returns early and logs its own line, so the shared log line at the
                 // end is only written for other input types.
                 return;
             }
-            else if (live.Type == Models.InputType.Audio)
+            else if (preview.Type == Models.InputType.Audio)
             {
-                Services.AudioPlaybackService.SetVolume(live, e.NewValue);
+                Services.AudioPlaybackService.SetVolume(preview, e.NewValue);
             }
-            else if (live.Type == Models.InputType.Camera)
+            else if (preview.Type == Models.InputType.Camera)
             {
-                Services.CameraAudioService.SetVolume(live, e.NewValue);
+                Services.CameraAudioService.SetVolume(preview, e.NewValue);
             }
-            else if (live.ActiveMediaElement != null)
+            else if (preview.ActiveMediaElement != null)
             {
-                live.ActiveMediaElement.Volume = e.NewValue;
+                preview.ActiveMediaElement.Volume = e.NewValue;
             }
-            System.Diagnostics.Trace.WriteLine($"[PREVIEW] Volume: slot={live.SlotIndex}, type={live.Type}, volume={e.NewValue:F2}");
+            System.Diagnostics.Trace.WriteLine($"[PREVIEW] Volume: slot={preview.SlotIndex}, type={preview.Type}, volume={e.NewValue:F2}");
         }
 
         private void PreviewTimerTextBox_KeyDown(object sender, KeyEventArgs e)
