@@ -551,7 +551,7 @@ public partial class MainWindow : Window
         double titleGive   = TitleFull - titleMin;
         double headerGive  = HeaderFull - headerMin;
         double tileHeaderMin  = TileHeaderMinimumHeight();
-        double tileHeaderGive = 26 - tileHeaderMin;
+        double tileHeaderGive = TileBands.HeaderFull - tileHeaderMin;
         double stage1Give  = titleGive + headerGive + tileHeaderGive;
         double stage2Give  = 46;
         // Stays zero until the root grid has been measured. Outside small-screen mode it is forced
@@ -579,10 +579,10 @@ public partial class MainWindow : Window
         double stage3Give = gapGive + thumbGive + padGive;
         bool   stage3 = deficit > stage1Give + stage2Give;
         double t3 = stage3Give > 0 ? Math.Min(1, Math.Max(0, deficit - stage1Give - stage2Give) / stage3Give) : 0;
-        double tileHeaderH = 26 - tileHeaderGive * t1;
-        double thumbH      = 70 - thumbGive * t3;
-        double captionH    = 20 - 4 * t3;
-        double spacerH     = 2 - 2 * t3;
+        double tileHeaderH = TileBands.HeaderFull - tileHeaderGive * t1;
+        double thumbH      = TileBands.ThumbFull - thumbGive * t3;
+        double captionH    = TileBands.SlideFull - 4 * t3;
+        double spacerH     = TileBands.SlideGapFull - 2 * t3;
         // Uses the full badge height regardless of t2.
         double tileH       = tileHeaderH + thumbH + BadgeFull + captionH + spacerH;
         double tileRowH    = tileH + 6 - gapGive * t3;

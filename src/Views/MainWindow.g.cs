@@ -48,10 +48,10 @@ namespace DralaFen.App.Views {
 
         public TileBands Tile { get; } = new TileBands();
 
-        private double _titleBarH = 44d;
-        private double _headerRowH = 32d;
-        private double _badgeRowH = 24d;
-        private double _inputsRowH = 22d;
+        private double _titleBarH = TitleFull;
+        private double _headerRowH = HeaderFull;
+        private double _badgeRowH = BadgeFull;
+        private double _inputsRowH = LabelRowFull;
         private readonly HashSet<Border> _peekingToasts = new HashSet<Border>();
         private readonly Dictionary<Border, PausableToastTimer> _toastTimers = new Dictionary<Border, PausableToastTimer>();
         private readonly HashSet<Border> _collapsingToasts = new HashSet<Border>();
