@@ -14,12 +14,12 @@ using DralaFen.App.ViewModels;
 namespace DralaFen.App.Views;
 
 /// <summary>
-/// Bug #27 & #29: Main application window with custom title bar.
+/// Main application window with custom title bar.
 /// </summary>
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// FIX-37: Drag-and-drop from desktop — import multiple files into consecutive slots.
+    /// Drag-and-drop from desktop — import multiple files into consecutive slots.
     /// Also handles internal slot reorder drops.
     /// </summary>
     private void Tile_Drop(object sender, DragEventArgs e)
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Internal slot reorder (#30)
+        // Internal slot reorder
         var sourceSlot = e.Data.GetData(typeof(InputSlot)) as InputSlot;
         // A drag of any other type is ignored here without marking it handled.
         if (sourceSlot is null) return;
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             // nothing.
             if (sourceIdx < 0 || targetIdx < 0)
             {
-                // FIX-02: the drag payload names a slot object that is no
+                // The drag payload names a slot object that is no
                 // longer in Slots. Report it instead of silently doing nothing.
                 System.Diagnostics.Trace.WriteLine(
                     $"[DROP] Reorder ignored — {(sourceIdx < 0 ? "source" : "target")} slot is no " +
@@ -80,8 +80,8 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Bug #33: Drag-and-drop from rack to Preview panel (load, no cut).
-    /// FIX-38 part C: a blocked slot ignores the drop — no preview load. An unblocked slot
+    /// <summary>Drag-and-drop from rack to Preview panel (load, no cut).
+    /// A blocked slot ignores the drop — no preview load. An unblocked slot
     /// loads normally.</summary>
     private void PreviewPanel_DragOver(object sender, DragEventArgs e)
     {
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             e.Handled = true;
             return;
         }
-        // FIX-38 part C: a blocked slot may not be loaded into the workspace at all.
+        // A blocked slot may not be loaded into the workspace at all.
         if (!vm.TryBlockExtensionsFailure(slotIndex))
         {
             vm.LoadPreviewCommand.Execute(slotIndex);
@@ -111,9 +111,9 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    /// <summary>Bug #29: Drag-and-drop from rack to Program panel (load/cut).
-    /// FIX-38 part C: a blocked slot ignores the drop entirely — no load, no cut.
-    /// FIXCG-08: a slot dropped on Program while it is the Preview source cuts (hard switch).</summary>
+    /// <summary>Drag-and-drop from rack to Program panel (load/cut).
+    /// A blocked slot ignores the drop entirely — no load, no cut.
+    /// A slot dropped on Program while it is the Preview source cuts (hard switch).</summary>
     private void DisplayPanel_DragOver(object sender, DragEventArgs e)
     {
         e.Effects = e.Data.GetData(typeof(InputSlot)) is InputSlot
@@ -134,20 +134,20 @@ public partial class MainWindow : Window
             e.Handled = true;
             return;
         }
-        // FIX-12 Layer 3b — dragging the LIVE slot onto Program is a no-op:
+        // Dragging the LIVE slot onto Program is a no-op:
         // the source is already live, and loading it again would bounce the media.
         if (fromSlot.IsLive)
         {
             e.Handled = true;
             return;
         }
-        // FIX-38 part C: a blocked slot may never reach Program.
+        // A blocked slot may never reach Program.
         if (vm.TryBlockExtensionsFailure(slotIndex))
         {
             e.Handled = true;
             return;
         }
-        // FIXCG-08: dropping the slot that is CURRENTLY the Preview source on
+        // Dropping the slot that is CURRENTLY the Preview source on
         // Program is a HARD CUT — the same effect as the switch hotkey while it is in Preview.
         if (fromSlot.IsPreview)
         {
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    // ── FIX-38: licence-gate locking of the whole MainWindow ──────────────────
+    // ── Licence-gate locking of the whole MainWindow ──────────────────
     // These members lock the whole window while a licence gate is open over it, and
     // route MainWindow's own close through the gate's ordinary quit instead of
     // tearing the gate down with it.
@@ -172,10 +172,10 @@ public partial class MainWindow : Window
     /// <summary>True between WM_ENTERSIZEMOVE and WM_EXITSIZEMOVE (a caption drag or edge resize).</summary>
     private bool _inSizeMoveLoop;
 
-    /// <summary>True while a licence gate is open over this window (FIX-38).</summary>
+    /// <summary>True while a licence gate is open over this window.</summary>
     internal bool IsGateOpen => _gateOverThisWindow is not null;
 
-    /// <summary>Called when a licence gate opens over this window (FIX-38). Locks this
+    /// <summary>Called when a licence gate opens over this window. Locks this
     /// window — body overlay, keyboard, drops, edge resize, title-bar controls — but
     /// leaves drag / minimise / maximise / ✕ live.</summary>
     internal void EnterGatedState(KeyGateWindow gate)
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
         ApplyTitleBarLock(gated);
     }
 
-    /// <summary>FIX-38 part B (§3.53): while gated, disables every title-bar element
+    /// <summary>While gated, disables every title-bar element
     /// except the minimise/maximise/close window buttons (the group hosted in
     /// WindowButtonsPanel), which stay enabled as an escape hatch. Unlocking restores
     /// exactly the enablement each element had before.</summary>
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
         element.IsEnabled = false;
     }
 
-    /// <summary>FIX-38 part B: the overlay that covers the content area refuses every
+    /// <summary>The overlay that covers the content area refuses every
     /// drag and drop while a licence gate is open.</summary>
     private void GateBlockOverlay_DragOver(object sender, DragEventArgs e)
     {
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    /// <summary>FIX-38 part C: hands keyboard focus back to the open gate at the next
+    /// <summary>Hands keyboard focus back to the open gate at the next
     /// Input-priority dispatcher pass, unless the window is in a size/move loop or the
     /// gate has changed meanwhile.</summary>
     internal void ReturnFocusToGate(string via)
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
         }), System.Windows.Threading.DispatcherPriority.Input);
     }
 
-    /// <summary>FIX-38: MainWindow's own title-bar ✕ must route through the gate's
+    /// <summary>MainWindow's own title-bar ✕ must route through the gate's
     /// ordinary quit while a gate is open, instead of closing MainWindow out from under
     /// the gate.</summary>
     private bool TryCloseThroughGate()
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
         return flags;
     }
 
-    // ── FIX-06: remappable app-level action clicker keys ──────────────
+    // ── Remappable app-level action clicker keys ──────────────
     // Switch / Fade to black / Play-Pause / Next / Back, driven from
     // preview_key_down (tunneling) so they also reach the Preview/Program
     // panels. Bindings live in AppSettings.
@@ -415,7 +415,7 @@ public partial class MainWindow : Window
         return true;
     }
 
-    /// <summary>FIX-06: the clicker Next / Back action against the LIVE slot.
+    /// <summary>The clicker Next / Back action against the LIVE slot.
     /// A live WebView slot receives a PageDown / PageUp key press directly in the
     /// browser; any other slot steps its own next / previous slide. Never targets
     /// the Preview slot.</summary>
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
         }
         if (live.Type == InputType.WebView && live.WebBrowserInstanceId is { } guid)
         {
-            // FIX-06.1: the live WebView receives a real PageDown (Next) / PageUp
+            // The live WebView receives a real PageDown (Next) / PageUp
             // (Back) KeyDown + KeyUp, after its browser is given focus.
             var key = forward ? Key.PageDown : Key.PageUp;
             var vk = KeyInterop.VirtualKeyFromKey(key);
@@ -512,7 +512,7 @@ public partial class MainWindow : Window
         if (Keyboard.FocusedElement is TextBox) return false;
         if (DataContext is not MainViewModel vm) return false;
 
-        // Bug #38: Space on a live video/audio slot is not forwarded to the
+        // Space on a live video/audio slot is not forwarded to the
         // browser, so the window's own play/pause toggle handles it.
         if (key == Key.Space)
         {
@@ -536,7 +536,7 @@ public partial class MainWindow : Window
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // FIX-38: while a gate is open the whole window is locked — swallow every key
+        // While a gate is open the whole window is locked — swallow every key
         // before it reaches the clicker hotkeys or a forwarded WebView key. System keys
         // (Alt combinations) are the one exception and pass through.
         if (IsGateOpen)
@@ -549,7 +549,7 @@ public partial class MainWindow : Window
         }
 
         Trace.WriteLine($"[WEBVIEW] Global key event received: key={e.Key}, modifiers={Keyboard.Modifiers}, _webFocusTarget={_webFocusTarget}");
-        // FIX-06.6 §4.5: Ctrl+S saves/Save-As the current preset — even while a
+        // Ctrl+S saves/Save-As the current preset — even while a
         // browser or a text box holds focus.
         // Wired before the WebView forwarding branch and before the text-box skip.
         if (e.Key == Key.S && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
@@ -571,7 +571,7 @@ public partial class MainWindow : Window
             e.Handled = true;
             return;
         }
-        // FIX-06: remappable app-level action clicker keys. Driven from
+        // Remappable app-level action clicker keys. Driven from
         // preview_key_down so they consume the key before any WebView forwarding
         // and also reach the Preview/Program panels.
         if (Keyboard.FocusedElement is not TextBox)
@@ -636,8 +636,8 @@ public partial class MainWindow : Window
             Trace.WriteLine($"[WEBVIEW] Key not forwarded: key={e.Key}, modifiers={Keyboard.Modifiers}, target={_webFocusTarget}, reason=WillForwardKeyToWebView declined (video Space, or no browser id)");
         }
 
-        // Bug #32: intercept Space before WPF button-activation fires.
-        // Bug #38: Space on a live video/audio slot toggles play/pause here.
+        // Intercept Space before WPF button-activation fires.
+        // Space on a live video/audio slot toggles play/pause here.
         if (e.Key != Key.Space) return;
         if (Keyboard.FocusedElement is TextBox) return;
 
@@ -647,7 +647,6 @@ public partial class MainWindow : Window
 
         if (live.Type == InputType.Video || live.Type == InputType.Audio)
         {
-            // FIXCG-13 EXPERIMENT-5: see MainViewModel.TogglePlayPauseCommand live-video guard.
             if (vm2.TogglePlayPauseCommand.CanExecute(live.SlotIndex))
                 vm2.TogglePlayPauseCommand.Execute(live.SlotIndex);
             // Handled even when CanExecute refuses, so Space never falls through to button
@@ -658,7 +657,7 @@ public partial class MainWindow : Window
 
     private void Window_PreviewKeyUp(object sender, KeyEventArgs e)
     {
-        // FIX-38: while a gate is open the whole window is locked — swallow every key
+        // While a gate is open the whole window is locked — swallow every key
         // before it reaches a forwarded WebView key.
         if (IsGateOpen)
         {
@@ -697,7 +696,7 @@ public partial class MainWindow : Window
 
     private void Window_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
-        // FIX-38: while a gate is open the whole window is locked — swallow every
+        // While a gate is open the whole window is locked — swallow every
         // character before it reaches a forwarded WebView.
         if (IsGateOpen)
         {

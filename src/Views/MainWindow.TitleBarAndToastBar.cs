@@ -354,7 +354,7 @@ public partial class MainWindow : Window
     // MARK: - Save Button & Preview Dropdown
 
     /// <summary>
-    /// Save button: silent save when a preset file is loaded, otherwise Save As (FR-005, FR-006).
+    /// Save button: silent save when a preset file is loaded, otherwise Save As.
     /// </summary>
     private void SaveGlyphButton_Click(object sender, RoutedEventArgs e)
     {
@@ -381,7 +381,7 @@ public partial class MainWindow : Window
     private DispatcherTimer? _saveDismissTimer;
 
     /// <summary>
-    /// Mouse enters save area — dismiss timer cancelled; dropdown opens (FR-004), with or without a
+    /// Mouse enters save area — dismiss timer cancelled; dropdown opens, with or without a
     /// loaded preset file, since it also holds Open and Clear show.
     /// </summary>
     private void SaveArea_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Mouse leaves save area — close dropdown after 150 ms safety timeout (FR-005, FR-007).
+    /// Mouse leaves save area — close dropdown after 150 ms safety timeout.
     /// </summary>
     private void SaveArea_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
     {
@@ -423,7 +423,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Dropdown Save chosen — silent save via existing overwrite path (FR-010).
+    /// Dropdown Save chosen — silent save via existing overwrite path.
     /// </summary>
     private void SaveDropdown_Save_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
@@ -433,7 +433,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Dropdown Save As chosen — opens the file dialog (FR-011).
+    /// Dropdown Save As chosen — opens the file dialog.
     /// </summary>
     private void SaveDropdown_SaveAs_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
@@ -575,7 +575,7 @@ public partial class MainWindow : Window
     private bool _autoMuteToastVisible;
 
     /// <summary>
-    /// Gate on the small-screen "show me what's behind" peek (Bug 070 2026-05-25). Only enabled
+    /// Gate on the small-screen "show me what's behind" peek. Only enabled
     /// in the small-screen layout, where toasts can cover other controls.
     /// </summary>
     private bool PersistentToastPeekEnabled => SmallScreenApp;
@@ -703,7 +703,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Bug 068 (2026-05-25) — wire the toast stack's overflow behaviour. Each toast brings itself
+    /// Wire the toast stack's overflow behaviour. Each toast brings itself
     /// into view when it appears (see <see cref="Toast_IsVisibleChanged"/>) unless the operator
     /// has manually scrolled within <see cref="ToastManualScrollSuppression"/>. Also sizes the
     /// scroller and primes the height cap.
@@ -795,7 +795,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Bug 068 (2026-05-25, refined) — cap the toast scroller's height to the sum of the six
+    /// Cap the toast scroller's height to the sum of the six
     /// tallest visible toasts (including their margins). With no visible toasts the cap is cleared.
     /// </summary>
     private void RefreshToastHeightCap()
@@ -858,7 +858,7 @@ public partial class MainWindow : Window
         _lastManualToastScroll = DateTime.Now;
     }
 
-    /// <summary>Bug 068 (2026-05-25) — fires when a toast becomes (or stops being) visible. The
+    /// <summary>Fires when a toast becomes (or stops being) visible. The
     /// height cap is refreshed, and a toast that has just appeared is brought into view unless
     /// the operator recently scrolled the stack.</summary>
     private void Toast_IsVisibleChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
@@ -920,7 +920,7 @@ public partial class MainWindow : Window
         });
     }
 
-    // MARK: - Info toasts (round-2 persistent-toast effort 2026-05-22)
+    // MARK: - Info toasts
 
     private void ShowPresetSavedToast()
         => ShowInfoToast("Preset saved");
@@ -940,7 +940,7 @@ public partial class MainWindow : Window
             ShowSlotsFullToast();
     }
 
-    // MARK: - Slots-full nudge after preset load (monetisation mechanism 2)
+    // MARK: - Slots-full nudge after preset load
 
     // Toast shown when every slot is filled:
     // "All input slots are full — remove an input to add another".
