@@ -25,7 +25,7 @@ namespace DralaFen.App.Views
         /// Formats a rectangle as its two corners followed by width×height; for example, Left=10,
         /// Top=20, Right=110, Bottom=70 gives "(10,20)→(110,70) 100×50".
         /// </summary>
-        private static string FmtClipRect(NATIVERT r) => $"({r.Left},{r.Top})→({r.Right},{r.Bottom}) {r.Right - r.Left}×{r.Bottom - r.Top}";
+        private static string FmtClipRect(RECT r) => $"({r.Left},{r.Top})→({r.Right},{r.Bottom}) {r.Right - r.Left}×{r.Bottom - r.Top}";
 
         /// <summary>The name of the Windows camera privacy setting — it differs between Windows releases, so the
         /// card names exactly what the button opens on this machine.</summary>
@@ -620,7 +620,7 @@ namespace DralaFen.App.Views
                 // The tile's left edge in strip coordinates, so the bar is placed in the same
                 // coordinate space as its Margin.
                 double left = target.TransformToAncestor(TileStripGrid).Transform(new Point(0, 0)).X;
-                double x = after ? left + target.ActualWidth + DriftToleranceSec : left - 4.5;
+                double x = after ? left + target.ActualWidth + DisplayColumnShare : left - 4.5;
                 // Clamped between 0 and the strip width minus 3, so the bar stays inside the strip
                 // at both ends.
                 x = Math.Max(0, Math.Min(TileStripGrid.ActualWidth - 3, x));
