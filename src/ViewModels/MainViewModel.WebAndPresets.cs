@@ -593,7 +593,7 @@ public partial class MainViewModel : ObservableObject
         var changedList = result.changes;
 
         // Force all auto-advance slots to paused state after loading a preset.
-        // This ensures a known, stable state regardless of what the .vidshow file contained.
+        // This ensures a known, stable state regardless of what the .vids file contained.
         StopAutoAdvanceAll();
         foreach (var slot in Slots.Where(s => s.IsOccupied && (s.Type == InputType.PowerPoint || s.Type == InputType.ImageFolder)))
             Trace.WriteLine($"[PRESET] Paused on load: slot {slot.SlotIndex + 1}, type={slot.Type}, IsAutoAdvancing set to false");
