@@ -251,19 +251,22 @@ internal static class CameraCaptureService
 		Trace.WriteLine($"[CAMERA] ChangeFormat: device='{entry.DeviceName}' → {CameraDeviceService.Describe(format)} " +
 			$"(restarting; {entry.Handles.Count} handle(s) share this device — all of them are interrupted)");
 
-		_ = Task.Run(async () =>
+		_ = Task.Run(() => RestartDeviceAsync(entry, info));
+	}
+
+	/// <summary>Disposes the entry's device, if it has one, and opens it again with <paramref name="info"/>.</summary>
+	private static async Task RestartDeviceAsync(DeviceEntry entry, CameraDeviceInfo info)
+	{
+		// Device is set to null before disposing. The watchdog skips entries without a device,
+		// so a restart is not reported as stalled, and a concurrent Close finds nothing to
+		// dispose twice.
+		CaptureDevice? old = entry.Device;
+		entry.Device = null;
+		if (old is not null)
 		{
-			// Device is set to null before disposing. The watchdog skips entries without a device,
-			// so a restart is not reported as stalled, and a concurrent Close finds nothing to
-			// dispose twice.
-			CaptureDevice? old = entry.Device;
-			entry.Device = null;
-			if (old is not null)
-			{
-				await DisposeDeviceAsync(old);
-			}
-			await OpenDeviceAsync(entry, info);
-		});
+			await DisposeDeviceAsync(old);
+		}
+		await OpenDeviceAsync(entry, info);
 	}
 
 	/// <summary>
@@ -307,16 +310,7 @@ internal static class CameraCaptureService
 			$"({entry.Handles.Count} handle(s) share it). Operator-initiated — this may take the " +
 			$"camera back from another application.");
 
-		_ = Task.Run(async () =>
-		{
-			CaptureDevice? old = entry.Device;
-			entry.Device = null;
-			if (old is not null)
-			{
-				await DisposeDeviceAsync(old);
-			}
-			await OpenDeviceAsync(entry, info);
-		});
+		_ = Task.Run(() => RestartDeviceAsync(entry, info));
 		return true;
 	}
 
@@ -440,16 +434,7 @@ internal static class CameraCaptureService
 					entry.LastFrameUtc = DateTime.UtcNow;
 					SetFailure(entry, CameraFailure.None, null);
 					// Not awaited: each entry reopens on its own while the loop moves on.
-					CaptureDevice? old = entry.Device;
-					entry.Device = null;
-					_ = Task.Run(async () =>
-					{
-						if (old is not null)
-						{
-							await DisposeDeviceAsync(old);
-						}
-						await OpenDeviceAsync(entry, info);
-					});
+					_ = RestartDeviceAsync(entry, info);
 				}
 			}
 		});
