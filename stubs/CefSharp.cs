@@ -58,6 +58,8 @@ namespace CefSharp
         bool CanGoBack { get; }
         bool CanGoForward { get; }
         IBrowserHost? GetHost();
+        List<string> GetFrameIdentifiers();
+        IFrame? GetFrameByIdentifier(string identifier);
         void GoBack();
         void GoForward();
         void Reload();

@@ -496,9 +496,9 @@ public static class BugReportService
         {
             var value = m.Value;
             // The regex always contains "://", so schemeEnd lands on the first host character; a
-            // URL with no slash after the host is returned unchanged.
+            // URL with no slash, query or fragment after the host is returned unchanged.
             var schemeEnd = value.IndexOf("://", StringComparison.Ordinal) + 3;
-            var pathStart = value.IndexOf('/', schemeEnd);
+            var pathStart = value.IndexOfAny(['/', '?', '#'], schemeEnd);
             return pathStart < 0 ? value : value[..pathStart] + "/[redacted]";
         });
         // Only the segment right after X:\Users\ is replaced; "C:\Users\name\file.txt" keeps the
@@ -666,7 +666,7 @@ public static class BugReportService
     // with /[redacted], so a key carried in the path or query never
     // leaves the machine while the destination host stays visible.
     private static readonly Regex UrlRegex = new(
-        @"(?i)\b[a-z][a-z0-9+.\-]*://[^/\s""'<>]+(?:/[^\s""'<>]*)?",
+        @"(?i)\b[a-z][a-z0-9+.\-]*://[^/?#\s""'<>]+(?:[/?#][^\s""'<>]*)?",
         RegexOptions.Compiled);
 
     private static readonly Regex UserRegex = new(

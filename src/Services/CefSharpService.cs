@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -388,7 +389,7 @@ internal static partial class CefSharpService
     {
         // The entry is removed before the browser is disposed, so callbacks that arrive later fail
         // their registry lookup and return.
-        if (!_instances.Remove(id, out var entry)) return;
+        if (!_instances.TryRemove(id, out var entry)) return;
         entry.Browser.Dispose();
         // Cached permission answers live only as long as the slot. Reopening a slot asks the
         // operator again.
@@ -751,7 +752,11 @@ internal static partial class CefSharpService
 
     private static void InjectMuteScript(BrowserEntry e)
     {
-        e.Browser.ExecuteScriptAsync(BuildMuteScript(e.IsMuted));
+        // Every frame gets the script, as at frame load: an iframe's enforcer keeps its media
+        // muted until its own frame is told.
+        var browser = e.Browser.GetBrowser();
+        foreach (var frameId in browser?.GetFrameIdentifiers() ?? [])
+            browser!.GetFrameByIdentifier(frameId)?.ExecuteJavaScriptAsync(BuildMuteScript(e.IsMuted));
     }
 
     /// <summary>
@@ -840,7 +845,8 @@ internal static partial class CefSharpService
         }, DispatcherPriority.Render);
     }
 
-    private static readonly Dictionary<Guid, BrowserEntry> _instances = new();
+    // Read on CEF's paint and frame threads while the UI thread adds and removes slots.
+    private static readonly ConcurrentDictionary<Guid, BrowserEntry> _instances = new();
 
     // Permission caches: (slot, origin, flag) → allowed, for the slot's lifetime.
     // Both the combined flags of a request and each individual flag bit are stored, so a
@@ -1008,9 +1014,9 @@ internal static partial class CefSharpService
                     // cached. If any flag is missing, the request goes into a batch.
                     if (flags.All(f => cache.ContainsKey((normOrigin, f))))
                     {
-                        // The first flag's answer decides the whole request. Flags written by one
-                        // dialog always share a value.
-                        var allowed = cache[(normOrigin, flags[0])];
+                        // The request is allowed only when every flag it asks for was allowed;
+                        // flags answered in separate dialogs can differ.
+                        var allowed = flags.All(f => cache[(normOrigin, f)]);
                         Trace.WriteLine($"[WEBVIEW] Permission cache hit (media): id={_id}, origin={normOrigin}, " +
                             $"flags=0x{(int)requestedPermissions:X}, allowed={allowed}");
                         if (allowed) callback.Continue(requestedPermissions);
@@ -1087,7 +1093,7 @@ internal static partial class CefSharpService
                     if (flags.Count == 0) flags.Add(requestedPermissions);
                     if (flags.All(f => cache.ContainsKey((normOrigin, f))))
                     {
-                        var allowed = cache[(normOrigin, flags[0])];
+                        var allowed = flags.All(f => cache[(normOrigin, f)]);
                         Trace.WriteLine($"[WEBVIEW] Permission cache hit (prompt): id={_id}, origin={normOrigin}, " +
                             $"flags=0x{(int)requestedPermissions:X}, allowed={allowed}");
                         callback.Continue(allowed ? PermissionRequestResult.Accept : PermissionRequestResult.Deny);
@@ -1139,7 +1145,7 @@ internal static partial class CefSharpService
                 if (flags.Count == 0) flags.Add(batch.Combined);
                 if (flags.All(f => existCache.ContainsKey((normOrigin, f))))
                 {
-                    var cachedAllowed = existCache[(normOrigin, flags[0])];
+                    var cachedAllowed = flags.All(f => existCache[(normOrigin, f)]);
                     Trace.WriteLine($"[WEBVIEW] Permission batch flushed from cache (media): id={_id}, origin={normOrigin}, " +
                         $"allowed={cachedAllowed}, count={batch.Cbs.Count}");
                     foreach (var cb in batch.Cbs)
@@ -1207,7 +1213,7 @@ internal static partial class CefSharpService
                 if (flags.Count == 0) flags.Add(batch.Combined);
                 if (flags.All(f => existCache.ContainsKey((normOrigin, f))))
                 {
-                    var cachedAllowed = existCache[(normOrigin, flags[0])];
+                    var cachedAllowed = flags.All(f => existCache[(normOrigin, f)]);
                     Trace.WriteLine($"[WEBVIEW] Permission batch flushed from cache (prompt): id={_id}, origin={normOrigin}, " +
                         $"allowed={cachedAllowed}, count={batch.Cbs.Count}");
                     foreach (var cb in batch.Cbs)
