@@ -754,9 +754,10 @@ internal static partial class CefSharpService
     {
         // Every frame gets the script, as at frame load: an iframe's enforcer keeps its media
         // muted until its own frame is told.
-        var browser = e.Browser.GetBrowser();
-        foreach (var frameId in browser?.GetFrameIdentifiers() ?? [])
-            browser!.GetFrameByIdentifier(frameId)?.ExecuteJavaScriptAsync(BuildMuteScript(e.IsMuted));
+        if (e.Browser.GetBrowser() is not { } browser) return;
+        var script = BuildMuteScript(e.IsMuted);
+        foreach (var frameId in browser.GetFrameIdentifiers())
+            browser.GetFrameByIdentifier(frameId)?.ExecuteJavaScriptAsync(script);
     }
 
     /// <summary>
